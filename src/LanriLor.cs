@@ -33,19 +33,19 @@ namespace LanriLor
     /// Plug-in entry point; loads at Rhino startup so the panel and toolbar exist before any
     /// command runs.
     /// </summary>
-    public class LanriLor : PlugIn
+    public class LanriLorPlugIn : PlugIn
     {
         public override PlugInLoadTime LoadTime => PlugInLoadTime.AtStartup;
 
         /// <summary>
         /// Rhino creates the plug-in once, so the static Instance is set here and read elsewhere.
         /// </summary>
-        public LanriLor()
+        public LanriLorPlugIn()
         {
             Instance = this;
         }
 
-        public static LanriLor Instance { get; private set; }
+        public static LanriLorPlugIn Instance { get; private set; }
 
         protected override LoadReturnCode OnLoad(ref string errorMessage)
         {
@@ -54,7 +54,7 @@ namespace LanriLor
             RhinoDoc.CloseDocument += OnDocumentClose;
 
             LoggerService.Init();
-            Logger.Info("Loaded " + typeof(LanriLor).Assembly.Location);
+            Logger.Info("Loaded " + typeof(LanriLorPlugIn).Assembly.Location);
 
             // Panel or toolbar errors are only logged; the plug-in still reports a successful
             // load.
@@ -78,7 +78,7 @@ namespace LanriLor
         private void TryLoadToolbar()
         {
             // Toolbar neben dem Assembly ablegen
-            string pluginDir = System.IO.Path.GetDirectoryName(typeof(LanriLor).Assembly.Location);
+            string pluginDir = System.IO.Path.GetDirectoryName(typeof(LanriLorPlugIn).Assembly.Location);
             if (pluginDir == null)
             {
                 Logger.Error("Toolbar directory return null!");

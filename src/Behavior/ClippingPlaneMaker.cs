@@ -2,7 +2,6 @@ using System;
 using LanriLor.Constants;
 using LanriLor.Constants.UserTextKeys;
 using LanriLor.Models;
-using LanriLor.Services;
 using LanriLor.Utilities;
 using LanriLor.Utilities.CargoUtils;
 using Rhino;

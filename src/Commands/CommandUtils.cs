@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using LanriLor.Utilities.SelectionUtils;
-using LanriLor.Utilities.SelectionUtils.Enums;
+using static LanriLor.Utilities.SelectionUtils.Enums;
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
@@ -26,7 +26,7 @@ namespace LanriLor.Commands
 
         /// <summary>
         /// Returns Success with blocks carrying at least one of the keys, Nothing if no key is
-        /// given or nothing matches, or the prompt's result on cancel. Only the Exploded and Both
+        /// given or nothing matches, or the prompt's result on cancel. Only the InstanceOnly and Both
         /// scopes can match.
         /// </summary>
         public static Result GetBlocksWithAnyUserTextKey(
@@ -57,7 +57,7 @@ namespace LanriLor.Commands
                     }
 
                     // For any other scope this filter rejects every block.
-                    if (scope == SearchScope.Exploded || scope == SearchScope.Both)
+                    if (scope == SearchScope.InstanceOnly || scope == SearchScope.Both)
                     {
                         if (BlockSelectionUtils.HasAnyKey(rhinoObj, keys))
                         {
@@ -113,7 +113,7 @@ namespace LanriLor.Commands
                         return false;
                     }
 
-                    if (scope == SearchScope.Exploded || scope == SearchScope.Both)
+                    if (scope == SearchScope.InstanceOnly || scope == SearchScope.Both)
                     {
                         if (BlockSelectionUtils.HasAnyKey(rhinoObj, keys))
                         {

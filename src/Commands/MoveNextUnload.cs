@@ -195,7 +195,7 @@ namespace LanriLor.Commands
                     // 0.1 gap keeps the dropped item slightly off the surface below it.
                     var deckHeights = doc.GetDeckHeights().ToList();
                     double floor = deckHeights.Count > 0 ? deckHeights.First() : 0;
-                    ObjTransformationService.MoveByGravity(doc, new List<RhinoObject> { moved }, floorZ: floor, minGap: 0.1);
+                    ObjTransformationService.MoveByGravity(doc, new List<RhinoObject> { moved }, floorZ: floor, clearance: 0.1);
                 }
 
                 doc.Objects.UnselectAll();
@@ -223,7 +223,7 @@ namespace LanriLor.Commands
             if (obj?.Geometry == null) return false;
 
 
-            var bbox = RhinoObjectUtils.GetWorldBoundingBox(obj);
+            var bbox = RhinoObjectUtils.GetWorldBoundingBox(obj, Transform.Identity);
 
             if (!bbox.IsValid) return false;
 

@@ -1,5 +1,4 @@
 using LanriLor.Constants;
-using LanriLor.Geometry;
 using LanriLor.Models.Cargo;
 using LanriLor.Utilities;
 using Eto.Forms;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using System.Formats.Asn1;
 using System.Runtime.CompilerServices;
 using LanriLor.Utilities;
 

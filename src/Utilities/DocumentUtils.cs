@@ -18,7 +18,7 @@ namespace LanriLor.Utilities
         /// <param name="doc">Doc object</param>
         /// <param name="minPoint">min point</param>
         /// <param name="maxPoint">max point</param>
-        public static void GetVesselMinMaxPointCoordinate(RhinoDoc doc,out Point3d minPoint, out Point3d maxPoint)
+        public static void GetVesselMinMaxPointCoordinate(this RhinoDoc doc,out Point3d minPoint, out Point3d maxPoint)
         {
             try
             {
@@ -52,7 +52,7 @@ namespace LanriLor.Utilities
         /// <param name="doc">Doc object</param>
         /// <param name="key">Key</param>
         /// <returns>value</returns>
-        public static string GetDocumentKeyValue(RhinoDoc doc, string key)
+        public static string GetDocumentKeyValue(this RhinoDoc doc, string key)
         {
             if (doc == null || string.IsNullOrWhiteSpace(key))
             {
@@ -195,7 +195,7 @@ namespace LanriLor.Utilities
                 return;
             }
 
-            var rhinoView = doc.Views.Find(viewName, restoreIfMinimized: true);
+            var rhinoView = doc.Views.Find(viewName, compareCase: true);
             if (rhinoView == null)
             {
                 Logger.Warn($"{viewName} view not found while updating construction plane.");

@@ -26,7 +26,7 @@ namespace LanriLor.Utilities
         /// Returns null with index negative when the exact full path is not found; nothing is
         /// created.
         /// </summary>
-        public static Layer? FindLayerByFullPath(RhinoDoc doc, string fullPath, out int index)
+        public static Layer? FindLayerByFullPath(this RhinoDoc doc, string fullPath, out int index)
         {
             index = doc.Layers.FindByFullPath(fullPath, -1);
             if (index < 0)

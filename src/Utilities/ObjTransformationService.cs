@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using LanriLor.Utilities.SelectionUtils;
-using LanriLor.Utilities.SelectionUtils.Enums;
+using static LanriLor.Utilities.SelectionUtils.Enums;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -10,7 +10,7 @@ namespace LanriLor.Utilities
         /// <summary>
         /// Float style accepts exponents and a decimal point but no thousands separators.
         /// </summary>
-        public static bool TryParseDoubleInvariant(string value, out double parsedValue, NumberStyles style = NumberStyles.Float)
+        public static bool TryParseDoubleInvariant(this string value, out double parsedValue, NumberStyles style = NumberStyles.Float)
         {
             return double.TryParse(value, style, CultureInfo.InvariantCulture, out parsedValue);
         }

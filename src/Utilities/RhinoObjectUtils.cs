@@ -15,7 +15,7 @@ namespace LanriLor.Utilities
         /// <param name="maxPoint">The max corner of the axis-aligned box to test against</param>
         /// <param name="worldCog">Optional world COG; the method handles null and Point3d.Unset internally</param>
         public static bool ValidateObjectsOnboard(
-            RhinoObject rhinoObject,
+            this RhinoObject rhinoObject,
             Point3d minPoint,
             Point3d maxPoint,
             Point3d? worldCog = null)
@@ -52,7 +52,7 @@ namespace LanriLor.Utilities
         /// The world-space bounding box of the object, or <see cref="BoundingBox.Empty"/> if invalid.
         /// </returns>
         public static BoundingBox GetWorldBoundingBox(
-            RhinoObject obj,
+            this RhinoObject obj,
             Transform transform,
             bool isSkipTextEntity = false,
             bool skipHidden = false)
@@ -197,7 +197,7 @@ namespace LanriLor.Utilities
         /// <summary>
         /// Extracts string from object attributes.
         /// </summary>
-        public static string GetString(RhinoObject obj, string key, string defaultValue = "")
+        public static string GetString(this RhinoObject obj, string key, string defaultValue = "")
         {
             if (obj?.Attributes is null) return defaultValue;
 
@@ -209,7 +209,7 @@ namespace LanriLor.Utilities
         /// <summary>
         /// Extracts double from object attributes.
         /// </summary>
-        public static double GetDouble(RhinoObject obj, string key, double defaultValue = double.MinValue)
+        public static double GetDouble(this RhinoObject obj, string key, double defaultValue = double.MinValue)
         {
             if (obj?.Attributes is null) return defaultValue;
 

@@ -2,6 +2,7 @@ using System.Linq;
 using LanriLor.Utilities;
 using LanriLor.Utilities.SelectionUtils;
 using Rhino;
+using CargoUtils = LanriLor.Utilities.CargoUtils;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -3,7 +3,6 @@ using LanriLor.Models.Journey;
 using LanriLor.Utilities;
 using LanriLor.Utilities.CargoUtils;
 using LanriLor.Utilities.SelectionUtils;
-using LanriLor.Utilities.TableUtils;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;

@@ -1,4 +1,3 @@
-using LanriLor.Builders;
 using LanriLor.Models.Journey;
 
 namespace LanriLor.Models.Cargo;

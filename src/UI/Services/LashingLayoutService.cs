@@ -255,7 +255,7 @@ public sealed class LashingLayoutService
     private static string GetTemplatePath()
     {
         // The template is looked up in a Resources folder beside the plugin assembly.
-        var pluginAssemblyLocation = typeof(LanriLor).Assembly.Location;
+        var pluginAssemblyLocation = typeof(LanriLorPlugIn).Assembly.Location;
         var pluginDirectory = Path.GetDirectoryName(pluginAssemblyLocation);
         if (string.IsNullOrWhiteSpace(pluginDirectory))
         {

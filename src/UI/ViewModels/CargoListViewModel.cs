@@ -6,8 +6,6 @@ using System.Windows.Threading;
 using LanriLor.Constants;
 using LanriLor.Models;
 using LanriLor.Models.Cargo;
-using LanriLor.Models.CargoCloud;
-using LanriLor.Models.CargoCloud.API.ApiModels;
 using LanriLor.UI.Services;
 using LanriLor.UI.Views;
 using LanriLor.Utilities;

@@ -2,8 +2,6 @@ using System.IO;
 using LanriLor.Constants;
 using LanriLor.Models.Cargo;
 using LanriLor.Models.Layer;
-using LanriLor.SubCommand.Cargo;
-using LanriLor.Utilities.MathUtils;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -123,9 +121,9 @@ public static class CargoBuilderService
                 definition,
                 targetLayerIndex,
                 cargoDto,
-                MathUtils.MathUtils.MillimetersToMeters(geometryResult.result.LengthMm),
-                MathUtils.MathUtils.MillimetersToMeters(geometryResult.result.WidthMm),
-                MathUtils.MathUtils.MillimetersToMeters(geometryResult.result.HeightMm));
+                MathUtils.MillimetersToMeters(geometryResult.result.LengthMm),
+                MathUtils.MillimetersToMeters(geometryResult.result.WidthMm),
+                MathUtils.MillimetersToMeters(geometryResult.result.HeightMm));
 
             // With no colour preference the cargo stays on the main cargo layer, so its display
             // colour has to be set by hand.
@@ -219,13 +217,13 @@ public static class CargoBuilderService
             cargoDto.BlockSourcePath = existingBlockPath;
         }
 
-        var hasMetadataChange = !MathUtils.MathUtils.StringEquals(existingItems, cargoDto.Items)
-                                || !MathUtils.MathUtils.Equals(existingLength, cargoDto.Length)
-                                || !MathUtils.MathUtils.Equals(existingWidth, cargoDto.Width)
-                                || !MathUtils.MathUtils.Equals(existingHeight, cargoDto.Height);
+        var hasMetadataChange = !MathUtils.StringEquals(existingItems, cargoDto.Items)
+                                || !MathUtils.Equals(existingLength, cargoDto.Length)
+                                || !MathUtils.Equals(existingWidth, cargoDto.Width)
+                                || !MathUtils.Equals(existingHeight, cargoDto.Height);
 
         var blockPathChanged = !string.IsNullOrWhiteSpace(cargoDto.BlockSourcePath) &&
-                               !MathUtils.MathUtils.PathEquals(existingBlockPath, cargoDto.BlockSourcePath);
+                               !MathUtils.PathEquals(existingBlockPath, cargoDto.BlockSourcePath);
         // Force scaling a linked block always rebuilds, because the scale depends on the file's
         // current bounding box even when nothing else changed.
         var needsGeometryRebuild = hasMetadataChange || blockPathChanged ||
@@ -286,9 +284,9 @@ public static class CargoBuilderService
                     return HandleUpdateFailure("Failed to update cargo block definition.");
                 }
 
-                resolvedLength = MathUtils.MathUtils.MillimetersToMeters(geometryResult.result.LengthMm);
-                resolvedWidth = MathUtils.MathUtils.MillimetersToMeters(geometryResult.result.WidthMm);
-                resolvedHeight = MathUtils.MathUtils.MillimetersToMeters(geometryResult.result.HeightMm);
+                resolvedLength = MathUtils.MillimetersToMeters(geometryResult.result.LengthMm);
+                resolvedWidth = MathUtils.MillimetersToMeters(geometryResult.result.WidthMm);
+                resolvedHeight = MathUtils.MillimetersToMeters(geometryResult.result.HeightMm);
             }
             else
             {
@@ -511,9 +509,9 @@ public static class CargoBuilderService
         {
             // With no linked file the cargo is built from the requested dimensions. A missing
             // Length, Width or Height makes the nullable Value throw here.
-            lengthMm = MathUtils.MathUtils.MetersToMillimeters(cargoDto.Length!.Value);
-            widthMm = MathUtils.MathUtils.MetersToMillimeters(cargoDto.Width!.Value);
-            heightMm = MathUtils.MathUtils.MetersToMillimeters(cargoDto.Height!.Value);
+            lengthMm = MathUtils.MetersToMillimeters(cargoDto.Length!.Value);
+            widthMm = MathUtils.MetersToMillimeters(cargoDto.Width!.Value);
+            heightMm = MathUtils.MetersToMillimeters(cargoDto.Height!.Value);
 
             if (cargoDto.CargoType == CargoType.TowerSection)
             {
@@ -608,9 +606,9 @@ public static class CargoBuilderService
     /// </summary>
     private static (double? length, double? width, double? height) ToRequestedMillimeters(CargoCreateUpdateDto dto)
     {
-        var length = dto.Length == null ? null : (double?)MathUtils.MathUtils.MetersToMillimeters(dto.Length.Value);
-        var width = dto.Width == null ? null : (double?)MathUtils.MathUtils.MetersToMillimeters(dto.Width.Value);
-        var height = dto.Height == null ? null : (double?)MathUtils.MathUtils.MetersToMillimeters(dto.Height.Value);
+        var length = dto.Length == null ? null : (double?)MathUtils.MetersToMillimeters(dto.Length.Value);
+        var width = dto.Width == null ? null : (double?)MathUtils.MetersToMillimeters(dto.Width.Value);
+        var height = dto.Height == null ? null : (double?)MathUtils.MetersToMillimeters(dto.Height.Value);
         return (length, width, height);
     }
 

@@ -1,10 +1,11 @@
 using System.Globalization;
+using System.IO;
 using LanriLor.Constants;
 using LanriLor.Models.Cargo;
 using LanriLor.Models.Journey;
 using LanriLor.Models.Lashing;
 using LanriLor.Utilities.SelectionUtils;
-using LanriLor.Utilities.SelectionUtils.Enums;
+using static LanriLor.Utilities.SelectionUtils.Enums;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -139,7 +140,7 @@ public static class CargoUtilities
         var value = below ?? planeZ;
         return value;
     }
-    public static IEnumerable<double> GetDeckHeights(RhinoDoc doc)
+    public static IEnumerable<double> GetDeckHeights(this RhinoDoc doc)
     {
         var heights = new List<double>();
 

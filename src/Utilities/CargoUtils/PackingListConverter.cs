@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using LanriLor.Constants;
 using LanriLor.Models.Cargo;
-using LanriLor.Utilities.IniFileUtils;
 
 namespace LanriLor.Utilities.CargoUtils;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino;
-using Rhino.Collections;
 using Rhino.DocObjects;
 
 namespace LanriLor.Utilities.SelectionUtils
@@ -27,7 +26,7 @@ namespace LanriLor.Utilities.SelectionUtils
         /// Finds all blocks that include ALL given key names.
         /// </summary>
         public static IReadOnlyList<InstanceObject> FindBlockMatchAllKeys(
-            RhinoDoc doc,
+            this RhinoDoc doc,
             IReadOnlyCollection<string> keys,
             Enums.SearchScope scope = Enums.SearchScope.InstanceOnly,
             bool searchChildMember = false)

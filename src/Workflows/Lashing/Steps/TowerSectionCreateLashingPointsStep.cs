@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using LanriLor.Models.Layer;
 using LanriLor.Utilities;
-using LanriLor.Workflows.CargoLashing;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;

@@ -1,0 +1,174 @@
+// Stand-in for the CAD program's SDK (RhinoCommon): the application and an in-memory document
+// with its tables, raising the events where the host raises them.
+using System.Collections.Concurrent;
+using Rhino.DocObjects;
+using Rhino.DocObjects.Tables;
+
+namespace Rhino
+{
+    public enum UnitSystem
+    {
+        None = 0,
+        Millimeters = 2,
+        Centimeters = 3,
+        Meters = 4
+    }
+
+    public static class RhinoMath
+    {
+        public const double UnsetValue = -1.23432101234321E+308;
+        public const double ZeroTolerance = 1E-12;
+
+        public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
+
+        /// <summary>How many of the "to" units one "from" unit is.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to) => MillimetersPer(from) / MillimetersPer(to);
+
+        private static double MillimetersPer(UnitSystem unit) => unit switch
+        {
+            UnitSystem.Centimeters => 10,
+            UnitSystem.Meters => 1000,
+            _ => 1
+        };
+    }
+
+    public static class RhinoApp
+    {
+        private static readonly ConcurrentQueue<Action> UiQueue = new ConcurrentQueue<Action>();
+
+        /// <summary>Where the command line goes; the host points it at its console.</summary>
+        public static TextWriter CommandLineOut { get; set; } = Console.Out;
+
+        /// <summary>Where prompts are answered from, one line per answer; null when input has ended.</summary>
+        public static Func<string> CommandLineIn { get; set; } = () => null;
+
+        public static event EventHandler Idle;
+
+        public static void WriteLine(string message) => CommandLineOut.WriteLine(message);
+
+        public static void InvokeOnUiThread(Delegate method, params object[] args) => UiQueue.Enqueue(() => method.DynamicInvoke(args));
+
+        /// <summary>The host's part between commands: runs queued UI-thread work, then raises Idle.</summary>
+        public static void RunIdle()
+        {
+            while (UiQueue.TryDequeue(out var action)) action();
+            Idle?.Invoke(null, EventArgs.Empty);
+        }
+
+        /// <summary>Runs a registered command by its English name on the active document and
+        /// reports its result; a command's exception reaches the caller.</summary>
+        public static bool RunScript(string script, bool echo)
+        {
+            if (!Commands.Command.Registered.TryGetValue(script.Trim(), out var command))
+            {
+                WriteLine($"Unknown command: {script.Trim()}");
+                return false;
+            }
+            var result = command.Run(RhinoDoc.ActiveDoc);
+            if (echo) WriteLine($"{command.EnglishName}: {result}");
+            return result == Commands.Result.Success;
+        }
+
+        internal static string ReadAnswer()
+        {
+            var line = CommandLineIn();
+            if (line != null) CommandLineOut.WriteLine("> " + line);
+            return line;
+        }
+    }
+
+    public class DocumentEventArgs : EventArgs
+    {
+        internal DocumentEventArgs(RhinoDoc doc) => Document = doc;
+        public RhinoDoc Document { get; }
+        public uint DocumentSerialNumber => Document.RuntimeSerialNumber;
+    }
+
+    public class RhinoTransformObjectsEventArgs : EventArgs
+    {
+        internal RhinoTransformObjectsEventArgs(RhinoObject[] objects, Geometry.Transform xform, bool copy)
+        {
+            Objects = objects;
+            Transform = xform;
+            ObjectsWillBeCopied = copy;
+        }
+
+        public RhinoObject[] Objects { get; }
+        public Geometry.Transform Transform { get; }
+        public bool ObjectsWillBeCopied { get; }
+    }
+
+    public class RhinoDoc
+    {
+        private static readonly List<RhinoDoc> OpenDocs = new List<RhinoDoc>();
+        private static uint _lastSerial;
+
+        private RhinoDoc()
+        {
+            RuntimeSerialNumber = ++_lastSerial;
+            Objects = new ObjectTable(this);
+            Layers = new LayerTable(this);
+            Groups = new GroupTable();
+            InstanceDefinitions = new InstanceDefinitionTable(this);
+            Views = new ViewTable(this);
+            Strings = new StringTable();
+            HatchPatterns = new HatchPatternTable();
+            DimStyles = new DimStyleTable();
+            Layers.Add(new Layer { Name = "Default" });
+        }
+
+        public static RhinoDoc ActiveDoc { get; private set; }
+        public static event EventHandler<DocumentEventArgs> CloseDocument;
+        public static event EventHandler<RhinoTransformObjectsEventArgs> BeforeTransformObjects;
+
+        public uint RuntimeSerialNumber { get; }
+        public string Name => string.IsNullOrEmpty(Path) ? "Untitled" : System.IO.Path.GetFileName(Path);
+        public string Path { get; internal set; }
+        public double ModelAbsoluteTolerance { get; set; } = 0.001;
+
+        public ObjectTable Objects { get; }
+        public LayerTable Layers { get; }
+        public GroupTable Groups { get; }
+        public InstanceDefinitionTable InstanceDefinitions { get; }
+        public ViewTable Views { get; }
+        public StringTable Strings { get; }
+        public HatchPatternTable HatchPatterns { get; }
+        public DimStyleTable DimStyles { get; }
+
+        public static RhinoDoc Create(string modelTemplateFileName)
+        {
+            var doc = new RhinoDoc();
+            OpenDocs.Add(doc);
+            ActiveDoc = doc;
+            return doc;
+        }
+
+        /// <summary>Opens a document file (the stand-in's JSON format) as the active document.</summary>
+        public static RhinoDoc OpenFile(string path)
+        {
+            var doc = Create(null);
+            FileIO.DocumentFile.Read(doc, File.ReadAllText(path));
+            doc.Path = path;
+            return doc;
+        }
+
+        public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => OpenDocs.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
+
+        public bool SaveAs(string path)
+        {
+            File.WriteAllText(path, FileIO.DocumentFile.Write(this));
+            Path = path;
+            return true;
+        }
+
+        public void Dispose()
+        {
+            CloseDocument?.Invoke(this, new DocumentEventArgs(this));
+            OpenDocs.Remove(this);
+            if (ActiveDoc == this) ActiveDoc = OpenDocs.LastOrDefault();
+        }
+
+        internal void OnBeforeTransform(RhinoObject[] objects, Geometry.Transform xform, bool copy) =>
+            BeforeTransformObjects?.Invoke(this, new RhinoTransformObjectsEventArgs(objects, xform, copy));
+    }
+}
