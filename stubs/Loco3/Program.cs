@@ -3,17 +3,12 @@ using System.Globalization;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Serialization;
+using Newtonsoft.Json.Linq;
 
 namespace Loco3;
 
 internal static class Program
 {
-    private static readonly JsonSerializerSettings Settings = new JsonSerializerSettings
-    {
-        ContractResolver = new CamelCasePropertyNamesContractResolver()
-    };
-
     private static void Main(string[] args)
     {
         var port = args.Length > 0 ? int.Parse(args[0], CultureInfo.InvariantCulture) : 5055;
@@ -46,21 +41,21 @@ internal static class Program
 
         if (request.HttpMethod == "GET" && path == "/tanks")
         {
-            var ships = JsonConvert.DeserializeObject<Dictionary<string, List<Tank>>>(File.ReadAllText(dataFile), Settings);
+            // The data file maps each ship to its tanks: identifier, volume, density, fixFsm.
+            var ships = JObject.Parse(File.ReadAllText(dataFile));
             var imo = request.QueryString["shipImo"];
-            var tanks = imo != null && ships.TryGetValue(imo, out var found) ? found : new List<Tank>();
-            Answer(context, 200, JsonConvert.SerializeObject(tanks, Settings));
+            var tanks = imo != null && ships[imo] is JArray found ? found : new JArray();
+            Answer(context, 200, tanks.ToString(Formatting.None));
         }
         else if (request.HttpMethod == "POST" && path == "/stowage-plan")
         {
             string body;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8))
                 body = reader.ReadToEnd();
-            StowagePlan plan;
+            JObject plan;
             try
             {
-                plan = JsonConvert.DeserializeObject<StowagePlan>(body, Settings)
-                       ?? throw new JsonSerializationException("Empty body.");
+                plan = JObject.Parse(body);
             }
             catch (JsonException e)
             {
@@ -69,10 +64,11 @@ internal static class Program
                 return;
             }
             File.WriteAllText("last-stowage-plan.json", body);
-            var mass = plan.Cargos?.Sum(c => c?.Mass ?? 0) ?? 0;
+            int Count(string list) => (plan[list] as JArray)?.Count ?? 0;
+            var mass = (plan["cargos"] as JArray)?.Sum(c => (double?)c["mass"] ?? 0) ?? 0;
             Log(string.Format(CultureInfo.InvariantCulture,
                 "stowage-plan ship={0} covers={1} cargos={2} tanks={3} totalCargoMass={4}",
-                plan.ShipImo, plan.Covers?.Count ?? 0, plan.Cargos?.Count ?? 0, plan.Tanks?.Count ?? 0, mass));
+                (string)plan["shipImo"], Count("covers"), Count("cargos"), Count("tanks"), mass));
             Answer(context, 200, "");
         }
         else

@@ -172,3 +172,12 @@ namespace Rhino
             BeforeTransformObjects?.Invoke(this, new RhinoTransformObjectsEventArgs(objects, xform, copy));
     }
 }
+
+namespace Rhino.ApplicationSettings
+{
+    /// <summary>The application's file settings; the stand-in host configures no search paths.</summary>
+    public static class FileSettings
+    {
+        public static string[] GetSearchPaths() => [];
+    }
+}
