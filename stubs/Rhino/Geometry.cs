@@ -273,20 +273,20 @@ namespace Rhino.Geometry
 
     public struct Rectangle3d
     {
+        private readonly Point3d _cornerA, _cornerB;
+
         public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB)
         {
-            Plane = plane; CornerA = cornerA; CornerB = cornerB;
+            Plane = plane; _cornerA = cornerA; _cornerB = cornerB;
         }
 
         public Plane Plane { get; }
-        public Point3d CornerA { get; }
-        public Point3d CornerB { get; }
 
         /// <summary>The four corners in the plane, closed back to the first.</summary>
         public Polyline ToPolyline()
         {
-            var a = Plane.ClosestPoint(CornerA);
-            var b = Plane.ClosestPoint(CornerB);
+            var a = Plane.ClosestPoint(_cornerA);
+            var b = Plane.ClosestPoint(_cornerB);
             var d = b - a;
             double u = d * Plane.XAxis, v = d * Plane.YAxis;
             return new Polyline([a, a + Plane.XAxis * u, a + Plane.XAxis * u + Plane.YAxis * v, a + Plane.YAxis * v, a]);

@@ -64,8 +64,6 @@ namespace Rhino.Geometry
         internal override void CopyShapeFrom(GeometryBase source) => Points = ((Curve)source).Points.ToList();
 
         public bool IsClosed => Points.Count > 2 && Points[0].DistanceTo(Points[Points.Count - 1]) <= RhinoMath.ZeroTolerance;
-        public Point3d PointAtStart => Points[0];
-        public Point3d PointAtEnd => Points[Points.Count - 1];
 
         public static Curve ProjectToPlane(Curve curve, Plane plane)
         {
@@ -248,7 +246,6 @@ namespace Rhino.Geometry
             Xform = xform;
         }
 
-        public Guid ParentIdefId => Definition?.Id ?? Guid.Empty;
         public Transform Xform { get; internal set; }
 
         internal override IEnumerable<Point3d> ShapePoints =>
