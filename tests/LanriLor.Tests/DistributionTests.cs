@@ -27,6 +27,10 @@ namespace LanriLor.Tests
             Assert.True(RhinoApp.RunScript("br_CargoUp", false));
             Assert.Equal(3000, doc.Box("C1").Min.Z);
             Assert.Equal(6000, doc.Box("C2").Min.Z);
+
+            // The saved document shows the move.
+            doc.SaveAs(doc.Path);
+            Assert.Equal(3000, RhinoDoc.OpenFile(doc.Path).Box("C1").Min.Z);
         }
 
         [Fact]
