@@ -17,8 +17,7 @@ namespace Rhino.Commands
 
     public enum RunMode
     {
-        Interactive = 0,
-        Scripted = 1
+        Interactive = 0
     }
 
     /// <summary>Each command created registers itself by its English name.</summary>
@@ -44,7 +43,6 @@ namespace Rhino.Input
         Cancel = 1,
         Nothing = 2,
         Option = 3,
-        Number = 4,
         Point = 7,
         Object = 12
     }

@@ -72,10 +72,7 @@ namespace Rhino.UI
 
     public enum MouseButton
     {
-        None = 0,
-        Left = 1,
-        Right = 2,
-        Middle = 4
+        Left = 1
     }
 
     public class MouseCallbackEventArgs : EventArgs

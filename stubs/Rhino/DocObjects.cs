@@ -22,7 +22,6 @@ namespace Rhino.DocObjects
 
     public enum ActiveSpace
     {
-        None = 0,
         ModelSpace = 1,
         PageSpace = 2
     }
@@ -30,7 +29,6 @@ namespace Rhino.DocObjects
     public enum ObjectColorSource
     {
         ColorFromLayer = 0,
-        ColorFromObject = 1,
         ColorFromParent = 3
     }
 
@@ -42,9 +40,7 @@ namespace Rhino.DocObjects
 
     public enum HatchPatternFillType
     {
-        Solid = 0,
-        Lines = 1,
-        Gradient = 2
+        Solid = 0
     }
 
     public class ObjectAttributes

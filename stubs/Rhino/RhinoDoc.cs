@@ -8,10 +8,7 @@ namespace Rhino
 {
     public enum UnitSystem
     {
-        None = 0,
-        Millimeters = 2,
-        Centimeters = 3,
-        Meters = 4
+        Millimeters = 2
     }
 
     public static class RhinoMath
@@ -20,16 +17,6 @@ namespace Rhino
         public const double ZeroTolerance = 1E-12;
 
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
-
-        /// <summary>How many of the "to" units one "from" unit is.</summary>
-        public static double UnitScale(UnitSystem from, UnitSystem to) => MillimetersPer(from) / MillimetersPer(to);
-
-        private static double MillimetersPer(UnitSystem unit) => unit switch
-        {
-            UnitSystem.Centimeters => 10,
-            UnitSystem.Meters => 1000,
-            _ => 1
-        };
     }
 
     public static class RhinoApp

@@ -305,7 +305,8 @@ namespace Rhino.Geometry
         public bool SetScale(double modelLength, UnitSystem modelUnits, double pageLength, UnitSystem pageUnits)
         {
             if (modelLength <= 0 || pageLength <= 0) return false;
-            PageToModelRatio = pageLength * RhinoMath.UnitScale(pageUnits, modelUnits) / modelLength;
+            // Millimetres are the only unit here, so both lengths are in the same unit.
+            PageToModelRatio = pageLength / modelLength;
             return true;
         }
     }
