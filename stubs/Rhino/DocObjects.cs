@@ -8,7 +8,6 @@ namespace Rhino.DocObjects
     public enum ObjectType : uint
     {
         None = 0,
-        Point = 1,
         Curve = 4,
         Brep = 0x10,
         Annotation = 0x200,
@@ -110,8 +109,8 @@ namespace Rhino.DocObjects
             _ => ObjectType.None
         };
 
-        /// <summary>0 when not selected, 2 when selected (the host's "selected, not persistent" is not kept).</summary>
-        public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
+        /// <summary>0 when not selected, 1 when selected.</summary>
+        public int IsSelected(bool checkSubObjects) => Selected ? 1 : 0;
 
         public int Select(bool on)
         {
