@@ -60,7 +60,6 @@ namespace Rhino.Geometry
         public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
-        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     }
 
     public struct Interval

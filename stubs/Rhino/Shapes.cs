@@ -6,8 +6,6 @@ namespace Rhino.Geometry
 {
     public abstract class GeometryBase
     {
-        private readonly Dictionary<string, string> _userStrings = new Dictionary<string, string>();
-
         /// <summary>The points that span the shape; a transform moves them all.</summary>
         internal abstract IEnumerable<Point3d> ShapePoints { get; }
 
@@ -23,33 +21,18 @@ namespace Rhino.Geometry
 
         public virtual BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(ShapePoints.Select(p => xform * p));
 
-        public string GetUserString(string key) => _userStrings.TryGetValue(key, out var value) ? value : null;
-
-        public bool SetUserString(string key, string value)
-        {
-            if (value == null) _userStrings.Remove(key);
-            else _userStrings[key] = value;
-            return true;
-        }
+        /// <summary>Nothing in the build writes user text onto geometry, so none is kept.</summary>
+        public string GetUserString(string key) => null;
 
         public GeometryBase Duplicate()
         {
             var copy = (GeometryBase)MemberwiseClone();
             copy.CopyShapeFrom(this);
-            foreach (var kv in _userStrings) copy._userStrings[kv.Key] = kv.Value;
             return copy;
         }
 
         /// <summary>Gives a memberwise copy its own point lists.</summary>
         internal abstract void CopyShapeFrom(GeometryBase source);
-
-        /// <summary>Duplicate sharing no user strings with the source.</summary>
-        private protected static T Fresh<T>(T source) where T : GeometryBase
-        {
-            var copy = (T)source.Duplicate();
-            copy._userStrings.Clear();
-            return copy;
-        }
     }
 
     /// <summary>A curve as the polyline through its points.</summary>
@@ -67,7 +50,7 @@ namespace Rhino.Geometry
 
         public static Curve ProjectToPlane(Curve curve, Plane plane)
         {
-            var projected = Fresh(curve);
+            var projected = (Curve)curve.Duplicate();
             projected.Points = curve.Points.Select(plane.ClosestPoint).ToList();
             return projected;
         }
