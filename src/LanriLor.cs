@@ -9,7 +9,6 @@ using Eto.Forms;
 using Rhino;
 using Rhino.PlugIns;
 using Rhino.UI;
-using Rhino.UI.Controls;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using LanriLor.Utilities.CargoUtils;
 using Rhino;
-using Rhino.Collections;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 

@@ -11,7 +11,7 @@ namespace LanriLor.Utilities
         /// The pattern is looked up by the enum's name, so a document pattern with that name is
         /// reused whatever its actual fill type.
         /// </summary>
-        public static int GetOrCreateSolidHatchIndex(RhinoDoc doc, HatchPatternFillType hatchType)
+        public static int GetOrCreateSolidHatchIndex(RhinoDoc doc, HatchPatternFillType hatchType = HatchPatternFillType.Solid)
         {
             var solidHatch = doc.HatchPatterns.FindName(hatchType.ToString());
             if (solidHatch is not null)

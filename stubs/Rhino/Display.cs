@@ -16,6 +16,75 @@ namespace Rhino.Display
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public string Name { get; }
 
+        private readonly Dictionary<string, string> _userStrings = new Dictionary<string, string>();
+
+        public string GetUserString(string key) => _userStrings.TryGetValue(key, out var value) ? value : null;
+
+        public bool SetUserString(string key, string value)
+        {
+            _userStrings[key] = value;
+            return true;
+        }
+
+        internal IDictionary<string, string> UserStrings => _userStrings;
+
+        /// <summary>The camera: a parallel view looks down its plane's Z axis; a perspective one
+        /// has a 35 mm lens.</summary>
+        public bool IsPerspectiveProjection { get; private set; }
+        public double Camera35mmLensLength { get; set; } = 50;
+        public Point3d CameraLocation { get; private set; } = new Point3d(0, 0, 1000);
+        public Point3d CameraTarget { get; private set; } = Point3d.Origin;
+        public Vector3d CameraUp { get; set; } = Vector3d.YAxis;
+        public Vector3d CameraDirection => CameraTarget - CameraLocation;
+
+        public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength)
+        {
+            IsPerspectiveProjection = true;
+            Camera35mmLensLength = lensLength;
+            return true;
+        }
+
+        public bool SetCameraDirection(Vector3d cameraDirection, bool updateTargetLocation)
+        {
+            double distance = CameraDirection.Length;
+            cameraDirection.Unitize();
+            CameraTarget = CameraLocation + cameraDirection * distance;
+            return true;
+        }
+
+        public void SetCameraLocations(Point3d targetLocation, Point3d cameraLocation)
+        {
+            CameraTarget = targetLocation;
+            CameraLocation = cameraLocation;
+        }
+
+        /// <summary>Half angles of the 36 x 24 mm frame seen through the lens.</summary>
+        public bool GetCameraAngle(out double halfDiagonalAngle, out double halfVerticalAngle, out double halfHorizontalAngle)
+        {
+            halfDiagonalAngle = Math.Atan(Math.Sqrt(18 * 18 + 12 * 12) / Camera35mmLensLength);
+            halfVerticalAngle = Math.Atan(12 / Camera35mmLensLength);
+            halfHorizontalAngle = Math.Atan(18 / Camera35mmLensLength);
+            return Camera35mmLensLength > 0;
+        }
+
+        /// <summary>The camera's frame: X to the right, Y up, Z back toward the camera.</summary>
+        public bool GetCameraFrame(out Plane frame)
+        {
+            var back = -CameraDirection;
+            frame = new Plane(CameraLocation, Vector3d.CrossProduct(CameraUp, back), CameraUp);
+            return back.Length > 0;
+        }
+
+        /// <summary>Centres the camera on the box, keeping the direction.</summary>
+        public bool ZoomBoundingBox(BoundingBox box)
+        {
+            if (!box.IsValid) return false;
+            var direction = CameraDirection;
+            CameraTarget = box.Center;
+            CameraLocation = box.Center - direction;
+            return true;
+        }
+
         /// <summary>The world plane under the screen: its origin at the top-left pixel, its X axis
         /// to the right and its Y axis up, one model unit a pixel.</summary>
         internal Plane ScreenPlane;
@@ -53,7 +122,20 @@ namespace Rhino.Display
     {
         internal RhinoPageView(RhinoDoc doc, string pageName) : base(doc, new RhinoViewport(pageName, Plane.WorldXY)) => PageName = pageName;
 
-        public string PageName { get; }
+        public string PageName { get; set; }
+
+        public bool SetPageAsActive() => Document.Views.Contains(this);
+
+        public bool SetActiveDetail(Guid detailId) => GetDetailViews().Any(d => d.Id == detailId);
+
+        /// <summary>Removes the page and what is drawn on it.</summary>
+        public bool Close()
+        {
+            if (!Document.Views.Views.Remove(this)) return false;
+            Document.Objects.Where(o => o.Attributes.ViewportId == MainViewport.Id).ToList().ForEach(o => Document.Objects.Delete(o, true));
+            if (Document.Views.ActiveView == this) Document.Views.ActiveView = Document.Views.FirstOrDefault();
+            return true;
+        }
 
         /// <summary>The details drawn on this page.</summary>
         public DetailViewObject[] GetDetailViews() =>

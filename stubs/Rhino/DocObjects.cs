@@ -8,6 +8,7 @@ namespace Rhino.DocObjects
     public enum ObjectType : uint
     {
         None = 0,
+        Point = 1,
         Curve = 4,
         Brep = 0x10,
         Annotation = 0x200,
@@ -34,7 +35,22 @@ namespace Rhino.DocObjects
     public enum ObjectPlotColorSource
     {
         PlotColorFromLayer = 0,
-        PlotColorFromObject = 1
+        PlotColorFromObject = 1,
+        PlotColorFromDisplay = 2
+    }
+
+    public enum InstanceDefinitionLayerStyle
+    {
+        None = 0,
+        Active = 1,
+        Reference = 2
+    }
+
+    public enum InstanceDefinitionUpdateType
+    {
+        Embedded = 1,
+        LinkedAndEmbedded = 2,
+        Linked = 3
     }
 
     public enum HatchPatternFillType
@@ -46,6 +62,7 @@ namespace Rhino.DocObjects
     {
         internal Dictionary<string, string> UserStrings = new Dictionary<string, string>();
         internal List<int> Groups = new List<int>();
+        internal List<Guid> HiddenInDetails = new List<Guid>();
 
         public string Name { get; set; }
         public int LayerIndex { get; set; }
@@ -65,6 +82,16 @@ namespace Rhino.DocObjects
             return true;
         }
 
+        public bool HasHideInDetailOverrideSet(Guid detailId) => HiddenInDetails.Contains(detailId);
+
+        public bool AddHideInDetailOverride(Guid detailId)
+        {
+            if (!HiddenInDetails.Contains(detailId)) HiddenInDetails.Add(detailId);
+            return true;
+        }
+
+        public bool RemoveHideInDetailOverride(Guid detailId) => HiddenInDetails.Remove(detailId);
+
         public void AddToGroup(int groupIndex)
         {
             if (!Groups.Contains(groupIndex)) Groups.Add(groupIndex);
@@ -75,6 +102,7 @@ namespace Rhino.DocObjects
             var copy = (ObjectAttributes)MemberwiseClone();
             copy.UserStrings = new Dictionary<string, string>(UserStrings);
             copy.Groups = Groups.ToList();
+            copy.HiddenInDetails = HiddenInDetails.ToList();
             return copy;
         }
     }
@@ -95,9 +123,14 @@ namespace Rhino.DocObjects
         public GeometryBase Geometry { get; internal set; }
         public ObjectAttributes Attributes { get; internal set; }
         public bool IsDeleted { get; internal set; }
+        public string Name => Attributes.Name;
+
+        /// <summary>True for the objects that make up a block definition.</summary>
+        public bool IsInstanceDefinitionGeometry { get; internal set; }
 
         public ObjectType ObjectType => Geometry switch
         {
+            Point => ObjectType.Point,
             InstanceReferenceGeometry => ObjectType.InstanceReference,
             Brep => ObjectType.Brep,
             Curve => ObjectType.Curve,
@@ -143,6 +176,11 @@ namespace Rhino.DocObjects
 
         public DetailView DetailGeometry => (DetailView)Geometry;
 
+        /// <summary>The detail's own view into the model.</summary>
+        public Display.RhinoViewport Viewport { get; } = new Display.RhinoViewport("Detail", Plane.WorldXY);
+
+        public bool CommitViewportChanges() => true;
+
         /// <summary>Writes the scale as "1:X", X being the model length for one page length.</summary>
         public bool GetFormattedScale(ScaleFormat format, out string formattedScale)
         {
@@ -178,6 +216,12 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; } = Guid.NewGuid();
         public int Index { get; internal set; }
         public string Name { get; internal set; }
+        public bool IsDeleted { get; internal set; }
+
+        /// <summary>The linked file's full path, or empty for an embedded definition.</summary>
+        public string SourceArchive { get; internal set; } = string.Empty;
+
+        public InstanceDefinitionLayerStyle LayerStyle { get; set; } = InstanceDefinitionLayerStyle.None;
 
         public RhinoObject[] GetObjects() => Members.ToArray();
     }

@@ -9,6 +9,15 @@ using Rhino.Geometry;
 
 namespace Rhino.FileIO
 {
+    public class FileReference
+    {
+        private FileReference(string fullPath) => FullPath = fullPath;
+
+        public string FullPath { get; }
+
+        public static FileReference CreateFromFullPath(string fullPath) => new FileReference(fullPath);
+    }
+
     internal static class DocumentFile
     {
         public static void Read(RhinoDoc doc, string json)
@@ -32,11 +41,15 @@ namespace Rhino.FileIO
                     : new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.ZAxis);
                 doc.Views.Add(new RhinoView(doc, new RhinoViewport(name, screen)));
             }
-            foreach (var p in root["pages"] ?? new JArray()) doc.Views.Add(new RhinoPageView(doc, (string)p));
+            foreach (var p in root["pages"] ?? new JArray())
+            {
+                var page = (RhinoPageView)doc.Views.Add(new RhinoPageView(doc, p is JObject ? (string)p["name"] : (string)p));
+                foreach (var u in ((p as JObject)?["userText"] as JObject)?.Properties() ?? []) page.MainViewport.SetUserString(u.Name, (string)u.Value);
+            }
             if (root["activeView"] != null)
                 doc.Views.ActiveView = doc.Views.FirstOrDefault(v => ViewName(v) == (string)root["activeView"]) ?? doc.Views.ActiveView;
             foreach (var b in root["blocks"] ?? new JArray())
-                doc.InstanceDefinitions.Add((string)b["name"], (b["objects"] ?? new JArray()).Select(o => ReadObject(doc, o)).ToList());
+                doc.InstanceDefinitions.Add((string)b["name"], (b["objects"] ?? new JArray()).Select(o => ReadObject(doc, o)).ToList()).SourceArchive = (string)b["source"] ?? string.Empty;
             foreach (var o in root["objects"] ?? new JArray()) doc.Objects.Add(ReadObject(doc, o));
         }
 
@@ -56,11 +69,12 @@ namespace Rhino.FileIO
                 })),
                 ["groups"] = new JArray(doc.Groups.Names),
                 ["views"] = new JArray(doc.Views.Where(v => v is not RhinoPageView).Select(ViewName)),
-                ["pages"] = new JArray(doc.Views.GetPageViews().Select(ViewName)),
+                ["pages"] = new JArray(doc.Views.GetPageViews().Select(p => new JObject { ["name"] = p.PageName, ["userText"] = JObject.FromObject(p.MainViewport.UserStrings) })),
                 ["activeView"] = doc.Views.ActiveView == null ? null : ViewName(doc.Views.ActiveView),
                 ["blocks"] = new JArray(doc.InstanceDefinitions.Select(d => new JObject
                 {
                     ["name"] = d.Name,
+                    ["source"] = d.SourceArchive,
                     ["objects"] = new JArray(d.GetObjects().Select(o => WriteObject(doc, o)))
                 })),
                 ["objects"] = new JArray(doc.Objects.Select(o => WriteObject(doc, o)))
@@ -70,7 +84,26 @@ namespace Rhino.FileIO
 
         private static string ViewName(RhinoView view) => view is RhinoPageView page ? page.PageName : view.MainViewport.Name;
 
-        private static int LayerIndex(RhinoDoc doc, string path)
+        /// <summary>Copies the source's pages, with what is drawn on them, as new pages; gives how many.</summary>
+        public static int ImportPages(RhinoDoc doc, RhinoDoc source)
+        {
+            var pages = source.Views.GetPageViews();
+            foreach (var page in pages)
+            {
+                var copy = (RhinoPageView)doc.Views.Add(new RhinoPageView(doc, page.PageName));
+                foreach (var u in page.MainViewport.UserStrings) copy.MainViewport.SetUserString(u.Key, u.Value);
+                foreach (var obj in source.Objects.Where(o => o.Attributes.ViewportId == page.MainViewport.Id))
+                {
+                    var attributes = obj.Attributes.Duplicate();
+                    attributes.ViewportId = copy.MainViewport.Id;
+                    attributes.LayerIndex = LayerIndex(doc, source.Layers[obj.Attributes.LayerIndex]?.FullPath);
+                    doc.Objects.Add(doc.Objects.Create(obj.Geometry.Duplicate(), attributes));
+                }
+            }
+            return pages.Length;
+        }
+
+        internal static int LayerIndex(RhinoDoc doc, string path)
         {
             if (string.IsNullOrWhiteSpace(path)) return 0;
             int index = doc.Layers.FindByFullPath(path, -1);
@@ -106,10 +139,12 @@ namespace Rhino.FileIO
                 "instance" => new InstanceObject(doc, new InstanceReferenceGeometry(
                     doc.InstanceDefinitions.Find((string)g0["block"]) ?? throw new InvalidDataException($"Unknown block {g0["block"]}"),
                     g0["xform"] != null ? Transform.FromArray(g0["xform"].ToObject<double[]>()) : Transform.Translation(Point(g0["insert"]) - Point3d.Origin)), attributes),
-                "detail" => new DetailViewObject(doc, new DetailView(Points(g0["points"]), 1.0 / (double)g0["scale"]), attributes),
+                "detail" => new DetailViewObject(doc, new DetailView(Points(g0["points"]), 1.0 / (double)g0["scale"]) { IsParallelProjection = (bool?)g0["parallel"] ?? true }, attributes),
                 _ => new RhinoObject(doc, ReadGeometry(doc, g0), attributes)
             };
             if (o["id"] != null) obj.Id = Guid.Parse((string)o["id"]);
+            foreach (var u in (g0["userText"] as JObject)?.Properties() ?? []) obj.Geometry.SetUserString(u.Name, (string)u.Value);
+            foreach (var d in o["hiddenInDetails"] ?? new JArray()) attributes.AddHideInDetailOverride(Guid.Parse((string)d));
             return obj;
         }
 
@@ -130,6 +165,7 @@ namespace Rhino.FileIO
                 Justification = g["justification"] != null ? (TextJustification)Enum.Parse(typeof(TextJustification), (string)g["justification"]) : TextJustification.BottomLeft
             },
             "dot" => new TextDot((string)g["text"], Point(g["point"])),
+            "point" => new Rhino.Geometry.Point(Point(g["point"])),
             "clippingplane" => new ClippingPlaneSurface(new Plane(Point(g["origin"]), Point(g["normal"]) - Point3d.Origin), (double)g["u"], (double)g["v"])
             {
                 ViewportIds = (g["views"] ?? new JArray()).Select(v => doc.Views.Find((string)v, true)?.MainViewport.Id ?? Guid.Empty).ToList()
@@ -150,6 +186,8 @@ namespace Rhino.FileIO
                 ["groups"] = new JArray(a.Groups.Select(i => doc.Groups[i].Name)),
                 ["geometry"] = WriteGeometry(doc, o.Geometry)
             };
+            if (o.Geometry.UserStrings.Count > 0) json["geometry"]["userText"] = JObject.FromObject(o.Geometry.UserStrings);
+            if (a.HiddenInDetails.Count > 0) json["hiddenInDetails"] = new JArray(a.HiddenInDetails.Select(d => d.ToString()));
             if (a.Space == ActiveSpace.PageSpace)
                 json["page"] = doc.Views.GetPageViews().FirstOrDefault(p => p.MainViewport.Id == a.ViewportId)?.PageName;
             return json;
@@ -158,7 +196,7 @@ namespace Rhino.FileIO
         private static JObject WriteGeometry(RhinoDoc doc, GeometryBase g) => g switch
         {
             InstanceReferenceGeometry r => new JObject { ["type"] = "instance", ["block"] = r.Definition.Name, ["xform"] = new JArray(r.Xform.ToArray()) },
-            DetailView d => new JObject { ["type"] = "detail", ["points"] = Json(d.Corners), ["scale"] = 1.0 / d.PageToModelRatio },
+            DetailView d => new JObject { ["type"] = "detail", ["points"] = Json(d.Corners), ["scale"] = 1.0 / d.PageToModelRatio, ["parallel"] = d.IsParallelProjection },
             Brep b => new JObject { ["type"] = "brep", ["faces"] = new JArray(b.FaceLoops.Select(Json)) },
             LineCurve c => new JObject { ["type"] = "line", ["points"] = Json(c.Points) },
             Curve c => new JObject { ["type"] = "polyline", ["points"] = Json(c.Points) },
@@ -169,6 +207,7 @@ namespace Rhino.FileIO
                 ["xAxis"] = Json(Point3d.Origin + t.Plane.XAxis), ["yAxis"] = Json(Point3d.Origin + t.Plane.YAxis), ["justification"] = t.Justification.ToString()
             },
             TextDot t => new JObject { ["type"] = "dot", ["text"] = t.Text, ["point"] = Json(t.Point) },
+            Rhino.Geometry.Point p => new JObject { ["type"] = "point", ["point"] = Json(p.Location) },
             ClippingPlaneSurface c => new JObject
             {
                 ["type"] = "clippingplane", ["origin"] = Json(c.Plane.Origin), ["normal"] = Json(Point3d.Origin + c.Plane.Normal), ["u"] = c.U, ["v"] = c.V,

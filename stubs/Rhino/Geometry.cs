@@ -45,6 +45,7 @@ namespace Rhino.Geometry
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
+        public static Vector3d Unset => new Vector3d(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
 
         public bool Unitize()
@@ -60,6 +61,7 @@ namespace Rhino.Geometry
         public static Vector3d operator *(Vector3d v, double t) => new Vector3d(v.X * t, v.Y * t, v.Z * t);
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         public static Vector3d operator -(Vector3d v) => new Vector3d(-v.X, -v.Y, -v.Z);
+        public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     }
 
     public struct Interval
@@ -74,6 +76,8 @@ namespace Rhino.Geometry
         public Line(Point3d from, Point3d to) { From = from; To = to; }
         public Point3d From { get; set; }
         public Point3d To { get; set; }
+        public double Length => From.DistanceTo(To);
+        public bool IsValid => From.IsValid && To.IsValid;
     }
 
     public struct Plane
@@ -107,6 +111,7 @@ namespace Rhino.Geometry
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
         public Vector3d Normal => ZAxis;
+        public bool IsValid => Origin.IsValid && Math.Abs(XAxis.Length - 1) < 1e-9 && Math.Abs(YAxis.Length - 1) < 1e-9 && Math.Abs(ZAxis.Length - 1) < 1e-9;
 
         public double OriginZ
         {
@@ -115,6 +120,7 @@ namespace Rhino.Geometry
         }
 
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
+        public Point3d PointAt(double u, double v, double w) => PointAt(u, v) + ZAxis * w;
 
         /// <summary>Projects a point onto the plane along its normal.</summary>
         public Point3d ClosestPoint(Point3d point) => point - ZAxis * ((point - Origin) * ZAxis);
@@ -154,6 +160,14 @@ namespace Rhino.Geometry
             return Translation(anchor.X, anchor.Y, anchor.Z) * t * Translation(-anchor.X, -anchor.Y, -anchor.Z);
         }
 
+        /// <summary>Scales by a factor along each axis of the plane, about its origin.</summary>
+        public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor)
+        {
+            var t = Identity;
+            t.M00 = xScaleFactor; t.M11 = yScaleFactor; t.M22 = zScaleFactor;
+            return FromPlane(plane, inverse: false) * t * FromPlane(plane, inverse: true);
+        }
+
         /// <summary>Rotation by the right-hand rule about an axis through a centre point.</summary>
         public static Transform Rotation(double angleRadians, Vector3d axis, Point3d center)
         {
@@ -165,6 +179,41 @@ namespace Rhino.Geometry
             r.M10 = y * x * k + z * s; r.M11 = c + y * y * k; r.M12 = y * z * k - x * s;
             r.M20 = z * x * k - y * s; r.M21 = z * y * k + x * s; r.M22 = c + z * z * k;
             return Translation(center.X, center.Y, center.Z) * r * Translation(-center.X, -center.Y, -center.Z);
+        }
+
+        /// <summary>Maps coordinates in plane0's frame to coordinates in plane1's frame.</summary>
+        public static Transform ChangeBasis(Plane plane0, Plane plane1) => FromPlane(plane1, inverse: true) * FromPlane(plane0, inverse: false);
+
+        /// <summary>Reflects through the plane.</summary>
+        public static Transform Mirror(Plane mirrorPlane)
+        {
+            var n = mirrorPlane.Normal;
+            var o = mirrorPlane.Origin;
+            double d = n.X * o.X + n.Y * o.Y + n.Z * o.Z;
+            var m = Identity;
+            m.M00 -= 2 * n.X * n.X; m.M01 = -2 * n.X * n.Y; m.M02 = -2 * n.X * n.Z; m.M03 = 2 * d * n.X;
+            m.M10 = -2 * n.Y * n.X; m.M11 -= 2 * n.Y * n.Y; m.M12 = -2 * n.Y * n.Z; m.M13 = 2 * d * n.Y;
+            m.M20 = -2 * n.Z * n.X; m.M21 = -2 * n.Z * n.Y; m.M22 -= 2 * n.Z * n.Z; m.M23 = 2 * d * n.Z;
+            return m;
+        }
+
+        /// <summary>Plane coordinates to world, or (inverse) world to plane coordinates.</summary>
+        private static Transform FromPlane(Plane p, bool inverse)
+        {
+            var m = Identity;
+            Vector3d x = p.XAxis, y = p.YAxis, z = p.ZAxis;
+            if (!inverse)
+            {
+                m.M00 = x.X; m.M01 = y.X; m.M02 = z.X; m.M03 = p.Origin.X;
+                m.M10 = x.Y; m.M11 = y.Y; m.M12 = z.Y; m.M13 = p.Origin.Y;
+                m.M20 = x.Z; m.M21 = y.Z; m.M22 = z.Z; m.M23 = p.Origin.Z;
+                return m;
+            }
+            var o = p.Origin - Point3d.Origin;
+            m.M00 = x.X; m.M01 = x.Y; m.M02 = x.Z; m.M03 = -(o * x);
+            m.M10 = y.X; m.M11 = y.Y; m.M12 = y.Z; m.M13 = -(o * y);
+            m.M20 = z.X; m.M21 = z.Y; m.M22 = z.Z; m.M23 = -(o * z);
+            return m;
         }
 
         public double[] ToArray() => [M00, M01, M02, M03, M10, M11, M12, M13, M20, M21, M22, M23, M30, M31, M32, M33];
@@ -213,6 +262,7 @@ namespace Rhino.Geometry
         public Point3d Max { get; set; }
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => new Point3d(0.5 * (Min.X + Max.X), 0.5 * (Min.Y + Max.Y), 0.5 * (Min.Z + Max.Z));
+        public Vector3d Diagonal => Max - Min;
 
         /// <summary>Grows to hold the other box; an invalid side is ignored.</summary>
         public void Union(BoundingBox other)
@@ -245,6 +295,8 @@ namespace Rhino.Geometry
         {
             Plane = basePlane; X = xSize; Y = ySize; Z = zSize;
         }
+
+        public Box(BoundingBox box) : this(Plane.WorldXY, new Interval(box.Min.X, box.Max.X), new Interval(box.Min.Y, box.Max.Y), new Interval(box.Min.Z, box.Max.Z)) { }
 
         public Plane Plane { get; }
         public Interval X { get; }
@@ -279,7 +331,11 @@ namespace Rhino.Geometry
             Plane = plane; _cornerA = cornerA; _cornerB = cornerB;
         }
 
+        public Rectangle3d(Plane plane, Interval width, Interval height) : this(plane, plane.PointAt(width.T0, height.T0), plane.PointAt(width.T1, height.T1)) { }
+
         public Plane Plane { get; }
+
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve(ToPolyline());
 
         /// <summary>The four corners in the plane, closed back to the first.</summary>
         public Polyline ToPolyline()
@@ -296,5 +352,57 @@ namespace Rhino.Geometry
     {
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
         public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public struct Circle
+    {
+        public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
+
+        public Plane Plane { get; set; }
+        public double Radius { get; set; }
+        public Point3d Center => Plane.Origin;
+        public bool IsValid => Radius > 0 && Plane.IsValid;
+
+        public bool Transform(Transform xform)
+        {
+            var rim = xform * PointAt(0);
+            var plane = Plane;
+            plane.Transform(xform);
+            Plane = plane;
+            Radius = rim.DistanceTo(plane.Origin);
+            return true;
+        }
+
+        public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
+
+        public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
+    }
+
+    public struct Cylinder
+    {
+        public Cylinder(Circle baseCircle, double height) { BaseCircle = baseCircle; Height = height; }
+
+        public Circle BaseCircle { get; }
+        public double Height { get; }
+
+        /// <summary>The side as 64 quads round the axis, capped by two 64-gons.</summary>
+        public Brep ToBrep(bool capBottom, bool capTop)
+        {
+            var circle = BaseCircle;
+            var up = circle.Plane.Normal * Height;
+            var bottom = Enumerable.Range(0, 64).Select(i => circle.PointAt(i * Math.PI / 32)).ToList();
+            var faces = bottom.Select((p, i) => new List<Point3d> { p, bottom[(i + 1) % 64], bottom[(i + 1) % 64] + up, p + up }).ToList();
+            if (capBottom) faces.Add(bottom);
+            if (capTop) faces.Add(bottom.Select(p => p + up).ToList());
+            return new Brep(faces);
+        }
+    }
+
+    public enum LoftType
+    {
+        Straight = 3
     }
 }

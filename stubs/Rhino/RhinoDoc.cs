@@ -16,6 +16,11 @@ namespace Rhino
         public const double UnsetValue = -1.23432101234321E+308;
         public const double ZeroTolerance = 1E-12;
 
+        /// <summary>Millimetres are the only unit here.</summary>
+        public static double UnitScale(UnitSystem from, UnitSystem to) => 1.0;
+
+        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
+
         public static bool IsValidDouble(double x) => x != UnsetValue && !double.IsNaN(x) && !double.IsInfinity(x);
     }
 
@@ -30,6 +35,8 @@ namespace Rhino
         public static Func<string> CommandLineIn { get; set; } = () => null;
 
         public static event EventHandler Idle;
+
+        public static UI.ToolbarFileCollection ToolbarFiles { get; } = new UI.ToolbarFileCollection();
 
         public static void WriteLine(string message) => CommandLineOut.WriteLine(message);
 
@@ -54,6 +61,20 @@ namespace Rhino
             var result = command.Run(RhinoDoc.ActiveDoc);
             if (echo) WriteLine($"{command.EnglishName}: {result}");
             return result == Commands.Result.Success;
+        }
+
+        /// <summary>Runs a script on the document: "-ImportLayout "file"" imports the file's pages,
+        /// another name runs that registered command; an unknown name is reported as the host does.</summary>
+        public static bool RunScript(uint documentSerialNumber, string script, bool echo)
+        {
+            var tokens = System.Text.RegularExpressions.Regex.Matches(script, "\"[^\"]*\"|\\S+").Cast<System.Text.RegularExpressions.Match>()
+                .Select(m => m.Value.Trim('"')).Where(t => t != "!").ToList();
+            if (tokens.Count == 0) return false;
+            var name = tokens[0].TrimStart('_');
+            var doc = RhinoDoc.FromRuntimeSerialNumber(documentSerialNumber);
+            if (name.Equals("-ImportLayout", StringComparison.OrdinalIgnoreCase))
+                return doc != null && tokens.Count > 1 && File.Exists(tokens[1]) && FileIO.DocumentFile.ImportPages(doc, RhinoDoc.ReadDetached(tokens[1])) > 0;
+            return RunScript(name, echo);
         }
 
         internal static string ReadAnswer()
@@ -87,8 +108,9 @@ namespace Rhino
 
     public class RhinoDoc
     {
-        private static readonly List<RhinoDoc> OpenDocs = new List<RhinoDoc>();
+        internal static readonly List<RhinoDoc> OpenDocs = new List<RhinoDoc>();
         private static uint _lastSerial;
+        private uint _lastUndoRecord;
 
         private RhinoDoc()
         {
@@ -112,6 +134,9 @@ namespace Rhino
         public string Name => string.IsNullOrEmpty(Path) ? "Untitled" : System.IO.Path.GetFileName(Path);
         public string Path { get; internal set; }
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
+        public double ModelAngleToleranceRadians { get; set; } = Math.PI / 180;
+        public UnitSystem ModelUnitSystem => UnitSystem.Millimeters;
+        public UnitSystem PageUnitSystem => UnitSystem.Millimeters;
 
         public ObjectTable Objects { get; }
         public LayerTable Layers { get; }
@@ -138,6 +163,20 @@ namespace Rhino
             doc.Path = path;
             return doc;
         }
+
+        /// <summary>Reads a document file without opening it, as the host reads a linked or
+        /// imported file.</summary>
+        internal static RhinoDoc ReadDetached(string path)
+        {
+            var doc = new RhinoDoc();
+            FileIO.DocumentFile.Read(doc, File.ReadAllText(path));
+            return doc;
+        }
+
+        /// <summary>Undo records are counted; the stand-in host has no undo command.</summary>
+        public uint BeginUndoRecord(string description) => ++_lastUndoRecord;
+
+        public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber > 0 && undoRecordSerialNumber <= _lastUndoRecord;
 
         public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber) => OpenDocs.FirstOrDefault(d => d.RuntimeSerialNumber == serialNumber);
 

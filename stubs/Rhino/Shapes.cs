@@ -21,12 +21,21 @@ namespace Rhino.Geometry
 
         public virtual BoundingBox GetBoundingBox(Transform xform) => new BoundingBox(ShapePoints.Select(p => xform * p));
 
-        /// <summary>Nothing in the build writes user text onto geometry, so none is kept.</summary>
-        public string GetUserString(string key) => null;
+        internal Dictionary<string, string> UserStrings = new Dictionary<string, string>();
+
+        public string GetUserString(string key) => UserStrings.TryGetValue(key, out var value) ? value : null;
+
+        public bool SetUserString(string key, string value)
+        {
+            if (value == null) UserStrings.Remove(key);
+            else UserStrings[key] = value;
+            return true;
+        }
 
         public GeometryBase Duplicate()
         {
             var copy = (GeometryBase)MemberwiseClone();
+            copy.UserStrings = new Dictionary<string, string>(UserStrings);
             copy.CopyShapeFrom(this);
             return copy;
         }
@@ -46,6 +55,14 @@ namespace Rhino.Geometry
         internal override void TransformShape(Transform xform) => Points = Points.Select(p => xform * p).ToList();
         internal override void CopyShapeFrom(GeometryBase source) => Points = ((Curve)source).Points.ToList();
 
+        public Curve DuplicateCurve() => (Curve)Duplicate();
+
+        public bool TryGetCircle(out Circle circle)
+        {
+            circle = (this as NurbsCurve)?.Circle ?? default;
+            return this is NurbsCurve { Circle: not null };
+        }
+
         public bool IsClosed => Points.Count > 2 && Points[0].DistanceTo(Points[Points.Count - 1]) <= RhinoMath.ZeroTolerance;
 
         public static Curve ProjectToPlane(Curve curve, Plane plane)
@@ -59,11 +76,31 @@ namespace Rhino.Geometry
     public class LineCurve : Curve
     {
         public LineCurve(Point3d from, Point3d to) : base([from, to]) { }
+        public LineCurve(Line line) : this(line.From, line.To) { }
     }
 
     public class PolylineCurve : Curve
     {
         public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }
+    }
+
+    /// <summary>A circle as 64 points round it (the quadrant points among them), keeping the circle.</summary>
+    public class NurbsCurve : Curve
+    {
+        internal Circle? Circle;
+
+        internal NurbsCurve(IEnumerable<Point3d> points) : base(points) { }
+
+        internal NurbsCurve(Circle circle) : base(Enumerable.Range(0, 65).Select(i => circle.PointAt(i * Math.PI / 32))) => Circle = circle;
+
+        internal override void TransformShape(Transform xform)
+        {
+            base.TransformShape(xform);
+            if (Circle is not { } c) return;
+            var plane = c.Plane;
+            plane.Transform(xform);
+            Circle = new Circle(plane, Points[0].DistanceTo(plane.Origin));
+        }
     }
 
     /// <summary>A brep as planar faces, each bounded by one outer loop of corner points.</summary>
@@ -76,6 +113,34 @@ namespace Rhino.Geometry
         internal override IEnumerable<Point3d> ShapePoints => FaceLoops.SelectMany(f => f);
         internal override void TransformShape(Transform xform) => FaceLoops = FaceLoops.Select(f => f.Select(p => xform * p).ToList()).ToList();
         internal override void CopyShapeFrom(GeometryBase source) => FaceLoops = ((Brep)source).FaceLoops.Select(f => f.ToList()).ToList();
+
+        /// <summary>Plain approximation: the faces of the first set with the walls of the second
+        /// as holes, as one brep.</summary>
+        public static Brep[] CreateBooleanDifference(IEnumerable<Brep> firstBrep, IEnumerable<Brep> secondBrep, double tolerance)
+        {
+            var first = firstBrep.Where(b => b != null).ToList();
+            if (first.Count == 0) return [];
+            var faces = first.SelectMany(b => b.FaceLoops).Concat(secondBrep.Where(b => b != null).SelectMany(b => b.FaceLoops));
+            return [new Brep(faces.Select(f => f.ToList()).ToList())];
+        }
+
+        /// <summary>A straight loft: quads between matching points of consecutive sections.</summary>
+        public static Brep[] CreateFromLoft(IEnumerable<Curve> curves, Point3d start, Point3d end, LoftType loftType, bool closed)
+        {
+            var sections = curves.Select(c => c.Points).ToList();
+            if (sections.Count < 2 || sections.Any(p => p.Count != sections[0].Count)) return [];
+            var faces = new List<List<Point3d>>();
+            for (int s = 0; s + 1 < sections.Count; s++)
+                for (int i = 0; i + 1 < sections[s].Count; i++)
+                    faces.Add([sections[s][i], sections[s][i + 1], sections[s + 1][i + 1], sections[s + 1][i]]);
+            return [new Brep(faces)];
+        }
+
+        /// <summary>One planar face bounded by the closed curve.</summary>
+        public static Brep[] CreatePlanarBreps(Curve inputLoop, double tolerance) =>
+            inputLoop == null || !inputLoop.IsClosed ? [] : [new Brep([inputLoop.Points.Take(inputLoop.Points.Count - 1).ToList()])];
+
+        public Curve[] DuplicateEdgeCurves() => Edges.Select(e => e.DuplicateCurve()).ToArray();
 
         public IEnumerable<BrepFace> Faces => FaceLoops.Select(f => new BrepFace(f));
 
@@ -154,9 +219,9 @@ namespace Rhino.Geometry
         internal override void CopyShapeFrom(GeometryBase source) => Boundary = ((Hatch)source).Boundary.ToList();
 
         /// <summary>One hatch for each closed boundary curve; open curves give none.</summary>
-        public static Hatch[] Create(IEnumerable<Curve> boundary, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
+        public static Hatch[] Create(IEnumerable<Curve> curves, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
         {
-            return boundary.Where(c => c != null && c.IsClosed)
+            return curves.Where(c => c != null && c.IsClosed)
                            .Select(c => new Hatch(c.Points, hatchPatternIndex))
                            .ToArray();
         }
@@ -218,6 +283,18 @@ namespace Rhino.Geometry
         internal override void CopyShapeFrom(GeometryBase source) { }
     }
 
+    /// <summary>A point object.</summary>
+    public class Point : GeometryBase
+    {
+        public Point(Point3d location) => Location = location;
+
+        public Point3d Location { get; set; }
+
+        internal override IEnumerable<Point3d> ShapePoints => [Location];
+        internal override void TransformShape(Transform xform) => Location = xform * Location;
+        internal override void CopyShapeFrom(GeometryBase source) { }
+    }
+
     /// <summary>A block reference: the definition's shapes under the instance transform.</summary>
     public class InstanceReferenceGeometry : GeometryBase
     {
@@ -229,7 +306,12 @@ namespace Rhino.Geometry
             Xform = xform;
         }
 
+        /// <summary>A reference to a definition of any open document, found by its id.</summary>
+        public InstanceReferenceGeometry(Guid instanceDefinitionId, Transform transform)
+            : this(RhinoDoc.OpenDocs.SelectMany(d => d.InstanceDefinitions).FirstOrDefault(d => d.Id == instanceDefinitionId), transform) { }
+
         public Transform Xform { get; internal set; }
+        public Guid ParentIdefId => Definition?.Id ?? Guid.Empty;
 
         internal override IEnumerable<Point3d> ShapePoints =>
             (Definition?.GetObjects() ?? [])
@@ -277,6 +359,8 @@ namespace Rhino.Geometry
             Corners = corners.ToList();
             PageToModelRatio = pageToModelRatio;
         }
+
+        public bool IsParallelProjection { get; internal set; } = true;
 
         /// <summary>Page length over model length, e.g. 1/500 for 1:500.</summary>
         public double PageToModelRatio { get; internal set; }

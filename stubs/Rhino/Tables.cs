@@ -26,6 +26,17 @@ namespace Rhino.DocObjects.Tables
 
         public RhinoObject FindId(Guid id) => this.FirstOrDefault(o => o.Id == id);
 
+        public RhinoObject Find(Guid objectId) => FindId(objectId);
+
+        public IEnumerable<RhinoObject> GetObjectList(ObjectType typeFilter) => this.Where(o => (typeFilter & o.ObjectType) != 0).ToList();
+
+        /// <summary>Places a block instance; an unknown or deleted definition gives Guid.Empty.</summary>
+        public Guid AddInstanceObject(int instanceDefinitionIndex, Transform instanceXform, ObjectAttributes attributes = null)
+        {
+            var definition = _doc.InstanceDefinitions[instanceDefinitionIndex];
+            return definition == null ? Guid.Empty : Add(new InstanceObject(_doc, new InstanceReferenceGeometry(definition, instanceXform), attributes?.Duplicate())).Id;
+        }
+
         public RhinoObject[] FindByGroup(int groupIndex) => this.Where(o => o.Attributes.Groups.Contains(groupIndex)).ToArray();
 
         public RhinoObject[] FindByUserString(string key, string value, bool caseSensitive) =>
@@ -76,10 +87,13 @@ namespace Rhino.DocObjects.Tables
             return target.Id;
         }
 
-        internal RhinoObject CreateLike(RhinoObject source, GeometryBase geometry, ObjectAttributes attributes) => source switch
+        internal RhinoObject CreateLike(RhinoObject source, GeometryBase geometry, ObjectAttributes attributes) => Create(geometry, attributes);
+
+        /// <summary>The object kind that holds the geometry.</summary>
+        internal RhinoObject Create(GeometryBase geometry, ObjectAttributes attributes) => geometry switch
         {
-            InstanceObject => new InstanceObject(_doc, (InstanceReferenceGeometry)geometry, attributes),
-            DetailViewObject => new DetailViewObject(_doc, (DetailView)geometry, attributes),
+            InstanceReferenceGeometry reference => new InstanceObject(_doc, reference, attributes),
+            DetailView detail => new DetailViewObject(_doc, detail, attributes),
             _ => new RhinoObject(_doc, geometry, attributes)
         };
 
@@ -90,6 +104,8 @@ namespace Rhino.DocObjects.Tables
             obj.Selected = false;
             return true;
         }
+
+        public bool Delete(Guid objectId, bool quiet) => Delete(FindId(objectId), quiet);
 
         public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.Count(id => Delete(FindId(id), quiet));
 
@@ -184,18 +200,101 @@ namespace Rhino.DocObjects.Tables
 
         internal InstanceDefinitionTable(RhinoDoc doc) => _doc = doc;
 
-        public IEnumerator<InstanceDefinition> GetEnumerator() => _definitions.GetEnumerator();
+        public IEnumerator<InstanceDefinition> GetEnumerator() => _definitions.Where(d => !d.IsDeleted).GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
+        public InstanceDefinition this[int index] => index >= 0 && index < _definitions.Count ? _definitions[index] : null;
+
+        public InstanceDefinition[] GetList(bool ignoreDeleted) => _definitions.Where(d => !ignoreDeleted || !d.IsDeleted).ToArray();
+
         public InstanceDefinition Find(string instanceDefinitionName) =>
-            _definitions.FirstOrDefault(d => string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
+            _definitions.FirstOrDefault(d => !d.IsDeleted && string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
 
         internal InstanceDefinition Add(string name, IEnumerable<RhinoObject> members)
         {
             var definition = new InstanceDefinition { Name = name, Index = _definitions.Count };
-            definition.Members.AddRange(members);
+            SetMembers(definition, members);
             _definitions.Add(definition);
             return definition;
+        }
+
+        /// <summary>A new definition of the shapes; a name in use gives -1.</summary>
+        public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
+        {
+            if (string.IsNullOrWhiteSpace(name) || Find(name) != null) return -1;
+            var moveToBase = Transform.Translation(Point3d.Origin - basePoint);
+            return Add(name, Members(geometry.Select(g => { var copy = g.Duplicate(); copy.Transform(moveToBase); return copy; }), attributes)).Index;
+        }
+
+        public bool ModifyGeometry(int idefIndex, IEnumerable<GeometryBase> newGeometry, IEnumerable<ObjectAttributes> newAttributes)
+        {
+            var definition = this[idefIndex];
+            if (definition == null || definition.IsDeleted) return false;
+            SetMembers(definition, Members(newGeometry.Select(g => g.Duplicate()), newAttributes));
+            return true;
+        }
+
+        /// <summary>Marks the definition deleted, with its placed instances when asked.</summary>
+        public bool Delete(int idefIndex, bool deleteReferences, bool quiet)
+        {
+            var definition = this[idefIndex];
+            if (definition == null || definition.IsDeleted) return false;
+            var instances = _doc.Objects.OfType<InstanceObject>().Where(o => o.InstanceDefinition == definition).ToList();
+            if (instances.Count > 0 && !deleteReferences) return false;
+            instances.ForEach(o => _doc.Objects.Delete(o, quiet));
+            definition.IsDeleted = true;
+            return true;
+        }
+
+        public bool ModifySourceArchive(int idefIndex, FileIO.FileReference sourceArchive, InstanceDefinitionUpdateType updateType, bool quiet)
+        {
+            var definition = this[idefIndex];
+            if (definition == null || definition.IsDeleted || sourceArchive == null) return false;
+            definition.SourceArchive = sourceArchive.FullPath;
+            return true;
+        }
+
+        /// <summary>Reads the linked file (the stand-in's document format) into the definition: its
+        /// model objects become the members, on layers of the same full path, and the blocks they
+        /// use come along.</summary>
+        public bool UpdateLinkedInstanceDefinition(int idefIndex, string filename, bool updateNestedLinks, bool quiet)
+        {
+            var definition = this[idefIndex];
+            if (definition == null || definition.IsDeleted || !File.Exists(filename)) return false;
+            var source = RhinoDoc.ReadDetached(filename);
+            var members = source.Objects.Where(o => o.Attributes.Space == ActiveSpace.ModelSpace)
+                                .Select(o => Import(source, o)).ToList();
+            SetMembers(definition, members);
+            return true;
+        }
+
+        private RhinoObject Import(RhinoDoc source, RhinoObject obj)
+        {
+            var attributes = obj.Attributes.Duplicate();
+            attributes.LayerIndex = FileIO.DocumentFile.LayerIndex(_doc, source.Layers[obj.Attributes.LayerIndex]?.FullPath);
+            var geometry = obj.Geometry.Duplicate();
+            if (geometry is InstanceReferenceGeometry reference)
+            {
+                var nested = reference.Definition;
+                reference.Definition = Find(nested.Name) ?? Add(nested.Name, nested.GetObjects().Select(o => Import(source, o)).ToList());
+            }
+            return _doc.Objects.Create(geometry, attributes);
+        }
+
+        private List<RhinoObject> Members(IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
+        {
+            var attributeList = attributes?.ToList() ?? [];
+            return geometry.Select((g, i) => _doc.Objects.Create(g, (i < attributeList.Count ? attributeList[i] : null)?.Duplicate())).ToList();
+        }
+
+        private static void SetMembers(InstanceDefinition definition, IEnumerable<RhinoObject> members)
+        {
+            definition.Members.Clear();
+            foreach (var member in members)
+            {
+                member.IsInstanceDefinitionGeometry = true;
+                definition.Members.Add(member);
+            }
         }
     }
 
@@ -207,6 +306,9 @@ namespace Rhino.DocObjects.Tables
         internal ViewTable(RhinoDoc doc) => _doc = doc;
 
         public RhinoView ActiveView { get; set; }
+        public bool RedrawEnabled { get; set; } = true;
+
+        public void EnableRedraw(bool enable, bool redrawDocument, bool redrawLayers) => RedrawEnabled = enable;
 
         public IEnumerator<RhinoView> GetEnumerator() => Views.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

@@ -332,7 +332,7 @@ namespace LanriLor.Commands.Layout
 
                             var boundaryRect = rect.ToPolyline().ToPolylineCurve();
                             var hatches = Hatch.Create(
-                                boundary: [boundaryRect],      // closed curve in world coords
+                                curves: [boundaryRect],      // closed curve in world coords
                                 hatchPatternIndex: colorIndex,        // hatch pattern index
                                 rotationRadians: 0.0,
                                 scale: 1.0,

@@ -22,7 +22,7 @@ namespace LanriLor.Models.Lashing
         /// <summary>
         /// Missing positions stay null, so a list of 4 values fills L0 to L30 only.
         /// </summary>
-        public static AccelerationTableRow FromValues(string rowLabel, IReadOnlyList<double> values, double? longitudinalAcceleration)
+        public static AccelerationTableRow FromValues(string rowLabel, IReadOnlyList<double> values, double? longitudinalAcceleration = null)
         {
             return new AccelerationTableRow
             {

@@ -14,6 +14,15 @@ public class DockPanelHost : WpfElementHost
     private Views.MainView _view;
 
     /// <summary>
+    /// The host creates the panel from its type; the view gets its DataContext on the first idle.
+    /// </summary>
+    public DockPanelHost() : base(CreateView(out var view), null)
+    {
+        _view = view;
+        RhinoApp.Idle += OnFirstIdle;
+    }
+
+    /// <summary>
     /// Runs once, then unsubscribes. With no active document, the view keeps no DataContext.
     /// </summary>
     private void OnFirstIdle(object sender, EventArgs e)

@@ -62,7 +62,7 @@ public sealed class LashingLayoutService
             // The count covers only keys whose user text was stored; an empty or null dictionary
             // saves nothing and still reports success.
             var savedValuesCount = SavePageUserTexts(rhinoPageView, layoutDataDictionary);
-            _ = PageUtils.ActivatePage(_doc, rhinoPageView, updateLayoutToolbar: true);
+            _ = PageUtils.ActivatePage(_doc, rhinoPageView, redraw: true);
 
             Logger.Info($"Saved {savedValuesCount} field lashing data to layout '{rhinoPageView.PageName}'.");
             return Result.Success;
@@ -152,7 +152,7 @@ public sealed class LashingLayoutService
             return applyResult;
         }
 
-        var createdLayoutActiveResult = PageUtils.ActivatePage(_doc, pageView, updateLayoutToolbar: true);
+        var createdLayoutActiveResult = PageUtils.ActivatePage(_doc, pageView, redraw: true);
         if (!createdLayoutActiveResult)
         {
             Logger.Error($"Could not activate lashing layout '{pageView.PageName}'.");
@@ -223,7 +223,7 @@ public sealed class LashingLayoutService
         // The unique name replaces whatever name the template page had.
         createdPageView.PageName = targetPageName;
 
-        var activeResult = PageUtils.ActivatePage(_doc, createdPageView, updateLayoutToolbar: true);
+        var activeResult = PageUtils.ActivatePage(_doc, createdPageView, redraw: true);
         if (!activeResult)
         {
             Logger.Error($"Imported lashing template page '{targetPageName}', but it could not be activated.");

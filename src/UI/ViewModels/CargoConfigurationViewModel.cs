@@ -74,7 +74,7 @@ namespace LanriLor.UI.ViewModels
 
             ApplyColorByCommand = new RelayCommand(
                 () => ApplyColorByExecute(),
-                () => SelectedColorBy != ColorBy.None);
+                () => SelectedColorBy != ColorBy.Undefined);
 
             PickColorCommand = new RelayCommand<Port>(port => PickColorExecute(port));
 
@@ -183,7 +183,7 @@ namespace LanriLor.UI.ViewModels
 
         private void ApplyColorByExecute()
         {
-            if (SelectedColorBy == ColorBy.None)
+            if (SelectedColorBy == ColorBy.Undefined)
                 return;
 
             // Root visibility is switched before any objects move, so only the chosen grouping's
@@ -223,8 +223,7 @@ namespace LanriLor.UI.ViewModels
                 Layer targetLayer = LayerUtils.FindLayerByFullPath(
                     _doc,
                     rootLayer.FullPath + "::" + portName,
-                    createIfMissing: true, 
-                    isDeleted: false
+                    createIfMissing: true
                 );
                 if (targetLayer is null) { skipped++; continue; }
 
@@ -242,7 +241,7 @@ namespace LanriLor.UI.ViewModels
                     skipped++;
             }
             _doc.Views.Redraw();
-            Logger.Info($"ApplyColorBy={SelectedColorBy}, moved={moved}, skipped={skipped}", showPopup: true);
+            Logger.Info($"ApplyColorBy={SelectedColorBy}, moved={moved}, skipped={skipped}", showInRhino: true);
         }
 
         /// <summary>
@@ -263,9 +262,9 @@ namespace LanriLor.UI.ViewModels
             var podLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo::POD", out _);
             var refLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo::Ref", out _);
 
-            LayerUtils.ApplyLayerAttributes(_doc, polLayer, active == ColorBy.Pol, quiet: false);
-            LayerUtils.ApplyLayerAttributes(_doc, podLayer, active == ColorBy.Pod, quiet: false);
-            LayerUtils.ApplyLayerAttributes(_doc, refLayer, active == ColorBy.Reference, quiet: false);
+            LayerUtils.ApplyLayerAttributes(_doc, polLayer, active == ColorBy.Pol);
+            LayerUtils.ApplyLayerAttributes(_doc, podLayer, active == ColorBy.Pod);
+            LayerUtils.ApplyLayerAttributes(_doc, refLayer, active == ColorBy.Reference);
         }
     }
 }

@@ -495,9 +495,9 @@ public sealed class LashingDesignViewModel : ModelBase
 
         // The root "Cargo" layer is never created, so a document without it reports missing
         // layers. The two sublayers are created on demand.
-        var cargoLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo", createIfNotExist: false, visible: false);
-        var lashingSystemLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo::Lashing", createIfNotExist: true, visible: false);
-        var lashLinesLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo::Lashing::Line", createIfNotExist: true, visible: false);
+        var cargoLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo", createIfMissing: false);
+        var lashingSystemLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo::Lashing", createIfMissing: true);
+        var lashLinesLayer = LayerUtils.FindLayerByFullPath(_doc, "Cargo::Lashing::Line", createIfMissing: true);
 
         if (cargoLayer == null || lashingSystemLayer == null || lashLinesLayer == null)
         {

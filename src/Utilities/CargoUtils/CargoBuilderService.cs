@@ -419,9 +419,9 @@ public static class CargoBuilderService
             var (linkedSuccess, linkedDefinition, definitionReused, linkedError) = BlockUtils.ImportLinkedBlockDefinition(
                 doc,
                 blockPath,
-                sourcePathHint: blockPath,
+                blockSourcePath: blockPath,
                 layerIndex: layerContext.CargoLayer,
-                keepDefinition: true);
+                generateUniqueName: true);
             if (!linkedSuccess)
             {
                 return (false, null, linkedError);
@@ -446,7 +446,7 @@ public static class CargoBuilderService
             };
             attributesList.Add(blockAttr);
 
-            var bbox = BlockUtils.GetBoundingBoxBlockDefinition(linkedDefinition, includeHidden: true);
+            var bbox = BlockUtils.GetBoundingBoxBlockDefinition(linkedDefinition);
             if (!bbox.IsValid)
             {
                 return (false, null, "Failed to compute bounding box from linked block.");

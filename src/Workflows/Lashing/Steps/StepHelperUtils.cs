@@ -83,7 +83,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                     blockName,
                     lashingBlockPath,
                     layerContext.LashingSystem,
-                    hidden: false);
+                    generateUniqueName: false);
 
             // The import error is passed to the caller unchanged.
             if (!imported)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
+using LanriLor.Constants;
 using LanriLor.Models.Layer;
 using LanriLor.Utilities;
 using Rhino;
@@ -400,7 +401,7 @@ namespace LanriLor.Workflows.Lashing.Steps
             }
 
             string sourceKey = rhinoObject.Attributes?.GetUserString("ObjectSourceKey");
-            return nameof(InsertHebStep).Equals(sourceKey, StringComparison.Ordinal);
+            return General.InsertHebStepName.Equals(sourceKey, StringComparison.Ordinal);
         }
 
         private static
@@ -653,7 +654,7 @@ namespace LanriLor.Workflows.Lashing.Steps
             }
 
             string sourceKey = rhinoObject.Attributes?.GetUserString("ObjectSourceKey");
-            return nameof(CreateLashingPointsStep).Equals(sourceKey, StringComparison.Ordinal);
+            return General.CreateLashingPointsStepName.Equals(sourceKey, StringComparison.Ordinal);
         }
 
         private static bool TryResolveLashingPointFromBlockInstance(
@@ -1233,7 +1234,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                 attributes.LayerIndex = layerIndex;
             }
 
-            attributes.SetUserString("ObjectSourceKey", nameof(InsertChainsStep));
+            attributes.SetUserString("ObjectSourceKey", General.InsertChainsStepName);
             return attributes;
         }
 
@@ -1315,7 +1316,7 @@ namespace LanriLor.Workflows.Lashing.Steps
             // The key is the name of InsertChainsStep, the same tag CreateChainObjectAttributes
             // writes, so only objects created by that tag are recognised as chains; renaming
             // either side on its own would leave old chains behind.
-            return nameof(InsertChainsStep).Equals(sourceKey, StringComparison.Ordinal);
+            return General.InsertChainsStepName.Equals(sourceKey, StringComparison.Ordinal);
         }
 
         private static void CollectFramesRecursive(

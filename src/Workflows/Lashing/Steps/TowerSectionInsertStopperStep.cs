@@ -634,9 +634,8 @@ internal sealed class TowerSectionInsertStopperStep : ICargoLashingWorkflowStep
         Point3d[] corners = stopperDefinitionBoundingBox.GetCorners();
         for (var i = 0; i < corners.Length; i++)
         {
-            // Point3d is a struct, so the array element is transformed in place. The bool result
-            // is discarded.
-            _ = corners[i].Transform(yawAroundRotationCenter);
+            // Point3d is a struct, so the array element is transformed in place.
+            corners[i].Transform(yawAroundRotationCenter);
         }
 
         return new RotatedStopperBounds(new BoundingBox(corners));
