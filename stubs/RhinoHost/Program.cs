@@ -1,9 +1,11 @@
-// Stand-in for the CAD program: loads LanriLor.dll as the host does, registers its commands, opens
-// the document file named on the command line, runs each typed command name, answers the
-// commands' prompts from the following lines, and saves the document when input ends.
+// Stand-in for the CAD program: loads LanriLor.dll as the host does, creates its plug-in and calls
+// its load, registers its commands, opens the document file named on the command line, runs each
+// typed command name, answers the commands' prompts from the following lines, and saves the
+// document when input ends; then closes it and shuts the plug-in down.
 using System.Reflection;
 using Rhino;
 using Rhino.Commands;
+using Rhino.PlugIns;
 
 namespace RhinoHost
 {
@@ -16,8 +18,21 @@ namespace RhinoHost
 
             var plugin = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanriLor.dll"));
             var types = LoadableTypes(plugin).Where(t => !t.IsAbstract).ToList();
+            var plugIn = (PlugIn)Activator.CreateInstance(types.First(t => t.IsSubclassOf(typeof(PlugIn))));
+            if (plugIn.Load(out var loadError) != LoadReturnCode.Success)
+                Console.WriteLine($"Plug-in failed to load: {loadError}");
             foreach (var command in types.Where(t => t.IsSubclassOf(typeof(Command))))
-                Activator.CreateInstance(command);
+            {
+                try
+                {
+                    Activator.CreateInstance(command);
+                }
+                catch (TypeLoadException ex)
+                {
+                    // A command class holding a WPF type cannot be loaded on a machine without WPF.
+                    Console.WriteLine($"Command class {command.Name} cannot be loaded here: {ex.Message}");
+                }
+            }
 
             string path = args.Length > 0 ? Path.GetFullPath(args[0]) : null;
             var doc = path != null && File.Exists(path) ? RhinoDoc.OpenFile(path) : RhinoDoc.Create(null);
@@ -47,6 +62,7 @@ namespace RhinoHost
                 Console.WriteLine($"Saved {path}");
             }
             doc.Dispose();
+            plugIn.Shutdown();
             return 0;
         }
 
