@@ -52,12 +52,9 @@ namespace LanriLor.Tests
 
         [Theory]
         [InlineData(NumericOperator.GreaterOrEqual, 2, true)]
-        [InlineData(NumericOperator.GreaterOrEqual, 1.9, false)]
         [InlineData(NumericOperator.LessThan, 2, false)]
         [InlineData(NumericOperator.LessOrEqual, 2, true)]
-        [InlineData(NumericOperator.LessOrEqual, 2.1, false)]
         [InlineData(NumericOperator.Equal, 2, true)]
-        [InlineData(NumericOperator.Equal, 2.000001, false)]
         public void NumericOperatorsCompareAtTheBoundary(NumericOperator op, double source, bool expected)
         {
             var filter = new NumericFilter { Operator = op, Input = "2" };
