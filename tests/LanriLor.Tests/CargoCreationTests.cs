@@ -125,6 +125,149 @@ namespace LanriLor.Tests
             Assert.Equal(6000, Math.Round(Bounds(doc.Objects.FindId(id)).Max.X));
         }
 
+        [Fact]
+        public void CreateRefusesAMissingRequiredValueAndAddsNothing()
+        {
+            var doc = Deck("");
+            var cases = new (Action<CargoCreateUpdateDto> Edit, string Message)[]
+            {
+                (d => d.Items = "", "Items is required."),
+                (d => d.PortOfDestination = null, "POL and POD are required."),
+                (d => d.Reference = " ", "Reference is required."),
+                (d => d.DeckOption = null, "Stackable and Deck option are required."),
+                (d => d.Weight = 0, "Weight must be a positive number."),
+                (d => d.Height = null, "Length, Width, Height and Weight must be positive numbers."),
+                // A block file gives the size, unless it is force scaled.
+                (d => { d.BlockSourcePath = "any.3dm"; d.Height = null; d.ForceScale = true; }, "Length, Width, Height and Weight must be positive numbers."),
+                (d => d.LocalCog = Point3d.Origin, "Local CoG is required.")
+            };
+            foreach (var (edit, message) in cases)
+            {
+                var dto = Form();
+                edit(dto);
+                Assert.Equal((false, Guid.Empty, message), Create(doc, dto));
+            }
+            Assert.Empty(doc.Objects.OfType<InstanceObject>());
+            Assert.Equal(new[] { "Crate" }, doc.InstanceDefinitions.Select(d => d.Name));
+        }
+
+        [Theory]
+        [InlineData(CargoType.TowerSection, "Length", 1.0, "Tower length (center-to-center) must be a positive number.")]
+        [InlineData(CargoType.TowerSection, "OdSmall", 2.5, "Tower OD small must be less than or equal to OD large.")]
+        [InlineData(CargoType.TowerSection, "FrameWidth", 0.0, "Tower frame width must be a positive number.")]
+        [InlineData(CargoType.TowerSection, "AddToLength", -0.1, "Tower add-to-length must be >= 0.")]
+        [InlineData(CargoType.Pipe, "Height", 1.5, "Pipe width, height invalid.")]
+        public void TowerAndPipeDimensionsAreCheckedBeforeAnythingIsAdded(CargoType type, string field, double value, string message)
+        {
+            var doc = Deck("");
+            var dto = Form(type: type);
+            switch (field)
+            {
+                case "Length": dto.Length = value; break;
+                case "Height": dto.Height = value; break;
+                case "OdSmall": dto.TowerOdSmall = value; break;
+                case "FrameWidth": dto.TowerFrameWidth = value; break;
+                case "AddToLength": dto.TowerAddToLengthEachSide = value; break;
+            }
+            Assert.Equal((false, Guid.Empty, message), Create(doc, dto));
+            Assert.Empty(doc.Objects.OfType<InstanceObject>());
+        }
+
+        /// <summary>An .xlsx packing list: the header on the sheet's first used row, then the rows.</summary>
+        private static string PackingList(int firstRow, params object[][] rows)
+        {
+            var file = Path.Combine(Path.GetTempPath(), $"lanrilor-list-{Guid.NewGuid():N}.xlsx");
+            using var workbook = new XLWorkbook();
+            var sheet = workbook.AddWorksheet("List");
+            for (int r = 0; r < rows.Length; r++)
+                for (int c = 0; c < rows[r].Length; c++)
+                    sheet.Cell(firstRow + r, c + 1).Value = XLCellValue.FromObject(rows[r][c]);
+            workbook.SaveAs(file);
+            return file;
+        }
+
+        [Fact]
+        public void ImportGivesOneCargoPerRowAndCopyAndCountsTheRowMissingAValue()
+        {
+            var doc = Deck("");
+            var output = new StringWriter();
+            RhinoApp.CommandLineOut = output;
+            var file = PackingList(1,
+                new object[] { "Item", "Qty", "Length [m]", "Width [m]", "Height [m]", "Weight [t]", "POL", "POD", "Stackable", "Stow Req." },
+                new object[] { "Crate A", 2, 4, 2, 2, 12, "Bremen", "Houston", "Yes", "Deck" },
+                new object[] { "Crate B", 1, 3, 2, 2, "", "Bremen", "Houston", "Yes", "Deck" },
+                new object[] { "Crate C", "", 5, 2.5, 3, 20, "Bremen", "Rotterdam", "No", "Hold" });
+
+            // Browse sets the path and loads the preview with the auto-detected mapping.
+            var vm = new ImportCargoViewModel(doc) { FilePath = file };
+            vm.LoadPreviewCommand.Execute(null);
+            Assert.EndsWith(": 3 rows loaded. Showing first 3.", vm.PreviewSummary);
+            Assert.True(vm.ImportCommand.CanExecute(null));
+
+            // The import runs; mono stops at the summary box that follows (no WPF here).
+            Assert.Throws<TypeLoadException>(() => vm.ImportCommand.Execute(null));
+            Assert.Contains("Import cargo rows 3, inserted 3, failed 1.", output.ToString());
+            Assert.Equal(new[] { "Crate A", "Crate A_1", "Crate C" }, Cargo(doc).Select(c => c.GetString("Items")).OrderBy(n => n));
+            var c = Cargo(doc).Single(o => o.GetString("Items") == "Crate C");
+            Assert.Equal(("Bremen-Rotterdam", "Hold", "2.5,1.25,1.5"), (c.GetString("Ref"), c.GetString("Deckoption"), c.GetString("Cog")));
+        }
+
+        [Fact]
+        public void HeadersAreTakenFromTheFirstUsedRowAndImportWaitsForEveryRequiredColumn()
+        {
+            var file = PackingList(3,
+                new object[] { "Cargo Name", "Qty.", "Weight", "weight", "", "POL", "Port Of Destination", "Deck Option" },
+                new object[] { "Crate A", 1, 12, 13, "x", "Bremen", "Houston", "Deck" });
+            var vm = new ImportCargoViewModel(Deck("")) { FilePath = file };
+            vm.LoadPreviewCommand.Execute(null);
+
+            var mapping = vm.ColumnMappingList.ToDictionary(m => m.Field);
+            Assert.Equal(new[] { "(None)", "Cargo Name", "Qty.", "Weight", "weight (2)", "Column 5", "POL", "Port Of Destination", "Deck Option" },
+                         mapping[StandardCargoImportField.Items].ColumnOptions);
+            Assert.Equal(new[] { "Cargo Name", "Qty.", "Weight", "POL", "Port Of Destination", "Deck Option", "(None)" },
+                         new[] { StandardCargoImportField.Items, StandardCargoImportField.Quantity, StandardCargoImportField.Weight,
+                                 StandardCargoImportField.PortOfLoading, StandardCargoImportField.PortOfDestination,
+                                 StandardCargoImportField.DeckOption, StandardCargoImportField.Length }.Select(f => mapping[f].SelectedColumn));
+            Assert.Equal("Auto-detected", mapping[StandardCargoImportField.Quantity].DetectionStatus);
+
+            // No column for Stackable, a required field: import stays off until one is picked.
+            Assert.Equal("Map required fields before importing: Stackable", vm.StatusText);
+            Assert.False(vm.ImportCommand.CanExecute(null));
+            mapping[StandardCargoImportField.Stackable].SelectedColumn = "Column 5";
+            Assert.True(vm.ImportCommand.CanExecute(null));
+            Assert.Equal("Manual", mapping[StandardCargoImportField.Stackable].DetectionStatus);
+        }
+
+        [Fact]
+        public void QuantityGivesThatManyCopiesAndARowWithoutCopiesFails()
+        {
+            var doc = Deck("");
+            var fields = new[] { StandardCargoImportField.Items, StandardCargoImportField.Quantity, StandardCargoImportField.Length,
+                StandardCargoImportField.Width, StandardCargoImportField.Height, StandardCargoImportField.Weight, StandardCargoImportField.PortOfLoading,
+                StandardCargoImportField.PortOfDestination, StandardCargoImportField.Stackable, StandardCargoImportField.DeckOption,
+                StandardCargoImportField.LPosition, StandardCargoImportField.TPosition, StandardCargoImportField.VPosition, StandardCargoImportField.Rotation };
+            const string Rest = "4,2,2,12,Bremen,Houston,Yes,Deck";
+            var preview = new PackingListPreviewData
+            {
+                Headers = fields.Select(f => f.ToString()).ToList(),
+                Rows = new[]
+                {
+                    $"Crate A,3,{Rest},,,,", $"Crate B,0,{Rest},,,,", $"Crate C,-2,{Rest},,,,",
+                    // An unreadable quantity counts as 1; L/T/V put the centre of gravity there, turned about it.
+                    $"Crate D,two,{Rest},50000,0,3000,90"
+                }.Select(r => r.Split(',')).ToList()
+            };
+            var columns = fields.ToDictionary(f => f, f => f.ToString());
+
+            var (ok, summary, error) = CargoImportService.ImportCargoList(doc, preview, columns, CargoType.Standard);
+
+            Assert.True(ok, error);
+            Assert.Equal((4, 4, 2), (summary.ImportedRows, summary.InsertedCount, summary.FailedCount));
+            Assert.Equal(new[] { "Crate A", "Crate A_1", "Crate A_1_2", "Crate D" }, Cargo(doc).Select(c => c.GetString("Items")).OrderBy(n => n));
+            var d = Cargo(doc).Single(c => c.GetString("Items") == "Crate D");
+            Assert.Equal(Box(49000, -2000, 2000, 51000, 2000, 4000), RoundBox(Bounds(d)));
+        }
+
         private static BoundingBox Box(double x0, double y0, double z0, double x1, double y1, double z1) => new BoundingBox(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1));
         private static Point3d Round(Point3d p) => new Point3d(Math.Round(p.X, 3), Math.Round(p.Y, 3), Math.Round(p.Z, 3));
         private static BoundingBox RoundBox(BoundingBox b) => new BoundingBox(Round(b.Min), Round(b.Max));
