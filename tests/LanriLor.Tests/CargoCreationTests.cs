@@ -191,7 +191,6 @@ namespace LanriLor.Tests
         {
             var doc = Deck("");
             var output = new StringWriter();
-            RhinoApp.CommandLineOut = output;
             var file = PackingList(1,
                 new object[] { "Item", "Qty", "Length [m]", "Width [m]", "Height [m]", "Weight [t]", "POL", "POD", "Stackable", "Stow Req." },
                 new object[] { "Crate A", 2, 4, 2, 2, 12, "Bremen", "Houston", "Yes", "Deck" },
@@ -205,7 +204,9 @@ namespace LanriLor.Tests
             Assert.True(vm.ImportCommand.CanExecute(null));
 
             // The import runs; mono stops at the summary box that follows (no WPF here).
-            Assert.Throws<TypeLoadException>(() => vm.ImportCommand.Execute(null));
+            RhinoApp.CommandLineOut = output;
+            try { Assert.Throws<TypeLoadException>(() => vm.ImportCommand.Execute(null)); }
+            finally { RhinoApp.CommandLineOut = Console.Out; }
             Assert.Contains("Import cargo rows 3, inserted 3, failed 1.", output.ToString());
             Assert.Equal(new[] { "Crate A", "Crate A_1", "Crate C" }, Cargo(doc).Select(c => c.GetString("Items")).OrderBy(n => n));
             var c = Cargo(doc).Single(o => o.GetString("Items") == "Crate C");
