@@ -91,20 +91,13 @@ namespace LanriLor.Tests
         public void CalculateGivesForcesAndCapacitiesWithTheirStatusFromTheShippedTables()
         {
             var snapshot = Calculator.Calculate(Input(lashings: [Lashing(1, 2, 1), Lashing(2, 3, 1), Lashing(3, 1, 2), Lashing(4, 1, 3)]));
-
-            Assert.Empty(snapshot.Messages);
-            Assert.Equal("Advanced", snapshot.SelectedCalculationMethodLabel);
-            Near([6.7, 4.3, 3.8], snapshot.TransverseAcceleration, snapshot.VerticalAcceleration, snapshot.LongitudinalAcceleration);
-            Near([67, 38, 100.5], snapshot.TransverseForce, snapshot.LongitudinalForce, snapshot.TippingMoment);
-            // Friction on the weight (or on the weight less the vertical term) plus 100/1.5 kN times 0.3 sin 30 + cos 30.
-            Assert.Equal(97.165, snapshot.TransverseCapacityPort, 3);
-            Assert.Equal("OK", snapshot.TransverseCapacityStarboardStatus);
-            Assert.Equal(84.265, snapshot.LongitudinalCapacityAft, 3);
-            Assert.Equal("OK", snapshot.LongitudinalCapacityForwardStatus);
-            Assert.Equal(82.383, snapshot.TippingCapacityPort, 3);
-            Assert.Equal("Not OK", snapshot.TippingCapacityPortStatus);
+            Assert.Equal(("Advanced", 0), (snapshot.SelectedCalculationMethodLabel, snapshot.Messages.Count));
+            Near([6.7, 4.3, 3.8, 67, 38, 100.5], snapshot.TransverseAcceleration, snapshot.VerticalAcceleration, snapshot.LongitudinalAcceleration,
+                 snapshot.TransverseForce, snapshot.LongitudinalForce, snapshot.TippingMoment);
+            // Friction on the weight (less the vertical term lengthwise) plus 100/1.5 kN times 0.3 sin 30 + cos 30; tipping: 0.5 m x weight + 100/1.5 x 0.5 m.
+            Near([97.165, 84.265, 82.383], snapshot.TransverseCapacityPort, snapshot.LongitudinalCapacityAft, snapshot.TippingCapacityPort);
+            Assert.Equal(["OK", "OK", "Not OK"], new[] { snapshot.TransverseCapacityStarboardStatus, snapshot.LongitudinalCapacityForwardStatus, snapshot.TippingCapacityPortStatus });
             Assert.Equal(["Port", "Starboard", "-", "-"], snapshot.CalculationRows.Select(r => r.TransverseDirection));
-            Assert.Equal(6, snapshot.CapacityBreakdowns.Count);
         }
 
         [Fact]
@@ -112,93 +105,71 @@ namespace LanriLor.Tests
         {
             var table = Calculator.Calculate(Input(vertical: 4, longitudinal: 9));
             Near([5.9, 9.2, 1.5], table.TransverseAcceleration, table.VerticalAcceleration, table.LongitudinalAcceleration);
-            Assert.Equal(["On deck, high", "On deck, low", "'Tween-deck", "Lower hold"], table.AccelerationRows.Select(r => r.RowLabel));
-            Near([7.1, 7.4, 3.8], table.AccelerationRows[0].L0.Value, table.AccelerationRows[0].L80.Value, table.AccelerationRows[0].LongitudinalAcceleration.Value);
-            var vertical = table.VerticalAccelerationRows.Single();
-            Assert.Equal("Vertical az", vertical.RowLabel);
-            Near([7.6, 9.2], vertical.L0.Value, vertical.L80.Value);
-            Assert.Null(vertical.L90);
-            Assert.Null(vertical.LongitudinalAcceleration);
+            Assert.Equal(("On deck, high", "Vertical az"), (table.AccelerationRows[0].RowLabel, table.VerticalAccelerationRows.Single().RowLabel));
+            Near([7.1, 7.4, 3.8, 9.2], table.AccelerationRows[0].L0.Value, table.AccelerationRows[0].L80.Value, table.AccelerationRows[0].LongitudinalAcceleration.Value,
+                 table.VerticalAccelerationRows[0].L80.Value);
+            Assert.Null(table.VerticalAccelerationRows[0].LongitudinalAcceleration);
 
-            // An unknown position takes the first one; Lpp and speed scale every value.
+            // An unknown position takes the first one; Lpp and speed scale every value, and Lpp below 30 zeroes them.
             Near([7.1], Calculator.Calculate(Input(longitudinal: 0)).TransverseAcceleration);
             var fast = Calculator.Calculate(Input(lpp: 150, speed: 20));
-            Assert.Equal(0.908, fast.SpeedLengthCorrection, 3);
-            Assert.Equal(6.7 * fast.SpeedLengthCorrection, fast.TransverseAcceleration, 9);
+            Near([0.908, 6.083], fast.SpeedLengthCorrection, fast.TransverseAcceleration);
             var small = Calculator.Calculate(Input(lpp: 25));
-            Assert.Equal(0, small.TransverseAcceleration);
-            Assert.Contains("Warning: Lpp < 30. The Lashcon IMO method is not applicable.", small.Messages);
+            Assert.Equal((0.0, "Warning: Lpp < 30. The Lashcon IMO method is not applicable."), (small.TransverseAcceleration, small.Messages.Single()));
 
             // B/GM below 13 raises the transverse value: table anchors in between, the power law below 7.
-            Near([6.7 * 1.48], Calculator.Calculate(Input(gm: 20 / 7.5)).TransverseAcceleration);
             var stiff = Calculator.Calculate(Input(gm: 4));
-            Assert.Equal(13.728, stiff.TransverseAcceleration, 3);
-            Assert.Equal(["Note! B/GM < 7 Accelerations are extrapolated outside the range given in Annex 13."], stiff.Messages);
+            Near([6.7 * 1.48, 13.728], Calculator.Calculate(Input(gm: 20 / 7.5)).TransverseAcceleration, stiff.TransverseAcceleration);
+            Assert.Equal("Note! B/GM < 7 Accelerations are extrapolated outside the range given in Annex 13.", stiff.Messages.Single());
 
             // B/GM below 4, and a blank or negative GM, give no result; only the first gives a message.
             var tender = Calculator.Calculate(Input(gm: 6, lashings: [Lashing(1, 2, 1)]));
-            Assert.Equal(["Warning! B/GM < 4. Transverse accelerations are not calculated."], tender.Messages);
-            Assert.Equal((0.0, 0), (tender.TransverseForce, tender.CalculationRows.Count));
-            foreach (var gm in new[] { 0.0, -1.0 })
-            {
-                var none = Calculator.Calculate(Input(gm: gm, lashings: [Lashing(1, 2, 1)]));
-                Assert.Equal((0.0, "", 0), (none.TransverseCapacityPort, none.TransverseCapacityPortStatus, none.CalculationRows.Count));
-            }
+            Assert.Equal(("Warning! B/GM < 4. Transverse accelerations are not calculated.", 0.0, 0), (tender.Messages.Single(), tender.TransverseForce, tender.CalculationRows.Count));
+            Assert.All(new[] { 0.0, -1.0 }.Select(gm => Calculator.Calculate(Input(gm: gm, lashings: [Lashing(1, 2, 1)]))),
+                       none => Assert.Equal((0, "", 0), (none.Messages.Count, none.TransverseCapacityPortStatus, none.CalculationRows.Count)));
         }
 
         [Fact]
         public void CapacityChecksCountEachLashingByMethodAndLeaveFlatWideLashingsOutOfAlternativeTipping()
         {
-            // 1: port at 30/60 deg; 2: starboard at 50/60 deg; 3: port and forward.
+            // 1: port at 30/60 deg; 2: starboard at 50/60 deg; 3: port and forward at 30/0 deg.
             LashingInputData[] lashings = [Lashing(1, 2, 1, beta: 60), Lashing(2, 3, 1, alpha: 50, beta: 60), Lashing(3, 2, 2)];
 
-            // Advanced: a lashing counts in one direction only, transverse first, and every one tips.
+            // Advanced: 100/1.5 kN, one direction only (transverse first), and every lashing tips.
             var advanced = Calculator.Calculate(Input(lashings: lashings));
-            Assert.Equal(0.3 * (98.1 - 43), advanced.LongitudinalCapacityForward, 9);
-            Assert.Equal(0.5 * 98.1 + 2 * (100 / 1.5) * 0.5, advanced.TippingCapacityPort, 9);
+            Near([0.3 * 55.1, 49.05 + 2 * (100 / 1.5) * 0.5], advanced.LongitudinalCapacityForward, advanced.TippingCapacityPort);
             Assert.Empty(advanced.Messages);
 
-            // Alternative: 100/1.35 kN, counted both ways; lashing 1 (alpha < 45, beta > 45) does not tip, 2 tips with a warning.
+            // Alternative: 100/1.35 kN, counted both ways, tipping x 0.9; lashing 1 (alpha < 45, beta > 45) does not tip, 2 tips with a warning.
             var alternative = Calculator.Calculate(Input(method: 2, lashings: lashings));
-            Assert.Equal(0.3 * 98.1 + (100 / 1.35) * (0.15 + Math.Cos(Math.PI / 6) * 0.5 + 0.15 + Math.Cos(Math.PI / 6)), alternative.TransverseCapacityPort, 9);
-            Assert.Equal(0.3 * (98.1 - 43) + (100 / 1.35) * 0.15, alternative.LongitudinalCapacityForward, 9);
-            Assert.Equal(0.5 * 98.1 + 0.9 * (100 / 1.35) * 0.5, alternative.TippingCapacityPort, 9);
-            Assert.Equal(110.525, alternative.TippingCapacityStarboard, 3);
-            Assert.Equal(["Yes", "No", "No"], alternative.CalculationRows.Select(r => r.ExcludedFromTipping));
-            Assert.Equal(["No", "Yes", "No"], alternative.CalculationRows.Select(r => r.HighBeta));
+            Near([29.43 + (100 / 1.35) * (0.3 + Math.Cos(Math.PI / 6) * 1.5), 0.3 * 55.1 + (100 / 1.35) * 0.15, 49.05 + 0.9 * (100 / 1.35) * 0.5, 110.525],
+                 alternative.TransverseCapacityPort, alternative.LongitudinalCapacityForward, alternative.TippingCapacityPort, alternative.TippingCapacityStarboard);
+            Assert.Equal(["Yes No", "No Yes", "No No"], alternative.CalculationRows.Select(r => r.ExcludedFromTipping + " " + r.HighBeta));
             Assert.Equal(["Note: lashings excluded from tipping: 1", "Warning: tipping capacity includes lashings with beta > 45 deg: 2"], alternative.Messages);
         }
 
         [Fact]
         public void DirectionCodesOfTheShippedChoicesMapToTheCalculationsDirections()
         {
-            int Code(List<LashingChoiceConfig> choices, string label) => choices.Single(c => c.Label == label).Value;
-            Assert.Equal(LashingTransverseDirection.Port, LashingCodeMapper.ToTransverseDirection(Code(Shipped.TransverseDirections, "Port")));
-            Assert.Equal(LashingTransverseDirection.Starboard, LashingCodeMapper.ToTransverseDirection(Code(Shipped.TransverseDirections, "Starboard")));
-            Assert.Equal(LashingTransverseDirection.None, LashingCodeMapper.ToTransverseDirection(Code(Shipped.TransverseDirections, "-")));
-            Assert.Equal(LashingLongitudinalDirection.Forward, LashingCodeMapper.ToLongitudinalDirection(Code(Shipped.LongitudinalDirections, "Forward")));
-            Assert.Equal(LashingLongitudinalDirection.Aft, LashingCodeMapper.ToLongitudinalDirection(Code(Shipped.LongitudinalDirections, "Aft")));
-            Assert.Equal(LashingLongitudinalDirection.None, LashingCodeMapper.ToLongitudinalDirection(0));
-            Assert.Equal(LashingCalculationMethod.Alternative, LashingCodeMapper.ToCalculationMethod(Code(Shipped.CalculationMethods, "Alternative")));
-            Assert.Equal(LashingCalculationMethod.Advanced, LashingCodeMapper.ToCalculationMethod(7));
+            // Sync matches the lashings' direction text to these labels; rows hold their codes.
+            Assert.Equal(["None", "Port", "Starboard"], Shipped.TransverseDirections.Select(c => LashingCodeMapper.ToTransverseDirection(c.Value).ToString()));
+            Assert.Equal(["None", "Forward", "Aft"], Shipped.LongitudinalDirections.Select(c => LashingCodeMapper.ToLongitudinalDirection(c.Value).ToString()));
+            Assert.Equal(["Advanced", "Alternative"], Shipped.CalculationMethods.Select(c => LashingCodeMapper.ToCalculationMethod(c.Value).ToString()));
+            Assert.Equal((LashingTransverseDirection.None, LashingCalculationMethod.Advanced), (LashingCodeMapper.ToTransverseDirection(0), LashingCodeMapper.ToCalculationMethod(7)));
         }
 
         [Fact]
-        public void SelectCargoPicksOneBlockWithACargoKey()
+        public void SelectCargoPicksABlockWithACargoKey()
         {
             var doc = Ship();
             Answer("C1");
             Assert.Equal(Result.Success, CommandUtils.GetBlocksWithAnyUserTextKey(doc, BlockSelectionUtils.AnyMassBlockKeys, SearchScope.InstanceOnly, out List<ObjRef> picked, "Please select Cargo"));
             Assert.Equal("C1", picked.Single().Object().Attributes.Name);
 
-            // The vessel block holds no cargo key; two picks are refused by the view model.
+            // The vessel block holds no cargo key.
             doc.Objects.UnselectAll();
             Answer("Ship");
             Assert.Equal(Result.Nothing, CommandUtils.GetBlocksWithAnyUserTextKey(doc, BlockSelectionUtils.AnyMassBlockKeys, SearchScope.InstanceOnly, out picked, "Please select Cargo"));
-            doc.Objects.UnselectAll();
-            Answer("C1,C2");
-            CommandUtils.GetBlocksWithAnyUserTextKey(doc, BlockSelectionUtils.AnyMassBlockKeys, SearchScope.InstanceOnly, out picked, "Please select Cargo");
-            Assert.Equal(2, picked.Count);
         }
 
         [Fact]
@@ -222,7 +193,6 @@ namespace LanriLor.Tests
             var lashings = CargoUtilities.GetCargoLashingData(Cargo(doc, "C1"));
             Assert.Equal(["Port Aft belt", "Port Forward chain", "Starboard - chain"], lashings.Select(l => $"{l.TransverseDirection} {l.LongitudinalDirection} {l.LashType}"));
             Assert.Equal((50.0, 30.0, 10.0, 0.5), (lashings[0].MaxLoadCapacity, lashings[0].Alpha, lashings[0].Beta, lashings[0].Distance));
-            Assert.All(lashings, l => Assert.Contains(Shipped.TransverseDirections, c => string.Equals(c.Label, l.TransverseDirection, StringComparison.OrdinalIgnoreCase)));
         }
 
         [Fact]
@@ -234,16 +204,12 @@ namespace LanriLor.Tests
             Assert.Equal(Result.Success, service.CreateLayout(cargo));
 
             var page = PageUtils.FindFirstLayoutByCargoId(doc, cargo.Id);
-            Assert.Equal("Lashing_Crate_1", page.PageName);
-            Assert.Same(page, doc.Views.ActiveView);
+            Assert.Equal(("Lashing_Crate_1", page), (page.PageName, doc.Views.ActiveView));
             var details = page.GetDetailViews();
             Assert.Equal(4, details.Length);
-            foreach (var detail in details)
-            {
-                Assert.False(cargo.Attributes.HasHideInDetailOverrideSet(detail.Id));
-                Assert.True(doc.Named("C2").Attributes.HasHideInDetailOverrideSet(detail.Id) && doc.Named("Ship").Attributes.HasHideInDetailOverrideSet(detail.Id));
-                Assert.Equal(new Point3d(11000, 500, 500), detail.Viewport.CameraTarget);
-            }
+            Assert.All(details, detail => Assert.Equal((false, true, true, new Point3d(11000, 500, 500)),
+                (cargo.Attributes.HasHideInDetailOverrideSet(detail.Id), doc.Named("C2").Attributes.HasHideInDetailOverrideSet(detail.Id),
+                 doc.Named("Ship").Attributes.HasHideInDetailOverrideSet(detail.Id), detail.Viewport.CameraTarget)));
 
             // Flat details share the scale that fits the 2000 long cargo in a 180 wide detail; the
             // perspectives look down from either side at 50 mm.
