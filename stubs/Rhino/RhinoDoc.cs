@@ -201,9 +201,12 @@ namespace Rhino
 
 namespace Rhino.ApplicationSettings
 {
-    /// <summary>The application's file settings; the stand-in host configures no search paths.</summary>
+    /// <summary>The application's file settings.</summary>
     public static class FileSettings
     {
-        public static string[] GetSearchPaths() => [];
+        /// <summary>The host's file search paths: the folders listed in the RHINO_SEARCH_PATHS
+        /// environment variable, separated as in PATH (':' here, ';' on Windows).</summary>
+        public static string[] GetSearchPaths() =>
+            (Environment.GetEnvironmentVariable("RHINO_SEARCH_PATHS") ?? "").Split(new[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries);
     }
 }
