@@ -366,18 +366,19 @@ public sealed class LashingDesignViewModel : ModelBase
         // On success the workflow's own message is shown. On failure it gets the step prefix, for
         // example "Insert HEB failed: <message>".
         StatusText = execution.Success ? execution.Message : $"{failurePrefix}: {execution.Message}";
-        if (!execution.Success)
-        {
-            return;
-        }
 
-        // Replace the working selection with the ids the workflow reports as targets. This lets
-        // later steps act on what the previous step actually touched, and it can shrink or empty
-        // the selection. An empty result disables every Apply command on the next
+        // Replace the working selection with the ids the workflow reports as targets, after a
+        // failure too: a step failing after the wrap step leaves the towers wrapped, under new ids.
+        // This lets later steps act on what the previous step actually touched, and it can shrink
+        // or empty the selection. An empty result disables every Apply command on the next
         // UpdateCommandState.
         _selectedTowerIds.Clear();
         _selectedTowerIds.AddRange(context.TargetCargoIds);
         SelectionSummary = BuildSelectionSummary(_selectedTowerIds.Count);
+        if (!execution.Success)
+        {
+            return;
+        }
 
         // Redraw only after success; failed runs leave the view as it was.
         _doc.Views.Redraw();
