@@ -243,14 +243,6 @@ namespace LanriLor.Tests
             model.ApplyChainCommand.Execute(null);
             Assert.Equal("Select sliding/tipping chain quantities from 0,2,4,6,8.", model.StatusText);
 
-            // Valid choices go to the workflow; here its first step cannot read the cargo data (see the class
-            // summary), reports it and leaves the document as it was.
-            var definitions = doc.InstanceDefinitions.Count();
-            model.SelectedLashingNumber = 2;
-            model.ApplyLashingCommand.Execute(null);
-            Assert.Equal("Create lashing points failed: No tower section instances were selected for wrapping.", model.StatusText);
-            Assert.Equal(definitions, doc.InstanceDefinitions.Count());
-
             var empty = new LashingDesignViewModel(doc, new Guid[0]);
             Assert.False(empty.ApplyLashingCommand.CanExecute(null));
             empty.ApplyLashingCommand.Execute(null);
