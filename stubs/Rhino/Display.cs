@@ -35,7 +35,7 @@ namespace Rhino.Display
         public Point3d CameraLocation { get; private set; } = new Point3d(0, 0, 1000);
         public Point3d CameraTarget { get; private set; } = Point3d.Origin;
         public Vector3d CameraUp { get; set; } = Vector3d.YAxis;
-        public Vector3d CameraDirection => CameraTarget - CameraLocation;
+        internal Vector3d CameraDirection => CameraTarget - CameraLocation;
 
         public bool ChangeToPerspectiveProjection(bool symmetricFrustum, double lensLength)
         {

@@ -376,7 +376,7 @@ namespace Rhino.Geometry
             return true;
         }
 
-        public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
+        internal Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
 
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(this);
     }

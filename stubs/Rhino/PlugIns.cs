@@ -85,11 +85,9 @@ namespace Rhino.UI
 
 namespace RhinoWindows.Controls
 {
-    /// <summary>Hosts a WPF element in a dock panel; the stand-in only keeps the element.</summary>
+    /// <summary>Hosts a WPF element in a dock panel; the stand-in host draws no panel.</summary>
     public class WpfElementHost
     {
-        public WpfElementHost(object wpfElement, Guid? panelId) => Element = wpfElement;
-
-        internal object Element { get; }
+        public WpfElementHost(object wpfElement, Guid? panelId) { }
     }
 }

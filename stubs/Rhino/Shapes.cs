@@ -311,7 +311,6 @@ namespace Rhino.Geometry
             : this(RhinoDoc.OpenDocs.SelectMany(d => d.InstanceDefinitions).FirstOrDefault(d => d.Id == instanceDefinitionId), transform) { }
 
         public Transform Xform { get; internal set; }
-        public Guid ParentIdefId => Definition?.Id ?? Guid.Empty;
 
         internal override IEnumerable<Point3d> ShapePoints =>
             (Definition?.GetObjects() ?? [])
