@@ -42,15 +42,12 @@ namespace Rhino.DocObjects
     public enum InstanceDefinitionLayerStyle
     {
         None = 0,
-        Active = 1,
-        Reference = 2
+        Active = 1
     }
 
     public enum InstanceDefinitionUpdateType
     {
-        Embedded = 1,
-        LinkedAndEmbedded = 2,
-        Linked = 3
+        LinkedAndEmbedded = 2
     }
 
     public enum HatchPatternFillType

@@ -11,8 +11,7 @@ namespace Rhino.PlugIns
 
     public enum LoadReturnCode
     {
-        Success = 0,
-        ErrorShowDialog = 1
+        Success = 0
     }
 
     /// <summary>The host creates the plug-in once, calls its load before any command and its
