@@ -211,6 +211,10 @@ namespace LanriLor.Tests
             Assert.Equal(new[] { "Crate A", "Crate A_1", "Crate C" }, Cargo(doc).Select(c => c.GetString("Items")).OrderBy(n => n));
             var c = Cargo(doc).Single(o => o.GetString("Items") == "Crate C");
             Assert.Equal(("Bremen-Rotterdam", "Hold", "2.5,1.25,1.5"), (c.GetString("Ref"), c.GetString("Deckoption"), c.GetString("Cog")));
+            // As in the create dialog: no colouring shown yet colours by reference; the copy's labels read its new name.
+            Assert.Equal("Cargo::Ref::Bremen-Rotterdam", doc.Layers[c.Attributes.LayerIndex].FullPath);
+            var copy = Cargo(doc).Single(o => o.GetString("Items") == "Crate A_1").InstanceDefinition.GetObjects();
+            Assert.All(copy.Where(o => o.Attributes.Name == General.CargoLabelName), l => Assert.Equal("Crate A_1", ((TextEntity)l.Geometry).PlainText));
         }
 
         [Fact]

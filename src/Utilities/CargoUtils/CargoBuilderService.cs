@@ -38,6 +38,16 @@ public static class CargoBuilderService
         }
 
         var layerContext = layerResult.layerContext!;
+        // The definition name must be unique in the document. If it is taken, the item name is
+        // changed so that stored data and labels match the block name.
+        var uniqueCargoName = BlockUtils.GetUniqueBlockName(doc, cargoDto.Items);
+        Logger.Info("Cargo block name to create " + uniqueCargoName);
+        if (!uniqueCargoName.Equals(cargoDto.Items))
+        {
+            cargoDto.Items = uniqueCargoName;
+            Logger.Info("Change item name to " + uniqueCargoName + " because of duplication!");
+        }
+
         var (requestedLengthMm, requestedWidthMm, requestedHeightMm) = ToRequestedMillimeters(cargoDto);
         var geometryResult = PrepareGeometry(
             doc,
@@ -56,16 +66,6 @@ public static class CargoBuilderService
         var attributesList = geometryResult.result.Attributes;
         var linkedDefinitionIndex = geometryResult.result.LinkedDefinitionIndex;
         var linkedDefinitionCreated = geometryResult.result.LinkedDefinitionCreated;
-
-        // The definition name must be unique in the document. If it is taken, the item name is
-        // changed so that stored data and labels match the block name.
-        var uniqueCargoName = BlockUtils.GetUniqueBlockName(doc, cargoDto.Items);
-        Logger.Info("Cargo block name to create " + uniqueCargoName);
-        if (!uniqueCargoName.Equals(cargoDto.Items))
-        {
-            cargoDto.Items = uniqueCargoName;
-            Logger.Info("Change item name to " + uniqueCargoName + " because of duplication!");
-        }
 
         // All document changes below belong to one undo step. The finally block closes it on
         // success, failure and early return alike.

@@ -39,8 +39,13 @@ public static class CargoImportService
         var summary = new CargoImportSummary { ImportedRows = previewData.Rows?.Count ?? 0 };
         summary.FailedCount = summary.ImportedRows - records.Count;
 
-        // New cargo take the colouring the document shows now, as in the create dialog.
+        // New cargo take the colouring the document shows now, as in the create dialog: an
+        // undefined colouring falls back to colouring by reference.
         var colorPreference = CargoUtilities.FindActiveCargoLayer(doc);
+        if (colorPreference == ColorBy.Undefined)
+        {
+            colorPreference = ColorBy.Reference;
+        }
         foreach (var record in records)
         {
             // Create changes the DTO it is given (unique item name, normalized block path), so
