@@ -71,7 +71,7 @@ namespace Rhino.FileIO
                 ["views"] = new JArray(doc.Views.Where(v => v is not RhinoPageView).Select(ViewName)),
                 ["pages"] = new JArray(doc.Views.GetPageViews().Select(p => new JObject { ["name"] = p.PageName, ["userText"] = JObject.FromObject(p.MainViewport.UserStrings) })),
                 ["activeView"] = doc.Views.ActiveView == null ? null : ViewName(doc.Views.ActiveView),
-                ["blocks"] = new JArray(doc.InstanceDefinitions.Select(d => new JObject
+                ["blocks"] = new JArray(doc.InstanceDefinitions.OrderBy(Depth).Select(d => new JObject
                 {
                     ["name"] = d.Name,
                     ["source"] = d.SourceArchive,
@@ -81,6 +81,10 @@ namespace Rhino.FileIO
             };
             return root.ToString(Formatting.Indented);
         }
+
+        /// <summary>How deep a block nests others; blocks are written by depth, so each one is read after those it holds.</summary>
+        private static int Depth(InstanceDefinition d) =>
+            d.GetObjects().Select(o => o.Geometry).OfType<InstanceReferenceGeometry>().Select(r => Depth(r.Definition) + 1).DefaultIfEmpty(0).Max();
 
         private static string ViewName(RhinoView view) => view is RhinoPageView page ? page.PageName : view.MainViewport.Name;
 
