@@ -143,6 +143,8 @@ namespace LanriLor.Commands
         {
             var go = new GetOption();
             go.SetCommandPrompt(prompt);
+            // Enter answers Nothing, which keeps the toggled state, instead of cancelling.
+            go.AcceptNothing(true);
 
             // Arguments are the off text, then the on text.
             var toggle = new OptionToggle(initialToggleOn, "OFF", "ON");

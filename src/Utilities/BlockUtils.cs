@@ -30,15 +30,14 @@ namespace LanriLor.Utilities
                 return false;
             }
 
-            // A deleted definition that is found still gives true, because the final return checks
-            // only for non-null.
+            // A deleted definition that is found gives false.
             definition = doc.InstanceDefinitions.Find(definitionName);
             if (definition != null && !definition.IsDeleted)
             {
                 return true;
             }
 
-            return definition != null;
+            return false;
         }
         
         /// <summary>

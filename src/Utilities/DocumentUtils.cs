@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using LanriLor.Utilities;
 using Rhino;
@@ -27,16 +28,16 @@ namespace LanriLor.Utilities
                 var minCoordinates = GetDocumentKeyValue(doc, "Ship_MinPoint").Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                 var maxCoordinates = GetDocumentKeyValue(doc, "Ship_MaxPoint").Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
 
-                // double.Parse uses the current culture here, unlike GetDocumentDoubleValue, which
-                // parses invariant.
+                // The stored values use a dot for decimals, so they are parsed invariant, as
+                // GetDocumentDoubleValue does.
                 minPoint = new Point3d(
-                    double.Parse(minCoordinates[0].Trim()),
-                    double.Parse(minCoordinates[1].Trim()),
-                    double.Parse(minCoordinates[2].Trim()));
+                    double.Parse(minCoordinates[0].Trim(), CultureInfo.InvariantCulture),
+                    double.Parse(minCoordinates[1].Trim(), CultureInfo.InvariantCulture),
+                    double.Parse(minCoordinates[2].Trim(), CultureInfo.InvariantCulture));
                 maxPoint = new Point3d(
-                    double.Parse(maxCoordinates[0].Trim()),
-                    double.Parse(maxCoordinates[1].Trim()),
-                    double.Parse(maxCoordinates[2].Trim()));
+                    double.Parse(maxCoordinates[0].Trim(), CultureInfo.InvariantCulture),
+                    double.Parse(maxCoordinates[1].Trim(), CultureInfo.InvariantCulture),
+                    double.Parse(maxCoordinates[2].Trim(), CultureInfo.InvariantCulture));
             }
             catch (Exception)
             {

@@ -92,6 +92,10 @@ namespace Rhino.Input.Custom
     public class GetOption : GetBaseClass
     {
         private readonly List<(string Name, OptionToggle Toggle)> _toggles = new List<(string, OptionToggle)>();
+        private bool _acceptNothing;
+
+        /// <summary>An empty answer gives Nothing when accepted, else it cancels, as Enter does in the host.</summary>
+        public void AcceptNothing(bool enable) => _acceptNothing = enable;
 
         public int AddOptionToggle(string englishName, ref OptionToggle toggleValue)
         {
@@ -104,7 +108,7 @@ namespace Rhino.Input.Custom
             var line = Ask(" (" + string.Join(" ", _toggles.Select(t => $"{t.Name}={(t.Toggle.CurrentValue ? t.Toggle.OnValue : t.Toggle.OffValue)}")) + ")");
             if (line == null) return LastResult = GetResult.Cancel;
             line = line.Trim();
-            if (line.Length == 0) return LastResult = GetResult.Nothing;
+            if (line.Length == 0) return LastResult = _acceptNothing ? GetResult.Nothing : GetResult.Cancel;
 
             var parts = line.Split('=');
             foreach (var (name, toggle) in _toggles)

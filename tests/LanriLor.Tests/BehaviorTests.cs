@@ -63,6 +63,10 @@ namespace LanriLor.Tests
             Assert.False(MouseListener.Instance.Enabled);
             Assert.True(MouseListener.Instance.EnableClippingOn3DView);
             MouseListener.Instance.EnableClippingOn3DView = false;
+
+            // A prompt that is not ended by the toggle itself: toggled, then Enter keeps the toggled state.
+            Answer("State", "");
+            Assert.Equal("on", CommandUtils.AskToggle("Switch?", false, "on", "off", immediate: false));
         }
 
         [Fact]

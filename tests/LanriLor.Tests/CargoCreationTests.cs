@@ -63,10 +63,10 @@ namespace LanriLor.Tests
             }
             Assert.All(expected, e => Assert.Equal(e.Value, cargo.Attributes.GetUserString(e.Key)));
 
-            // Off the starboard side (Ship_MinPoint y -6000, pushed 30000 out) on the working deck at 0.
+            // Off the starboard side (Ship_MinPoint y -6000, pushed 30000 out to -36000) on the working deck at 0.
             var box = Bounds(cargo);
-            Assert.Equal(new Point3d(0, -24000, 0), Round(box.Min));
-            if (type != CargoType.TowerSection) Assert.Equal(new Point3d(4000, -22000, 2000), Round(box.Max));
+            Assert.Equal(new Point3d(0, -36000, 0), Round(box.Min));
+            if (type != CargoType.TowerSection) Assert.Equal(new Point3d(4000, -34000, 2000), Round(box.Max));
             // The item name on the top (detail text) and on both long sides (model text).
             var labels = cargo.InstanceDefinition.GetObjects().Where(o => o.Attributes.Name == General.CargoLabelName).ToList();
             Assert.Equal(new[] { "Cargo::Detailtext", "Cargo::Modeltext", "Cargo::Modeltext" },
@@ -77,6 +77,17 @@ namespace LanriLor.Tests
             doc.SaveAs(doc.Path);
             var saved = Assert.Single(Cargo(RhinoDoc.OpenFile(doc.Path)));
             Assert.Equal(("Crate A", box.Max), (saved.InstanceDefinition.Name, Bounds(saved).Max));
+        }
+
+        [Fact]
+        public void TheStarboardPlaceReadsTheVesselBoundsAlikeInACultureWithADecimalComma()
+        {
+            var doc = Deck("");
+            doc.Strings.SetString("Ship_MinPoint", "0.5,-6000.5,-1000");
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { Assert.Equal(Transform.Translation(0.5, -36000.5, 0), CargoUtilities.GetDefaultTransformStarboardPosition(doc)); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]
@@ -92,7 +103,7 @@ namespace LanriLor.Tests
             Assert.True(ok, error);
             var cargo = (InstanceObject)doc.Objects.FindId(id);
             Assert.Equal(("3", "1", "1.5"), (cargo.GetString("Length"), cargo.GetString("Width"), cargo.GetString("Height")));
-            Assert.Equal(Box(0, -24000, 0, 3000, -23000, 1500), RoundBox(Bounds(cargo)));
+            Assert.Equal(Box(0, -36000, 0, 3000, -35000, 1500), RoundBox(Bounds(cargo)));
             Assert.Equal(file, BlockUtils.GetOriginalLocation(doc, id));
 
             // A second cargo of the same file reuses the linked definition; force scale sizes it as asked.
@@ -100,7 +111,7 @@ namespace LanriLor.Tests
             scaled.BlockSourcePath = file; scaled.ForceScale = true;
             (ok, id, error) = Create(doc, scaled);
             Assert.True(ok, error);
-            Assert.Equal(Box(0, -24000, 0, 4000, -22000, 2000), RoundBox(Bounds(doc.Objects.FindId(id))));
+            Assert.Equal(Box(0, -36000, 0, 4000, -34000, 2000), RoundBox(Bounds(doc.Objects.FindId(id))));
             Assert.Equal("Generator_1", doc.Objects.FindId(id).GetString("Items"));
             Assert.Single(doc.InstanceDefinitions, d => d.SourceArchive == file);
         }
@@ -195,7 +206,9 @@ namespace LanriLor.Tests
                 new object[] { "Item", "Qty", "Length [m]", "Width [m]", "Height [m]", "Weight [t]", "POL", "POD", "Stackable", "Stow Req." },
                 new object[] { "Crate A", 2, 4, 2, 2, 12, "Bremen", "Houston", "Yes", "Deck" },
                 new object[] { "Crate B", 1, 3, 2, 2, "", "Bremen", "Houston", "Yes", "Deck" },
-                new object[] { "Crate C", "", 5, 2.5, 3, 20, "Bremen", "Rotterdam", "No", "Hold" });
+                new object[] { "Crate C", "", 5, 2.5, 3, 1200, "Bremen", "Rotterdam", "No", "Hold" });
+            // Crate C's weight is shown as "1,200": the value itself is read.
+            using (var book = new XLWorkbook(file)) { book.Worksheet(1).Cell(4, 6).Style.NumberFormat.Format = "#,##0"; book.Save(); }
 
             // Browse sets the path and loads the preview with the auto-detected mapping.
             var vm = new ImportCargoViewModel(doc) { FilePath = file };
@@ -210,7 +223,7 @@ namespace LanriLor.Tests
             Assert.Contains("Import cargo rows 3, inserted 3, failed 1.", output.ToString());
             Assert.Equal(new[] { "Crate A", "Crate A_1", "Crate C" }, Cargo(doc).Select(c => c.GetString("Items")).OrderBy(n => n));
             var c = Cargo(doc).Single(o => o.GetString("Items") == "Crate C");
-            Assert.Equal(("Bremen-Rotterdam", "Hold", "2.5,1.25,1.5"), (c.GetString("Ref"), c.GetString("Deckoption"), c.GetString("Cog")));
+            Assert.Equal(("Bremen-Rotterdam", "Hold", "2.5,1.25,1.5", "1200"), (c.GetString("Ref"), c.GetString("Deckoption"), c.GetString("Cog"), c.GetString("Weight")));
             // As in the create dialog: no colouring shown yet colours by reference; the copy's labels read its new name.
             Assert.Equal("Cargo::Ref::Bremen-Rotterdam", doc.Layers[c.Attributes.LayerIndex].FullPath);
             var copy = Cargo(doc).Single(o => o.GetString("Items") == "Crate A_1").InstanceDefinition.GetObjects();
@@ -221,13 +234,14 @@ namespace LanriLor.Tests
         public void HeadersAreTakenFromTheFirstUsedRowAndImportWaitsForEveryRequiredColumn()
         {
             var file = PackingList(3,
-                new object[] { "Cargo Name", "Qty.", "Weight", "weight", "", "POL", "Port Of Destination", "Deck Option" },
-                new object[] { "Crate A", 1, 12, 13, "x", "Bremen", "Houston", "Deck" });
+                new object[] { "Cargo Name", "Qty.", "Weight", "weight", "", "POL", "Port Of Destination", "Deck Option", "Weight (2)" },
+                new object[] { "Crate A", 1, 12, 13, "x", "Bremen", "Houston", "Deck", 14 });
             var vm = new ImportCargoViewModel(Deck("")) { FilePath = file };
             vm.LoadPreviewCommand.Execute(null);
 
             var mapping = vm.ColumnMappingList.ToDictionary(m => m.Field);
-            Assert.Equal(new[] { "(None)", "Cargo Name", "Qty.", "Weight", "weight (2)", "Column 5", "POL", "Port Of Destination", "Deck Option" },
+            // "weight (2)" and the sheet's own "Weight (2)" differ only in case.
+            Assert.Equal(new[] { "(None)", "Cargo Name", "Qty.", "Weight", "weight (2)", "Column 5", "POL", "Port Of Destination", "Deck Option", "Weight (2)" },
                          mapping[StandardCargoImportField.Items].ColumnOptions);
             Assert.Equal(new[] { "Cargo Name", "Qty.", "Weight", "POL", "Port Of Destination", "Deck Option", "(None)" },
                          new[] { StandardCargoImportField.Items, StandardCargoImportField.Quantity, StandardCargoImportField.Weight,

@@ -139,9 +139,9 @@ namespace LanriLor.Tests
 
             // Visible: filtered and sorted; hidden C2 follows; each is laid out once.
             CargoDocumentLayoutService.ApplyLayout(doc, [c3, c1, c3], full, true);
-            Assert.Equal(new Point3d(0, -24000, 3000), doc.Box("C3").Min);
-            Assert.Equal(new Point3d(3000, -24000, 3000), doc.Box("C1").Min);
-            Assert.Equal(new Point3d(6000, -24000, 3000), doc.Box("C2").Min);
+            Assert.Equal(new Point3d(0, -36000, 3000), doc.Box("C3").Min);
+            Assert.Equal(new Point3d(3000, -36000, 3000), doc.Box("C1").Min);
+            Assert.Equal(new Point3d(6000, -36000, 3000), doc.Box("C2").Min);
             Assert.Equal(new Point3d(10000, 0, 3000), doc.Box("L1").Min);
             Assert.Contains("Arranged 3 unloaded cargo in 1 rows, moved 3.", output.ToString());
 
@@ -158,8 +158,8 @@ namespace LanriLor.Tests
             var names = Enumerable.Range(1, 34).Select(i => $"C{i}").ToList();
             var doc = Deck(string.Join(",", names.Select(n => Block(n, 0, 0, 0))));
             CargoDocumentLayoutService.ApplyLayout(doc, names.Select(n => Cargo(doc, n)).ToList(), [], false);
-            Assert.Equal(new Point3d(96000, -24000, 0), doc.Box("C33").Min);
-            Assert.Equal(new Point3d(0, -26000, 0), doc.Box("C34").Min);
+            Assert.Equal(new Point3d(96000, -36000, 0), doc.Box("C33").Min);
+            Assert.Equal(new Point3d(0, -38000, 0), doc.Box("C34").Min);
         }
 
         [Fact]

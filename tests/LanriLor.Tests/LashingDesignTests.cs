@@ -42,16 +42,16 @@ namespace LanriLor.Tests
             Environment.SetEnvironmentVariable("RHINO_SEARCH_PATHS", root);
         }
 
-        /// <summary>A tower as the create dialog makes it: 20 m centre to centre, ODs 4 and 3 m, 1 m added each
+        /// <summary>A tower as the create dialog makes it: 20 m centre to centre, ODs 4 and 3 m (odSmall), 1 m added each
         /// side, frames 1.5 x 4 x 0.5 m (aft frame x 0..1500, y 0..4000, z 0..500), inserted at the origin.</summary>
-        private static (RhinoDoc Doc, InstanceObject Tower, LashingContext Layers) Tower()
+        private static (RhinoDoc Doc, InstanceObject Tower, LashingContext Layers) Tower(double odSmall = 3)
         {
             var doc = Deck("");
             var (ok, id, error) = CargoBuilderService.Create(doc, new CargoCreateUpdateDto
             {
                 CargoType = CargoType.TowerSection, Items = "T1", PortOfLoading = "Bremen", PortOfDestination = "Houston",
                 Reference = "R1", Stackable = "No", DeckOption = "Deck", Weight = 50, Length = 20, Width = 4, Height = 4,
-                LocalCog = new Point3d(10, 2, 2), TowerOdSmall = 3, TowerOdLarge = 4, TowerAddToLengthEachSide = 1,
+                LocalCog = new Point3d(10, 2, 2), TowerOdSmall = odSmall, TowerOdLarge = 4, TowerAddToLengthEachSide = 1,
                 TowerFrameHeight = 0.5, TowerFrameWidth = 4
             }, Transform.Identity);
             Assert.True(ok, error);
@@ -119,6 +119,13 @@ namespace LanriLor.Tests
             Assert.All(blocks, b => Assert.Equal("Cargo::Lashing", doc.Layers[b.Attributes.LayerIndex].FullPath));
             // On the 4 m aft circle at 45 degrees: 2000 sin 45 = 1414 above its centre (z 2500), leaned a little.
             Assert.InRange(Box(blocks[0]).Min.Z, 3800, 3950);
+
+            // On a tower of one OD (no lean) each face's blocks are set off by half their 40 span toward its middle.
+            var (straightDoc, straight, straightLayers) = Tower(odSmall: 4);
+            Lashing(straightDoc, straight.InstanceDefinition, straightLayers, 2);
+            double FaceX(string face) => Box(straight.InstanceDefinition.GetObjects().Single(o => o.Attributes.Name == face)).Center.X;
+            Assert.Equal(new[] { 20.0, 20, -20, -20 }, Tagged(straight.InstanceDefinition, General.CreateLashingPointsStepName)
+                .Select((b, i) => Math.Round(((InstanceObject)b).InstanceXform.M03 - FaceX(i < 2 ? "AftOD" : "FwdOD"), 6)));
         }
 
         [Fact]

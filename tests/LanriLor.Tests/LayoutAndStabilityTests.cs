@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using LanriLor.Clients;
 using LanriLor.Commands.Layout;
 using LanriLor.Commands.Loco3;
@@ -46,6 +47,32 @@ namespace LanriLor.Tests
             Answer("900");
             Assert.False(RhinoApp.RunScript("br_ScaleLayout", false));
             Assert.Equal(new Point3d(10, 100, 0), doc.Box("Frame").Min);
+        }
+
+        /// <summary>br_MakeLayout reads cargo through Port, which mono cannot load; the layer order and the
+        /// table drawing it rests on are entered by reflection, with the request RunCommand builds.</summary>
+        [Fact]
+        public void MakeLayoutCentresTableTextOnItsColumnsAndOrdersRowsWithoutEveryPortLayer()
+        {
+            var doc = Deck("");
+            LayerUtils.FindLayerByFullPath(doc, "Cargo::POL::Hamburg", createIfMissing: true);
+            LayerUtils.FindLayerByFullPath(doc, "Cargo::POL::Bremen", createIfMissing: true);
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static;
+            // No Cargo::POD or Cargo::Ref layer: those rows keep their own order.
+            var order = new object[] { doc, null, null, null };
+            typeof(MakeLayout).GetMethod("GetSubLayersInUiOrder", Private).Invoke(null, order);
+            Assert.Equal(new[] { "Hamburg", "Bremen" }, (List<string>)order[1]);
+            Assert.Equal((0, 0), (((List<string>)order[2]).Count, ((List<string>)order[3]).Count));
+
+            var type = typeof(MakeLayout).GetNestedType("TableRequest", BindingFlags.NonPublic);
+            var request = Activator.CreateInstance(type);
+            foreach (var (name, value) in new (string, object)[] { ("Key", "PORT_SUMMARY"), ("AnchorTablePoint", new Point3d(3, 5, 0)), ("Cols", 2), ("Rows", 1),
+                         ("HeaderTitles", new[] { "Loading Port en route", "Discharging Port en route" }), ("GetCellText", (Func<int, int, string>)((c, r) => "Bremen")) })
+                type.GetProperty(name).SetValue(request, value);
+            typeof(MakeLayout).GetMethod("RenderTable", Private).Invoke(null, new[] { doc, doc.Views.GetPageViews().Single().MainViewport, request });
+            // The 60 wide columns start at x 3: their MiddleCenter texts are centred at 33 and 93.
+            Assert.Equal(new[] { 33.0, 93, 33, 93 }, new[] { "HDR_C1", "HDR_C2", "BODY_R1C1", "BODY_R1C2" }
+                .Select(cell => Math.Round(doc.Box("TABLE_TXT_PORT_SUMMARY_" + cell).Center.X, 6)));
         }
     }
 

@@ -6,8 +6,8 @@ using Rhino.Commands;
 namespace LanriLor.Commands.Distribution;
 
 /// <summary>
-/// Stacks the selected cargo or covers; isCargo from the selection tells the service which kind was
-/// picked.
+/// Stacks the selected cargo or covers; isPreSelected from the selection tells the service to order
+/// them by position instead of pick order.
 /// </summary>
 public class DistributionStack : Command
 {
@@ -33,7 +33,7 @@ public class DistributionStack : Command
     {
         // Select Cargo or cover
         var res = CommandUtils.GetBlocksWithAnyUserTextKey(doc, BlockSelectionUtils.AnyMassBlockKeys, Enums.SearchScope.Both, out var objRefs,
-                                                           out bool isCargo, "Please select cargo/cover");
+                                                           out bool isPreSelected, "Please select cargo/cover");
         if (res != Result.Success)
             return res;
 
@@ -42,7 +42,7 @@ public class DistributionStack : Command
             return Result.Cancel;
 
         // Distribute
-        ObjTransformationService.DistributeStack(doc, objRefs, isCargo);
+        ObjTransformationService.DistributeStack(doc, objRefs, isPreSelected);
         doc.Views.Redraw();
 
         return Result.Success;

@@ -225,9 +225,8 @@ namespace LanriLor.Commands.Layout
                 // text.
                 var t = (c < req.HeaderTitles.Length ? req.HeaderTitles[c] : string.Empty);
                 if (string.IsNullOrWhiteSpace(t)) continue;
-                // The header x starts at the left edge of the column plus PadX. It is not the
-                // column centre, even though the text is MiddleCenter justified.
-                double x = bodyTop.X + c * req.CellW + req.PadX;
+                // The MiddleCenter justified header is centred on its column.
+                double x = bodyTop.X + (c + 0.5) * req.CellW;
 
                 AddPageText(doc, vp, t, new Point3d(x, headerCenterY, 0),
                     textHeight,
@@ -377,7 +376,8 @@ namespace LanriLor.Commands.Layout
                     }
 
                     // --- Text with bottom padding
-                    double tx = bodyOrigin.X + (c * req.CellW) + req.PadX;
+                    // The MiddleCenter justified text is centred on its column.
+                    double tx = bodyOrigin.X + (c + 0.5) * req.CellW;
                     // The text is placed at the cell's vertical middle and then raised by PadY.
                     // With top edge 23, CellH 6 and PadY 2, row 0 gives ty = 23 - 3 + 2 = 22.
                     double ty = bodyBottomY - ((r + 0.5) * req.CellH) + req.PadY;
@@ -556,10 +556,10 @@ namespace LanriLor.Commands.Layout
         {
 
             // The parent layers are looked up by fixed paths. Their child layer names give the row
-            // order of each table.
-            LayerUtils.FindLayerByFullPath(doc, "Cargo::POL", out int polIndex);
-            LayerUtils.FindLayerByFullPath(doc, "Cargo::POD", out int podIndex);
-            LayerUtils.FindLayerByFullPath(doc, "Cargo::Ref", out int cargoRefIndex);
+            // order of each table; a missing parent gives no order, so its rows keep their own.
+            var polParent = LayerUtils.FindLayerByFullPath(doc, "Cargo::POL", out int _);
+            var podParent = LayerUtils.FindLayerByFullPath(doc, "Cargo::POD", out int _);
+            var cargoRefParent = LayerUtils.FindLayerByFullPath(doc, "Cargo::Ref", out int _);
             var polLayers = new List<Layer>();
             var podLayers = new List<Layer>();
             var refLayers = new List<Layer>();
@@ -568,13 +568,13 @@ namespace LanriLor.Commands.Layout
             {
                 // Only direct children of each parent layer are collected, and deleted layers are
                 // skipped.
-                if (layer.ParentLayerId == doc.Layers[polIndex].Id && !layer.IsDeleted)
+                if (layer.ParentLayerId == polParent?.Id && !layer.IsDeleted)
                     polLayers.Add(layer);
 
-                if (layer.ParentLayerId == doc.Layers[podIndex].Id
+                if (layer.ParentLayerId == podParent?.Id
                     && !layer.IsDeleted)
                     podLayers.Add(layer);
-                if (layer.ParentLayerId == doc.Layers[cargoRefIndex].Id && !layer.IsDeleted)
+                if (layer.ParentLayerId == cargoRefParent?.Id && !layer.IsDeleted)
                     refLayers.Add(layer);
             }
 

@@ -15,6 +15,9 @@ public class SpecialCargoGroup : ModelBase, IDisposable
 {
     private ObservableCollection<SpecialCargo> _cargos = new();
 
+    // The starting collection is watched too, so cargo added to it raise the group's events.
+    public SpecialCargoGroup() => AttachCargoHandlers(_cargos);
+
     private string _blockName;
     public string BlockName
     {
@@ -156,8 +159,8 @@ public class SpecialCargoGroup : ModelBase, IDisposable
     }
 
     /// <summary>
-    /// A Loaded change touches only the counts. A COG change matters only when it comes from the
-    /// head. Other changes to the head, such as a size, raise nothing here.
+    /// A Loaded change touches only the counts. Any other change matters only when it comes from
+    /// the head, whose values the group mirrors under the same names and its ports by name.
     /// </summary>
     private void OnCargoPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
@@ -168,9 +171,14 @@ public class SpecialCargoGroup : ModelBase, IDisposable
             return;
         }
 
-        if (ReferenceEquals(sender, Head) && e.PropertyName == nameof(Mass.LocalCog))
+        if (ReferenceEquals(sender, Head))
         {
-            OnPropertyChanged(nameof(LocalCog));
+            OnPropertyChanged(e.PropertyName switch
+            {
+                nameof(SpecialCargo.PortOfLoading) => nameof(PortOfLoadingName),
+                nameof(SpecialCargo.PortOfDestination) => nameof(PortOfDestinationName),
+                _ => e.PropertyName
+            });
         }
     }
 

@@ -154,18 +154,17 @@ namespace LanriLor.Models.Cargo
                 return null;
             }
 
-            // A case-insensitive key means two headers that differ only in case throw a
-            // duplicate-key exception.
-            var normalizedHeaders = headerList.ToDictionary(
-                header => header,
-                header => NormalizeHeader(header),
-                StringComparer.OrdinalIgnoreCase);
+            // Pairs in column order, so repeated headers or headers that differ only in case are
+            // kept side by side.
+            var normalizedHeaders = headerList
+                .Select(header => new KeyValuePair<string, string>(header, NormalizeHeader(header)))
+                .ToList();
 
             foreach (var alias in GetAliases(field))
             {
                 var normalizedAlias = NormalizeHeader(alias);
-                // When several headers normalize the same way, the first one in dictionary
-                // enumeration order is taken.
+                // When several headers normalize the same way, the first one in column order is
+                // taken.
                 var match = normalizedHeaders.FirstOrDefault(entry => entry.Value == normalizedAlias);
                 if (!string.IsNullOrWhiteSpace(match.Key))
                 {

@@ -54,10 +54,17 @@ namespace LanriLor.UI.Services
             }
         }
 
-        private static void CenterInWorkingArea(WpfWindow dialog, Rectangle work, bool clamp)
+        private static void CenterInWorkingArea(WpfWindow dialog, Rectangle screenWork, bool clamp)
         {
             // sicherstellen, dass Größe final ist
             dialog.UpdateLayout();
+
+            // The working area is in screen pixels, and Left and Top are WPF units, so it is
+            // converted with the window's device transform (pixels divided by 1.5 at 150 percent).
+            var toWpf = System.Windows.PresentationSource.FromVisual(dialog)?.CompositionTarget?.TransformFromDevice
+                        ?? System.Windows.Media.Matrix.Identity;
+            var work = System.Windows.Rect.Transform(
+                new System.Windows.Rect(screenWork.Left, screenWork.Top, screenWork.Width, screenWork.Height), toWpf);
 
             // erst ActualWidth verwenden, Fallback auf Width
             double w = dialog.ActualWidth > 1 ? dialog.ActualWidth : dialog.Width;
@@ -76,8 +83,7 @@ namespace LanriLor.UI.Services
             // screen is centred as if it were 1920 wide.
             h = Math.Min(h, work.Height);
 
-            // Working area values are screen pixels while Left and Top are WPF units, so on scaled
-            // displays these are not converted.
+            // Both the working area and the size are in WPF units here.
             double left = work.Left + (work.Width - w) / 2.0;
             double top = work.Top + (work.Height - h) / 2.0;
 

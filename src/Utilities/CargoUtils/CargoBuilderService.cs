@@ -416,7 +416,7 @@ public static class CargoBuilderService
                 return (false, null, "Block file not found.");
             }
 
-            var (linkedSuccess, linkedDefinition, definitionReused, linkedError) = BlockUtils.ImportLinkedBlockDefinition(
+            var (linkedSuccess, linkedDefinition, definitionCreated, linkedError) = BlockUtils.ImportLinkedBlockDefinition(
                 doc,
                 blockPath,
                 blockSourcePath: blockPath,
@@ -428,7 +428,7 @@ public static class CargoBuilderService
             }
 
             linkedDefinitionIndex = linkedDefinition?.Index ?? -1;
-            linkedDefinitionCreated = definitionReused;
+            linkedDefinitionCreated = definitionCreated;
 
             if (linkedDefinition == null)
             {
@@ -449,7 +449,7 @@ public static class CargoBuilderService
             var bbox = BlockUtils.GetBoundingBoxBlockDefinition(linkedDefinition);
             if (!bbox.IsValid)
             {
-                return (false, null, "Failed to compute bounding box from linked block.");
+                return FailLinked("Failed to compute bounding box from linked block.");
             }
 
             // This factor converts model-unit extents to millimetres. With model units in metres
@@ -472,13 +472,13 @@ public static class CargoBuilderService
                     requestedWidthMm == null || requestedWidthMm <= 0 ||
                     requestedHeightMm == null || requestedHeightMm <= 0)
                 {
-                    return (false, null, "Length/Width/Height must be provided when force scaling a block.");
+                    return FailLinked("Length/Width/Height must be provided when force scaling a block.");
                 }
 
                 // A flat or empty block would make a scale factor divide by zero.
                 if (width <= 0 || depth <= 0 || height <= 0)
                 {
-                    return (false, null, "Linked block has zero-size bounding box; cannot scale.");
+                    return FailLinked("Linked block has zero-size bounding box; cannot scale.");
                 }
 
                 var sx = requestedLengthMm.Value / width;
@@ -598,6 +598,18 @@ public static class CargoBuilderService
             widthMm,
             heightMm);
         return (true, prepResult, null);
+
+        (bool success, GeometryPrepResult? result, string? error) FailLinked(string error)
+        {
+            // No caller gets the index on failure, so a linked definition imported here is
+            // removed here.
+            if (linkedDefinitionCreated)
+            {
+                doc.InstanceDefinitions.Delete(linkedDefinitionIndex, true, true);
+            }
+
+            return (false, null, error);
+        }
     }
 
     /// <summary>

@@ -111,9 +111,9 @@ public static class CargoUtilities
     {
         var workingDeckHeight = GetWorkingDeckHeight(doc);
         doc.GetVesselMinMaxPointCoordinate(out var globalMinimum, out var globalMaximum);
-        // Places new cargo at the vessel's minimum X, mirrored across Y from the minimum and
-        // pushed a further 30000 units outward, at the working deck height.
-        return Transform.Translation(globalMinimum.X, -globalMinimum.Y - 30000, workingDeckHeight);
+        // Places new cargo at the vessel's minimum X, 30000 units outward from its minimum Y (the
+        // starboard side), at the working deck height.
+        return Transform.Translation(globalMinimum.X, globalMinimum.Y - 30000, workingDeckHeight);
     }
     /// <summary>
     /// Picks the deck at or below the top view plane height, falling back to zero when no deck

@@ -1,6 +1,7 @@
 using ClosedXML.Excel;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using LanriLor.Models.Cargo;
@@ -113,8 +114,13 @@ public static class PackingListPreviewReader
 
     private static string GetCellText(IXLCell cell)
     {
-        // The formatted text is preferred, so numbers keep their displayed form, and the converter
-        // then parses that text.
+        // Numbers are taken as invariant text, since the converter parses invariant and a displayed
+        // thousands separator or decimal comma would fail; other cells keep their displayed form.
+        if (cell.DataType == XLDataType.Number)
+        {
+            return cell.GetDouble().ToString(CultureInfo.InvariantCulture);
+        }
+
         return (cell.GetFormattedString() ?? cell.GetValue<string>() ?? string.Empty).Trim();
     }
 

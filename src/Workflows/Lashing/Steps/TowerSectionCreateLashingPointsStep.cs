@@ -277,8 +277,8 @@ namespace LanriLor.Workflows.Lashing.Steps
             // a face on the low-X side and toward -X for the other, so the block's span lies
             // toward the tower middle rather than centred on the anchor.
             var blockLocalTransform = isAftCircle
-                ? Transform.Translation(location - new Point3d(TowerLashingXSpan / 2, 0.0, 0.0))
-                : Transform.Translation(location - new Point3d(-TowerLashingXSpan / 2, 0.0, 0.0));
+                ? Transform.Translation(location - new Point3d(-TowerLashingXSpan / 2, 0.0, 0.0))
+                : Transform.Translation(location - new Point3d(TowerLashingXSpan / 2, 0.0, 0.0));
 
             if (isMirroredAnchor)
             {
