@@ -6,7 +6,7 @@ using LanriLor.Constants;
 namespace LanriLor.Models.Cargo
 {
     /// <summary>
-    /// Carriers the brief info to close the CargoCreationDialog.
+    /// Row counts of one cargo import, shown when the import dialog closes.
     /// </summary>
     public sealed class CargoImportSummary
     {
@@ -42,7 +42,7 @@ namespace LanriLor.Models.Cargo
         // visualisation
         public ColorBy ColorPreference { get; set; }
 
-        // Block ralated
+        // Block related
         public double? TowerOdSmall { get; set; }
         public double? TowerOdLarge { get; set; }
         public double? TowerAddToLengthEachSide { get; set; }
