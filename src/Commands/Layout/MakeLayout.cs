@@ -77,7 +77,7 @@ namespace LanriLor.Commands.Layout
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
 
-            // 1) Layout page
+            // Layout page
             var page = doc.Views.GetPageViews()
                           .FirstOrDefault(pv => pv != null && pv.PageName.Equals("Layout", StringComparison.OrdinalIgnoreCase));
             if (page == null)
@@ -86,12 +86,12 @@ namespace LanriLor.Commands.Layout
                 return Result.Failure;
             }
 
-            // 2) Page viewport
+            // Page viewport
             var vp = page.MainViewport;
 
 
 #pragma warning disable CS0618
-            // Get selected cargo items
+            // Get all cargo items in the document
             IReadOnlyList<InstanceObject> cargos = BlockSelectionUtils.FindBlockMatchAllKeys(
                 doc,
                 BlockSelectionUtils.CargoKeys,
@@ -102,7 +102,7 @@ namespace LanriLor.Commands.Layout
             // clears tables left by an earlier run.
             CleanupExistingOnPage(doc, vp.Id);
 
-            // 5) Build tables
+            // Build tables
             if (loadingPortSummary.Count==0)
             {
                 Logger.Warn("No cargos found!", true);
@@ -183,7 +183,7 @@ namespace LanriLor.Commands.Layout
                 }
             };
 
-            // 5) Render three tables
+            // Render three tables
             RenderTable(doc, vp, cargoSummaryReq);
             RenderTable(doc, vp, refReq);
             RenderTable(doc, vp, totalReq);
@@ -291,11 +291,11 @@ namespace LanriLor.Commands.Layout
             double textHeight = Math.Min(req.CellW, req.CellH) * req.TextScale;
 
             // Compute once to avoid rounding seams and huge Y values
-            double bodyBottomY =
+            double bodyTopY =
                 bodyOrigin.Y + (req.Rows * req.CellH);
             // A single solid hatch pattern is shared by every fill. The colour comes from the
             // cell's layer, not from the pattern.
-            int colorIndex = HatchesUtils.GetOrCreateSolidHatchIndex(doc,
+            int hatchPatternIndex = HatchesUtils.GetOrCreateSolidHatchIndex(doc,
                                             HatchPatternFillType.Solid);
 
             for (int c = 0; c < req.Cols; c++)
@@ -307,10 +307,9 @@ namespace LanriLor.Commands.Layout
 
                     // --- Cell bounds with 'inset' so the saved rectangle doesn't touch gridlines
                     double l = bodyOrigin.X + (c * req.CellW) + inset;
-                    // Rows are counted from the top down. bodyBottomY actually holds the body's
-                    // top edge. For example, with anchor Y 5, 3 rows and CellH 6, the top edge is
-                    // 23, so row 0 starts at b = 23 - 6 + 0.05 = 17.05.
-                    double b = bodyBottomY - ((r + 1) * req.CellH) + inset;
+                    // Rows are counted from the top down. For example, with anchor Y 5, 3 rows
+                    // and CellH 6, the top edge is 23, so row 0 starts at b = 23 - 6 + 0.05 = 17.05.
+                    double b = bodyTopY - ((r + 1) * req.CellH) + inset;
                     // The inset keeps each fill 0.05 inside the grid lines on every side. A cell
                     // smaller than twice the inset gets no fill.
                     double w = Math.Max(0, req.CellW - 2 * inset);
@@ -332,7 +331,7 @@ namespace LanriLor.Commands.Layout
                             var boundaryRect = rect.ToPolyline().ToPolylineCurve();
                             var hatches = Hatch.Create(
                                 curves: [boundaryRect],      // closed curve in world coords
-                                hatchPatternIndex: colorIndex,        // hatch pattern index
+                                hatchPatternIndex: hatchPatternIndex,      // hatch pattern index
                                 rotationRadians: 0.0,
                                 scale: 1.0,
                                 tolerance: doc.ModelAbsoluteTolerance);
@@ -380,7 +379,7 @@ namespace LanriLor.Commands.Layout
                     double tx = bodyOrigin.X + (c + 0.5) * req.CellW;
                     // The text is placed at the cell's vertical middle and then raised by PadY.
                     // With top edge 23, CellH 6 and PadY 2, row 0 gives ty = 23 - 3 + 2 = 22.
-                    double ty = bodyBottomY - ((r + 0.5) * req.CellH) + req.PadY;
+                    double ty = bodyTopY - ((r + 0.5) * req.CellH) + req.PadY;
                     AddPageText(doc, vp, txt,
                         new Point3d(tx, ty, 0),
                         textHeight,
@@ -408,7 +407,7 @@ namespace LanriLor.Commands.Layout
         /// <returns>Layer index, -1 if not found</returns>
         private static int GetCellLayer(RhinoDoc doc, string cellText, string tableKey, int col = 0)
         {
-            string pattern = string.Empty;
+            string layerPath = string.Empty;
 
             switch (tableKey)
             {
@@ -416,26 +415,25 @@ namespace LanriLor.Commands.Layout
                     // The text before the first comma becomes the sub-layer name. For example,
                     // "Bremen, 4 Units, ..." in column 0 maps to "Cargo::POL::Bremen" and in
                     // column 1 to "Cargo::POD::Bremen".
-                    var layer = cellText.Split([","], StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+                    var portName = cellText.Split([","], StringSplitOptions.RemoveEmptyEntries)[0].Trim();
                     // PORT_SUMMARY → POL (col 0) or POD (col 1)
-                    var pm = col == 0
-                        ? string.Format(TableSettings.LayerNamePattern, "POL", layer)
-                        : string.Format(TableSettings.LayerNamePattern, "POD", layer);
+                    layerPath = col == 0
+                        ? string.Format(TableSettings.LayerNamePattern, "POL", portName)
+                        : string.Format(TableSettings.LayerNamePattern, "POD", portName);
 
-                    pattern = pm;
                     break;
 
                 case TableSettings.CargoReferenceTableKey:
                     // CARGO_REF → parse reference from cell text
-                    string val = cellText.Split([","], StringSplitOptions.RemoveEmptyEntries)[0].Trim();
-                    pattern = string.Format(TableSettings.LayerNamePattern, "Ref", val);
+                    string reference = cellText.Split([","], StringSplitOptions.RemoveEmptyEntries)[0].Trim();
+                    layerPath = string.Format(TableSettings.LayerNamePattern, "Ref", reference);
 
                     break;
             }
 
 
 
-            LayerUtils.FindLayerByFullPath(doc, pattern, out int index);
+            LayerUtils.FindLayerByFullPath(doc, layerPath, out int index);
 
             return index; // -1 if not found
         }
@@ -445,7 +443,7 @@ namespace LanriLor.Commands.Layout
         private static void AddPageText(RhinoDoc doc, RhinoViewport vp, string text, Point3d origin, double height,
                                         string name, TextJustification justification, int groupIndex = -1)
         {
-            var tnt = new TextEntity()
+            var textEntity = new TextEntity()
             {
                 Plane = new Plane(origin, Vector3d.XAxis, Vector3d.YAxis),
                 PlainText = text,
@@ -464,9 +462,9 @@ namespace LanriLor.Commands.Layout
             if (groupIndex >= 0) attr.AddToGroup(groupIndex);
 
             // A failed add is logged, and the rest of the table is still drawn.
-            bool notValid = doc.Objects.AddText(tnt, attr) == Guid.Empty;
+            bool addFailed = doc.Objects.AddText(textEntity, attr) == Guid.Empty;
 
-            if (notValid)
+            if (addFailed)
             {
                 Logger.Error($"Failed to add text: {name}", null, true);
             }
