@@ -118,20 +118,20 @@ namespace LanriLor.Commands.Loco3
                     continue;
                 }
 
-                Point3d bboxLcs_Min = bbox.Min;
-                Point3d bboxLcs_Max = bbox.Max;
+                Point3d bboxMin = bbox.Min;
+                Point3d bboxMax = bbox.Max;
                 var cargoDto = new CargoDto(
                     cargo.Items,
                     cargo.Weight,
                     cargo.WorldCog.X,
                     cargo.WorldCog.Y,
                     cargo.WorldCog.Z,
-                    bboxLcs_Max.X - bboxLcs_Min.X,
-                    bboxLcs_Max.Y - bboxLcs_Min.Y,
-                    bboxLcs_Max.Z - bboxLcs_Min.Z,
-                    cargo.WorldCog.X - bboxLcs_Min.X,
-                    cargo.WorldCog.Y - bboxLcs_Min.Y,
-                    cargo.WorldCog.Z - bboxLcs_Min.Z
+                    bboxMax.X - bboxMin.X,
+                    bboxMax.Y - bboxMin.Y,
+                    bboxMax.Z - bboxMin.Z,
+                    cargo.WorldCog.X - bboxMin.X,
+                    cargo.WorldCog.Y - bboxMin.Y,
+                    cargo.WorldCog.Z - bboxMin.Z
                     );
 
                 cargoList.Add(cargoDto);
@@ -176,7 +176,7 @@ namespace LanriLor.Commands.Loco3
                 return CoverOrientation.PANEL_TRANSVERSE;
             }
 
-            // No meaningful rotation indicates longitudinal covers.
+            // Without a right-angle rotation about Z the cover stays transverse.
             if (!hasRightAngleLengthRotation)
             {
                 return CoverOrientation.PANEL_TRANSVERSE;
