@@ -16,7 +16,7 @@ namespace LanriLor.Commands.Loco3
 
         public static SaveTanksState Instance { get; private set; }
 
-        // --- 命令名称（语言无关）---
+        // --- Command name (language independent) ---
         public override string EnglishName
             => "br_SaveTankStates";
 
