@@ -89,8 +89,8 @@ namespace LanriLor.UI.Services
         {
             var speedLengthCorrection = CalculateSpeedLengthCorrection(input.Lpp, input.Speed);
             var transverseMatrix = new double[_referenceData.VerticalPositions.Count, _referenceData.LongitudinalPositions.Count];
-            var longitudinalStore = new double[_referenceData.VerticalPositions.Count];
-            var verticalStore = new double[_referenceData.LongitudinalPositions.Count];
+            var longitudinalAccelerations = new double[_referenceData.VerticalPositions.Count];
+            var verticalAccelerations = new double[_referenceData.LongitudinalPositions.Count];
             var transverseRows = new List<AccelerationTableRow>(_referenceData.VerticalPositions.Count);
 
             for (var verticalIndex = 0; verticalIndex < _referenceData.VerticalPositions.Count; verticalIndex++)
@@ -112,19 +112,19 @@ namespace LanriLor.UI.Services
 
                 // Longitudinal accelerations vary only with vertical position and get no B/GM
                 // correction; vertical ones vary only with longitudinal position.
-                longitudinalStore[verticalIndex] =
+                longitudinalAccelerations[verticalIndex] =
                     _referenceData.BaseLongitudinalAccelerations[verticalIndex] *
                     speedLengthCorrection;
 
                 transverseRows.Add(AccelerationTableRow.FromValues(
                     _referenceData.VerticalPositions[verticalIndex].Label,
                     rowValues,
-                    longitudinalStore[verticalIndex]));
+                    longitudinalAccelerations[verticalIndex]));
             }
 
             for (var longitudinalIndex = 0; longitudinalIndex < _referenceData.LongitudinalPositions.Count; longitudinalIndex++)
             {
-                verticalStore[longitudinalIndex] =
+                verticalAccelerations[longitudinalIndex] =
                     _referenceData.BaseVerticalAccelerations[longitudinalIndex] *
                     speedLengthCorrection;
             }
@@ -134,10 +134,10 @@ namespace LanriLor.UI.Services
                 SpeedLengthCorrection = speedLengthCorrection,
                 BeamOverGm = beamOverGm,
                 TransverseAcceleration = transverseMatrix[selectedVerticalIndex, selectedLongitudinalIndex],
-                VerticalAcceleration = verticalStore[selectedLongitudinalIndex],
-                LongitudinalAcceleration = longitudinalStore[selectedVerticalIndex],
+                VerticalAcceleration = verticalAccelerations[selectedLongitudinalIndex],
+                LongitudinalAcceleration = longitudinalAccelerations[selectedVerticalIndex],
                 TransverseRows = transverseRows,
-                VerticalRows = new[] { AccelerationTableRow.FromValues("Vertical az", verticalStore) }
+                VerticalRows = new[] { AccelerationTableRow.FromValues("Vertical az", verticalAccelerations) }
             };
         }
 
