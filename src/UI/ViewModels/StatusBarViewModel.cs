@@ -37,17 +37,17 @@ namespace LanriLor.UI.ViewModels
 
         public int UnloadedCargo => _dataProvider.Unloaded;
 
-        public StatusBarViewModel(Rhino.RhinoDoc rhinoDoc, DataProvider store)
+        public StatusBarViewModel(Rhino.RhinoDoc rhinoDoc, DataProvider dataProvider)
         {
-            _dataProvider = store
-                            ?? throw new ArgumentNullException(nameof(store));
+            _dataProvider = dataProvider
+                            ?? throw new ArgumentNullException(nameof(dataProvider));
 
             // A null document gives an empty name.
             DocumentName = rhinoDoc?.Name ?? string.Empty;
 
             _dataProvider.CountersChanged += OnCountersChanged;
 
-            // Registered per document, presumably so it can be found and disposed with it.
+            // Registered per document, so it is disposed when the document closes.
             DocumentViewModelStore.Register(rhinoDoc, this);
         }
 
