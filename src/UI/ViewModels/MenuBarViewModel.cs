@@ -12,7 +12,6 @@ namespace LanriLor.UI.ViewModels
     /// </summary>
     public class MenuBarViewModel(NavigationService nav, CargoListViewModel cargoListViewModel, SettingViewModel settingViewModel, LashingReportViewModel lashingReportViewModel) : ModelBase
     {
-        private readonly NavigationService _nav = nav;
         /// <summary>
         /// The home view is shown with no view model.
         /// </summary>
