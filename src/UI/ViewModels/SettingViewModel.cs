@@ -23,11 +23,11 @@ namespace LanriLor.UI.ViewModels
             _doc = doc;
             _dataProvider = dataProvider;
             
-            CargoConfigurationCommand = new RelayCommand(OpenCargoConfigWindows);
+            CargoConfigurationCommand = new RelayCommand(OpenCargoConfigWindow);
 
         }
 
-        private void OpenCargoConfigWindows()
+        private void OpenCargoConfigWindow()
         {
             // A new view model per opening, so unsaved dialog state is not kept between openings.
             var vm = new CargoConfigurationViewModel(_doc,_dataProvider);
