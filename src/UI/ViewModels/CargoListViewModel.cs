@@ -120,7 +120,7 @@ public class CargoListViewModel : ModelBase, IDisposable
         };
 
     private SortState _currentSort;
-    public PropertyChangedEventHandler FilterSearchNameChangedHandler;
+    public PropertyChangedEventHandler FilterChangedHandler;
 
     public CargoListViewModel(RhinoDoc doc, DataProvider dataProvider, NavigationService nav)
     {
@@ -147,8 +147,8 @@ public class CargoListViewModel : ModelBase, IDisposable
         CargoGroupsView = CollectionViewSource.GetDefaultView(CargoGroups);
         CargoGroupsView.Filter = FilterGroupPredicate;
 
-        FilterSearchNameChangedHandler = OnFilterPropertyChanged;
-        CargoFilter.PropertyChanged += FilterSearchNameChangedHandler;
+        FilterChangedHandler = OnFilterPropertyChanged;
+        CargoFilter.PropertyChanged += FilterChangedHandler;
 
         _searchDebounceTimer.Tick += OnSearchDebounceTick;
 
@@ -459,10 +459,10 @@ public class CargoListViewModel : ModelBase, IDisposable
 
     void IDisposable.Dispose()
     {
-        if (FilterSearchNameChangedHandler != null)
+        if (FilterChangedHandler != null)
         {
-            CargoFilter.PropertyChanged -= FilterSearchNameChangedHandler;
-            FilterSearchNameChangedHandler = null;
+            CargoFilter.PropertyChanged -= FilterChangedHandler;
+            FilterChangedHandler = null;
         }
 
         if (_searchDebounceTimer != null)
@@ -554,7 +554,7 @@ public class CargoListViewModel : ModelBase, IDisposable
             if (CargoGroupsView == null)
                 return sequence;
 
-            foreach (var group in CargoGroupsView.Cast<object>().OfType<SpecialCargoGroup>())
+            foreach (var group in CargoGroupsView.OfType<SpecialCargoGroup>())
             {
                 if (group?.Cargos == null)
                     continue;
@@ -569,7 +569,7 @@ public class CargoListViewModel : ModelBase, IDisposable
         if (CargosView == null)
             return sequence;
 
-        foreach (var cargo in CargosView.Cast<object>().OfType<SpecialCargo>())
+        foreach (var cargo in CargosView.OfType<SpecialCargo>())
             TryAppendUniqueCargo(cargo, seenCargoIds, sequence);
 
         return sequence;
