@@ -438,7 +438,7 @@ namespace LanriLor.UI.ViewModels
         }
 
         /// <summary>
-        /// Prefills the numeric form with a convining value.
+        /// Prefills the numeric field with the given value.
         /// </summary>
         /// <param name="input">Target <see cref="NumericInput"/>.</param>
         /// <param name="value">Numeric value used to populate field.</param>
@@ -464,7 +464,7 @@ namespace LanriLor.UI.ViewModels
         }
 
         /// <summary>
-        /// Is be based on the difference between the port of loading and port of destination.
+        /// Builds the reference from the port of loading and the port of destination.
         /// </summary>
         /// <returns></returns>
         private string BuildReference()

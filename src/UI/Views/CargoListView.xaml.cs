@@ -48,7 +48,7 @@ public partial class CargoListView : UserControl
         // afterwards, so the grid never shows more than one sorted column.
         viewModel.ToggleSort(propertyName);
 
-        // Clear all column sort directions first
+        // Redraw the column sort arrows from the view model's sort state
         ApplySortArrow((DataGrid)sender);
     }
 
