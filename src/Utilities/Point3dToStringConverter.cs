@@ -16,7 +16,7 @@ namespace LanriLor.Utilities
                 Rhino.Geometry.Point3d p = (Rhino.Geometry.Point3d)point3d;
                 // An unset point shows a marker rather than its large sentinel numbers; the
                 // numbers use the current thread culture, not the binding's culture.
-                return p.Equals(Rhino.Geometry.Point3d.Unset) ? "#Un-define" : string.Format("{0:F2}, {1:F2}, {2:F2}", ((Rhino.Geometry.Point3d)point3d).X, ((Rhino.Geometry.Point3d)point3d).Y, ((Rhino.Geometry.Point3d)point3d).Z);
+                return p.Equals(Rhino.Geometry.Point3d.Unset) ? "#Un-define" : string.Format("{0:F2}, {1:F2}, {2:F2}", p.X, p.Y, p.Z);
             }
 
             // Non-point values, including null, show as empty text.
