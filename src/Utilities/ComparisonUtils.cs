@@ -24,9 +24,9 @@ namespace LanriLor.Utilities
             try
             {
                 // Relative paths resolve against the process's current directory.
-                var e = System.IO.Path.GetFullPath(existing ?? string.Empty);
-                var a = System.IO.Path.GetFullPath(incoming ?? string.Empty);
-                return string.Equals(e, a, StringComparison.OrdinalIgnoreCase);
+                var existingFull = System.IO.Path.GetFullPath(existing ?? string.Empty);
+                var incomingFull = System.IO.Path.GetFullPath(incoming ?? string.Empty);
+                return string.Equals(existingFull, incomingFull, StringComparison.OrdinalIgnoreCase);
             }
             catch
             {
