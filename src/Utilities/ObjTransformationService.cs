@@ -116,22 +116,22 @@ namespace LanriLor.Utilities
 
             // The centre line spans every selected box, so it lies midway across the whole group,
             // not through one object.
-            double min_x = items.Min(item => item.BBox.Min.X);
-            double max_x = items.Max(item => item.BBox.Max.X);
-            double min_y = items.Min(item => item.BBox.Min.Y);
-            double max_y = items.Max(item => item.BBox.Max.Y);
+            double minX = items.Min(item => item.BBox.Min.X);
+            double maxX = items.Max(item => item.BBox.Max.X);
+            double minY = items.Min(item => item.BBox.Min.Y);
+            double maxY = items.Max(item => item.BBox.Max.Y);
 
             if (isMirrorByXAxis)
             {
                 // 中心线（Y 方向）：取所有组件世界 BBox 的 Y 范围中点
-                double center_y = 0.5 * (min_y + max_y);
+                double centerY = 0.5 * (minY + maxY);
                 // 对 Y 镜像：目标坐标 = 2*center - 当前坐标，等效为沿 Y 轴平移
                 foreach (var item in items)
                 {
                     double center = 0.5 * (item.BBox.Min.Y + item.BBox.Max.Y);
                     // Each box centre is reflected across the group centre line. Example: centre
                     // line 50, box centre 20 gives dy = 60, putting the centre at 80.
-                    double dy = 2.0 * center_y - center - center; // = 2*(center_y - center)
+                    double dy = 2.0 * centerY - center - center; // = 2*(centerY - center)
                     var transform = Transform.Translation(0.0, dy, 0.0);
                     // A half turn about Z through the box's own centre gives the mirrored
                     // orientation without a true reflection, so the geometry is never flipped
@@ -141,22 +141,22 @@ namespace LanriLor.Utilities
                     // translation after it, because the pivot is the box centre before moving.
                     doc.Objects.Transform(item.Obj, transform * rotation, true);
                 }
-                Logger.Debug($"Mirror-translate on Xaxis. Center line y = {center_y:0.##} mm.");
+                Logger.Debug($"Mirror-translate on Xaxis. Center line y = {centerY:0.##} mm.");
             }
             else
             {
                 // 中心线（X 方向）：取所有组件世界 BBox 的 X 范围中点
-                double center_x = 0.5 * (min_x + max_x);
+                double centerX = 0.5 * (minX + maxX);
                 // 对 X 镜像：目标坐标 = 2*center - 当前坐标，等效为沿 X 轴平移
                 foreach (var item in items)
                 {
                     double center = 0.5 * (item.BBox.Min.X + item.BBox.Max.X);
-                    double dx = 2.0 * center_x - center - center; // = 2*(center_x - center)
+                    double dx = 2.0 * centerX - center - center; // = 2*(centerX - center)
                     var transform = Transform.Translation(dx, 0.0, 0.0);
                     Transform rotation = Transform.Rotation(Math.PI, Vector3d.ZAxis, item.BBox.Center);
                     doc.Objects.Transform(item.Obj, transform * rotation, true);
                 }
-                Logger.Debug($"Mirror-translate on Yaxis. Center line x = {center_x:0.##} mm");
+                Logger.Debug($"Mirror-translate on Yaxis. Center line x = {centerX:0.##} mm");
             }
         }
 
@@ -246,29 +246,29 @@ namespace LanriLor.Utilities
             // Every support box is taken once, before any move, so a part dropped earlier in this
             // loop does not become a support for later ones.
             int moved = 0;
-            foreach (var t in targets)
+            foreach (var target in targets)
             {
                 // 先以地面为支撑
                 double supportZ = floorZ;
 
-                foreach (var f in shimCandidates)
+                foreach (var support in shimCandidates)
                 {
                     // XY 投影需相交
-                    if (!OverlapsXY(t.BBox, f.BBox, tol)) continue;
+                    if (!OverlapsXY(target.BBox, support.BBox, tol)) continue;
                     // 支撑物顶面需不高于零件底部，否则视为不在下方支撑范围（可能是叠在上方的其他物件）
-                    if (f.BBox.Max.Z > t.BBox.Min.Z + tol) continue;
+                    if (support.BBox.Max.Z > target.BBox.Min.Z + tol) continue;
                     // The highest support under the part wins, but never one below the floor; a
                     // part below the floor with no support is lifted up to it.
-                    supportZ = Math.Max(supportZ, f.BBox.Max.Z);
+                    supportZ = Math.Max(supportZ, support.BBox.Max.Z);
                 }
 
                 double targetBottomZ = supportZ + clearance;
-                double dz = targetBottomZ - t.BBox.Min.Z;
+                double dz = targetBottomZ - target.BBox.Min.Z;
                 // A part already within tolerance of its resting height is not counted as moved.
                 if (Math.Abs(dz) <= tol) continue;
 
                 var transform = Transform.Translation(0.0, 0.0, dz);
-                doc.Objects.Transform(t.Obj, transform, true);
+                doc.Objects.Transform(target.Obj, transform, true);
                 moved++;
             }
 
