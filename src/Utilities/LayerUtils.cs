@@ -96,7 +96,7 @@ namespace LanriLor.Utilities
                     continue;
                 }
 
-                var nLayer = new Layer
+                var newLayer = new Layer
                 {
                     Name = name,
                     IsVisible = true,
@@ -104,16 +104,16 @@ namespace LanriLor.Utilities
                 };
 
                 if (parentLayer != null)
-                    nLayer.ParentLayerId = parentLayer.Id;
+                    newLayer.ParentLayerId = parentLayer.Id;
 
                 // Only the last, newly created segment gets a random colour; created parents keep
                 // the default.
                 if (assignColor && i == parts.Length - 1)
                 {
-                    nLayer.Color = CreateRandomLayerColor();
+                    newLayer.Color = CreateRandomLayerColor();
                 }
 
-                int newIndex = doc.Layers.Add(nLayer);
+                int newIndex = doc.Layers.Add(newLayer);
                 // Earlier segments already added stay in the document when a later add fails.
                 if (newIndex < 0)
                 {
