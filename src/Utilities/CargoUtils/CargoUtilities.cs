@@ -137,8 +137,7 @@ public static class CargoUtilities
         var below = deckHeights.LowerThan(planeZ, true);
         // LowerThan only returns null for an empty sequence, which the empty check above already
         // rules out, so planeZ is reached only in that case.
-        var value = below ?? planeZ;
-        return value;
+        return below ?? planeZ;
     }
     public static IEnumerable<double> GetDeckHeights(this RhinoDoc doc)
     {
@@ -243,8 +242,8 @@ public static class CargoUtilities
         double x,
         bool includeEqual = false)
     {
-        double big = double.NegativeInfinity;   // “none yet”
-        double small = double.PositiveInfinity;   // “none yet”
+        double best = double.NegativeInfinity;   // “none yet”
+        double smallest = double.PositiveInfinity;   // “none yet”
 
         foreach (var v in values)
         {
@@ -255,22 +254,22 @@ public static class CargoUtilities
 
             // The smallest value is tracked apart from the best match so it can serve as the
             // fallback when no value qualifies.
-            if (v < small)
+            if (v < smallest)
             {
-                small = v;
+                smallest = v;
             }
 
             bool ok = includeEqual ? v <= x : v < x;
-            if (ok && v > big)
+            if (ok && v > best)
             {
-                big = v;
+                best = v;
             }
         }
 
         // Falls back to the smallest value when nothing lies below x, so the result is null only
         // when the sequence has no non-NaN value. With values {3, 8} and x = 1 the result is 3,
         // not null.
-        return double.IsNegativeInfinity(big) ? (double.IsPositiveInfinity(small) ? null : small) : big;
+        return double.IsNegativeInfinity(best) ? (double.IsPositiveInfinity(smallest) ? null : smallest) : best;
     }
     /// <summary>
     /// Returns the smallest value above x (or equal to it when includeEqual is set), skipping NaN
@@ -281,8 +280,8 @@ public static class CargoUtilities
         double x,
         bool includeEqual = false)
     {
-        double small = double.PositiveInfinity;   // “none yet”
-        double big = double.NegativeInfinity;   // “none yet”
+        double best = double.PositiveInfinity;   // “none yet”
+        double largest = double.NegativeInfinity;   // “none yet”
 
         foreach (var v in values)
         {
@@ -291,21 +290,21 @@ public static class CargoUtilities
                 continue;
             }
 
-            if (v > big)
+            if (v > largest)
             {
-                big = v;
+                largest = v;
             }
 
             bool ok = includeEqual ? v >= x : v > x;
-            if (ok && v < small)
+            if (ok && v < best)
             {
-                small = v;
+                best = v;
             }
         }
 
         // Mirror of LowerThan: falls back to the largest value when nothing lies above x. With
         // values {3, 8} and x = 10 the result is 8.
-        return double.IsPositiveInfinity(small) ? (double.IsNegativeInfinity(big) ? null : big) : small;
+        return double.IsPositiveInfinity(best) ? (double.IsNegativeInfinity(largest) ? null : largest) : best;
     }
     public static IEnumerable<GeometryBase> BuildBoxGeometry(
         RhinoDoc doc,
