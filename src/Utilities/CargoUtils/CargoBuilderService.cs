@@ -457,9 +457,9 @@ public static class CargoBuilderService
             var unitScale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Millimeters);
             // Along X the linked block gives the cargo length, along Y the width and along Z the
             // height, matching the Length/Width/Height order used for boxes.
-            var width = Math.Abs(bbox.Max.X - bbox.Min.X) * unitScale;
-            var depth = Math.Abs(bbox.Max.Y - bbox.Min.Y) * unitScale;
-            var height = Math.Abs(bbox.Max.Z - bbox.Min.Z) * unitScale;
+            var blockLengthMm = Math.Abs(bbox.Max.X - bbox.Min.X) * unitScale;
+            var blockWidthMm = Math.Abs(bbox.Max.Y - bbox.Min.Y) * unitScale;
+            var blockHeightMm = Math.Abs(bbox.Max.Z - bbox.Min.Z) * unitScale;
             // Shifting the minimum corner to the origin makes the definition base point
             // (Point3d.Origin) the cargo corner, whatever the source file's placement.
             var translationToOrigin = Transform.Translation(-bbox.Min.X, -bbox.Min.Y, -bbox.Min.Z);
@@ -476,14 +476,14 @@ public static class CargoBuilderService
                 }
 
                 // A flat or empty block would make a scale factor divide by zero.
-                if (width <= 0 || depth <= 0 || height <= 0)
+                if (blockLengthMm <= 0 || blockWidthMm <= 0 || blockHeightMm <= 0)
                 {
                     return FailLinked("Linked block has zero-size bounding box; cannot scale.");
                 }
 
-                var sx = requestedLengthMm.Value / width;
-                var sy = requestedWidthMm.Value / depth;
-                var sz = requestedHeightMm.Value / height;
+                var sx = requestedLengthMm.Value / blockLengthMm;
+                var sy = requestedWidthMm.Value / blockWidthMm;
+                var sz = requestedHeightMm.Value / blockHeightMm;
                 // The block is moved so its bounding-box minimum sits at the world origin, then
                 // scaled about WorldXY. Because it is scaled about the origin, the corner stays in
                 // place. Example: a 2000 x 1000 x 500 mm block requested at 4000 x 1000 x 250 mm
@@ -500,9 +500,9 @@ public static class CargoBuilderService
             else
             {
                 geometries[0] = new InstanceReferenceGeometry(linkedDefinition.Id, translationToOrigin);
-                lengthMm = width;
-                widthMm = depth;
-                heightMm = height;
+                lengthMm = blockLengthMm;
+                widthMm = blockWidthMm;
+                heightMm = blockHeightMm;
             }
         }
         else
