@@ -123,11 +123,11 @@ internal static class TowerGeometryBuilder
 
         var largeRadius = odLarge / 2.0;
         var smallRadius = odSmall / 2.0;
-        var centerDistance = Math.Abs(largeRadius - smallRadius);
+        var radiusGap = Math.Abs(largeRadius - smallRadius);
         // Total length is the slant distance between the faces plus the allowance at each end,
         // e.g. 20000 mm centres, ODs 4000 and 3000 (radius gap 500) and a 1000 mm allowance give
         // sqrt(20000² + 500²) + 2000 ≈ 22006 mm.
-        var totalLength = Math.Sqrt((centerToCenterLength * centerToCenterLength) + (centerDistance * centerDistance)) + (addToLength * 2);
+        var totalLength = Math.Sqrt((centerToCenterLength * centerToCenterLength) + (radiusGap * radiusGap)) + (addToLength * 2);
 
         var parameters = new TowerSectionParameters(
             centerDistanceMm: centerToCenterLength,
