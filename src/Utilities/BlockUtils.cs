@@ -45,7 +45,7 @@ namespace LanriLor.Utilities
         /// </summary>
         /// <param name="doc">doc object</param>
         /// <param name="name">block name</param>
-        /// <returns>unqiue block name</returns>
+        /// <returns>unique block name</returns>
         public static string GetUniqueBlockName(RhinoDoc doc, string name)
         {
             // The name is used as the base for the suffix loop, so null or empty is rejected
