@@ -31,9 +31,9 @@ namespace LanriLor.Workflows.Lashing.Steps
         private static readonly bool ShowDebugPoints = false;
         private const double DebugPointLabelOffset = 15.0;
 
-        // Order in requested mapping: [0], [2,14,13], [4,14,10,13,9], [6,10,6,9,5,14,13],
-        // [8,6,2,14,10,5,1,13,9]
-        // Added special case 0 so a zero chain selection clears generated chain geometry instead of failing.
+        // Each quantity followed by its sliding deck ring numbers in table order: [0], [2,14,13],
+        // [4,14,10,13,9], [6,10,6,9,5,14,13], [8,6,2,14,10,5,1,13,9]
+        // A quantity of 0 clears generated chain geometry instead of failing.
         private static readonly IReadOnlyList<int> SupportedChainQuantities = new[] { 0, 2, 4, 6, 8 };
         /// <summary>
         /// Multiplied by DeckRingPointStepSpacing to give the Y offsets of the ring rows. Four
