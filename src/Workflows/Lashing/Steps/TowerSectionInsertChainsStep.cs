@@ -238,7 +238,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                     continue;
                 }
 
-                (bool success, string error, int numAdded) = UpsertChainsOnDefinition(
+                (bool success, string error, int addedChainCount) = UpsertChainsOnDefinition(
                     doc,
                     towerDefinition,
                     lashingContext,
@@ -253,7 +253,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                 }
 
                 appliedDefinitions++;
-                totalChains += numAdded;
+                totalChains += addedChainCount;
             }
 
             return (true, null, appliedDefinitions, totalChains);
