@@ -583,9 +583,7 @@ internal sealed class TowerSectionInsertStopperStep : ICargoLashingWorkflowStep
         // Transforms apply right to left: the stopper is first yawed about its own definition box
         // centre, then translated. The deltas are measured on the rotated bounds, so swapping the
         // order would move the stopper by an offset meant for the unrotated shape.
-        Transform finalTransform = translateOnY * yawAroundRotationCenter;
-
-        return finalTransform;
+        return translateOnY * yawAroundRotationCenter;
     }
 
     private static Transform BuildTransformSnapOnX(
@@ -611,11 +609,9 @@ internal sealed class TowerSectionInsertStopperStep : ICargoLashingWorkflowStep
         var deltaY = targetCenterY - rotatedBounds.Center.Y;
         var deltaZ = targetBottomZ - stopperDefinitionBoundingBox.Min.Z;
 
-        Transform translateOnY = Transform.Translation(deltaX, deltaY, deltaZ);
+        Transform translateOnX = Transform.Translation(deltaX, deltaY, deltaZ);
 
-        Transform finalTransform = translateOnY * yawAroundRotationCenter;
-
-        return finalTransform;
+        return translateOnX * yawAroundRotationCenter;
     }
 
     /// <summary>
