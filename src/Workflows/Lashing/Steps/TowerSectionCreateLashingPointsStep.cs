@@ -48,7 +48,7 @@ namespace LanriLor.Workflows.Lashing.Steps
 
             // A missing state leaves the count at 0, which takes the clear-only path.
             context.TryGetState("SelectedLashingNumber", out int selectedLashingNumber);
-            var layerContext = context?.LayerContext;
+            var layerContext = context.LayerContext;
 
             if (!IsSupportedLashingCount(selectedLashingNumber))
             {
@@ -169,8 +169,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                 }
             }
 
-            var replaceError = string.Empty;
-            if (!TryReplaceDefinitionGeometry(doc, definition, addedObjects, out replaceError))
+            if (!TryReplaceDefinitionGeometry(doc, definition, addedObjects, out var replaceError))
             {
                 return (false, replaceError, 0);
             }
