@@ -91,7 +91,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                 double deltaZ = originalMinZ - currentBBox.Min.Z;
                 // Differences within this tolerance count as already restored, so the object is
                 // not moved.
-                if (Math.Abs(deltaZ) <= 2.3283064365386963e-10)
+                if (Math.Abs(deltaZ) <= Rhino.RhinoMath.ZeroTolerance)
                 {
                     restoredIds.Add(instanceId);
                     continue;

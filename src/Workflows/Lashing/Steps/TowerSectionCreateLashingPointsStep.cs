@@ -339,10 +339,9 @@ namespace LanriLor.Workflows.Lashing.Steps
                 return false;
             }
 
-            // Radii at or below this tiny cutoff count as degenerate, so no anchors are built and
-            // the face adds no blocks rather than stacking them all on the centre.
-            const double cutoff = 2.3283064365386963e-10;
-            if (circle.Radius <= cutoff)
+            // Radii at or below RhinoMath.ZeroTolerance count as degenerate, so no anchors are
+            // built and the face adds no blocks rather than stacking them all on the centre.
+            if (circle.Radius <= RhinoMath.ZeroTolerance)
             {
                 return false;
             }
