@@ -14,7 +14,7 @@ namespace LanriLor.Workflows.Lashing.Steps
     internal sealed class TowerSectionWrapWithLashingStep : ICargoLashingWorkflowStep
     {
         /// <summary>
-        /// The suffix marks a definition as a wrapper, and IsLashingDefinitionExist looks for it by
+        /// The suffix marks a definition as a wrapper, and IsLashingWrapperDefinition looks for it by
         /// substring, so changing it leaves wrappers already in existing drawings unrecognised.
         /// </summary>
         private const string BlockNameWrapperSuffix = "_withlashing";
@@ -55,7 +55,7 @@ namespace LanriLor.Workflows.Lashing.Steps
 
                 // An instance that already uses a wrapper keeps its own id, so running the step a
                 // second time adds no extra nesting level.
-                if (IsLashingDefinitionExist(sourceDefinition))
+                if (IsLashingWrapperDefinition(sourceDefinition))
                 {
                     replacedCargoIds.Add(sourceInstance.Id);
                     continue;
@@ -133,7 +133,7 @@ namespace LanriLor.Workflows.Lashing.Steps
             {
                 new ObjectAttributes
                 {
-                    // IsLashingDefinitionExist looks for this object name, case-insensitive, so it
+                    // IsLashingWrapperDefinition looks for this object name, case-insensitive, so it
                     // has to stay in step with that check.
                     Name = "MainCargoGeometry",
                     LayerIndex = mainGeometryLayerIndex,
@@ -169,7 +169,7 @@ namespace LanriLor.Workflows.Lashing.Steps
         /// True only when the name contains the suffix and the top level holds an instance named
         /// MainCargoGeometry; a name match without that object is not enough.
         /// </summary>
-        private static bool IsLashingDefinitionExist(InstanceDefinition definition)
+        private static bool IsLashingWrapperDefinition(InstanceDefinition definition)
         {
             if (definition == null || definition.IsDeleted || string.IsNullOrWhiteSpace(definition.Name))
             {
