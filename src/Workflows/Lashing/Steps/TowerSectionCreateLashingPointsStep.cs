@@ -17,7 +17,7 @@ namespace LanriLor.Workflows.Lashing.Steps
         private const int ZeroLashingPoints = 0;
         private const int TwoLashingPoints = 2;
         private const int FourLashingPoints = 4;
-        private const int RequiredAftFaceCircleCount = 2;
+        private const int RequiredFaceCircleCount = 2;
         private const double TowerLashingXSpan = 40.0;
 
         private static readonly (double Angle, string[] Suffixes)[] TwoLashingAngleSets =
@@ -135,13 +135,13 @@ namespace LanriLor.Workflows.Lashing.Steps
             // lashing blocks.
             if (selectedLashingNumber != ZeroLashingPoints)
             {
-                var towerFaceCircles = FindTowerAftFaceCircles(definition);
+                var towerFaceCircles = FindTowerFaceCircles(definition);
                 if (towerFaceCircles == null || towerFaceCircles.Count == 0)
                 {
                     return (false, "Could not find valid OD circles to place lashing points.", 0);
                 }
 
-                // The average is taken over exactly two circles, since FindTowerAftFaceCircles
+                // The average is taken over exactly two circles, since FindTowerFaceCircles
                 // returns null unless it finds that many.
                 var towerFaceMiddleX = towerFaceCircles.Average(face => face.Circle.Center.X);
                 var leanAngle = ResolveTowerLeanAngle(towerFaceCircles);
@@ -205,7 +205,7 @@ namespace LanriLor.Workflows.Lashing.Steps
             var angleSets = selectedLashingNumber == FourLashingPoints ? FourLashingAngleSets : TwoLashingAngleSets;
             // This is only a capacity hint for the list: two entries per suffix pair, for example
             // 4 with two lashing points and 8 with four.
-            var points = new List<DefinitionObjectData>(angleSets.Sum(set => set.Suffixes.Length * RequiredAftFaceCircleCount));
+            var points = new List<DefinitionObjectData>(angleSets.Sum(set => set.Suffixes.Length * RequiredFaceCircleCount));
             foreach (var (angle, suffixes) in angleSets)
             {
                 insertedBlockCount += AddPointsAndLashingBlocksForAngle(
@@ -248,7 +248,7 @@ namespace LanriLor.Workflows.Lashing.Steps
                 var worldPoint = anchorPoints[pointIndex];
                 // Anchors come in pairs from TryBuildAnchorPoints, so every odd index is the point
                 // on the negative-X side and gets the mirrored block.
-                var isMirroredAnchor = (pointIndex % RequiredAftFaceCircleCount) == 1;
+                var isMirroredAnchor = (pointIndex % RequiredFaceCircleCount) == 1;
                 collector.Add(CreateLashingBlockDefinitionObject(
                     worldPoint,
                     isAftCircle,
@@ -378,7 +378,7 @@ namespace LanriLor.Workflows.Lashing.Steps
             return 0.0;
         }
 
-        private static List<NamedCircle> FindTowerAftFaceCircles(InstanceDefinition definition)
+        private static List<NamedCircle> FindTowerFaceCircles(InstanceDefinition definition)
         {
             var found = new List<NamedCircle>();
             CollectCirclesFromBlockDefinition(definition, Transform.Identity, found);
@@ -390,7 +390,7 @@ namespace LanriLor.Workflows.Lashing.Steps
 
             // Anything other than exactly one AftOD and one FwdOD pairing, including duplicates or
             // a missing face, rejects the whole definition.
-            if (relevant.Count != RequiredAftFaceCircleCount)
+            if (relevant.Count != RequiredFaceCircleCount)
             {
                 return null;
             }
