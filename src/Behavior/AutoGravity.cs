@@ -51,11 +51,9 @@ public sealed partial class AutoGravity : IDisposable
     {
         return _states.GetOrAdd(docSerial, _ =>
         {
-            DocState instance;
             // The handler captures the serial so the timer knows which document it debounces.
             ElapsedEventHandler handler = (sender, eventArgs) => { OnDebounceElapsed(docSerial); };
-            instance = new DocState(_debounceMs, handler);
-            return instance;
+            return new DocState(_debounceMs, handler);
         });
     }
 
