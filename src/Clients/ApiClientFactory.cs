@@ -31,11 +31,11 @@ public class ApiClientFactory
         AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
     };
 
-    private static readonly ConcurrentDictionary<string, object> CacheFactoryApi = new ConcurrentDictionary<string, object>();
+    private static readonly ConcurrentDictionary<string, object> CachedClients = new ConcurrentDictionary<string, object>();
 
     /*************************************************/
     // Functions
-    // *************************************************/
+    /*************************************************/
     public static T GetRefitClient<T>(string baseUrl)
     {
         if (string.IsNullOrWhiteSpace(baseUrl))
@@ -45,7 +45,7 @@ public class ApiClientFactory
 
         // Keyed by interface full name and base URL; GetOrAdd can run the factory more than once
         // under contention, but only one client is stored.
-        return (T)CacheFactoryApi.GetOrAdd(
+        return (T)CachedClients.GetOrAdd(
             $"{typeof(T).FullName}|{baseUrl}",
             _ => RestService.For<T>(
                 new HttpClient(Handler, disposeHandler: true)
