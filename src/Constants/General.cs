@@ -87,7 +87,7 @@ public struct General
     /// Prompts for turning Side-view auto clipping on and for extending it to the Perspective view.
     /// </summary>
     public const string ToggleClippingPlaneSideView = "Enable auto clipping when clicking in the Side view?";
-    public const string ToggleClippingPlane3DViewView = "Also enable Perspective View clipping?";
+    public const string ToggleClippingPlane3DView = "Also enable Perspective View clipping?";
 
     public const string GetListTanks = "GetListTanks";
     public const string ImportStowagePlan = "ImportStowagePlan";
