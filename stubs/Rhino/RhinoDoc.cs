@@ -14,7 +14,7 @@ namespace Rhino
     public static class RhinoMath
     {
         public const double UnsetValue = -1.23432101234321E+308;
-        public const double ZeroTolerance = 1E-12;
+        public const double ZeroTolerance = 2.3283064365386963E-10;
 
         /// <summary>Millimetres are the only unit here.</summary>
         public static double UnitScale(UnitSystem from, UnitSystem to) => 1.0;

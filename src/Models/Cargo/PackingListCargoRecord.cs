@@ -50,9 +50,9 @@ namespace LanriLor.Models.Cargo
             var normalizedPortOfLoading = PortOfLoading?.Trim();
             var normalizedPortOfDestination = PortOfDestination?.Trim();
             var hasBlock = !string.IsNullOrWhiteSpace(BlockPath);
-            // All three sizes must be above a tiny positive threshold, so zero, negative or
+            // All three sizes must be above RhinoMath.ZeroTolerance, so zero, negative or
             // missing sizes count as unmeasured.
-            var hasMeasurements = Length > 2.3283064365386963e-10 && Width > 2.3283064365386963e-10 && Height > 2.3283064365386963e-10;
+            var hasMeasurements = Length > Rhino.RhinoMath.ZeroTolerance && Width > Rhino.RhinoMath.ZeroTolerance && Height > Rhino.RhinoMath.ZeroTolerance;
             // A block with real sizes keeps the sizes and sets ForceScale, so the block is scaled
             // to the listed size.
             var canUseBlockFallback = hasBlock && hasMeasurements;
@@ -108,7 +108,7 @@ namespace LanriLor.Models.Cargo
 
             var translation = Transform.Translation(targetPoint - localCog);
             // A near-zero rotation skips the rotation step and returns only the move.
-            if (Math.Abs(RotationDegrees) <= 2.3283064365386963e-10)
+            if (Math.Abs(RotationDegrees) <= Rhino.RhinoMath.ZeroTolerance)
             {
                 return translation;
             }
